@@ -147,6 +147,14 @@ namespace Buffers{
       }
     }
 
+    /// <summary>
+    /// Copies count bytes from source to target; overlapping ranges in one buffer are copied safely.
+    /// </summary>
+    public static void Copy(ref BufferPosition source, ref BufferSpan target, int count)
+    {
+      target.Buffer.CompareBytes(target.Offset, source.Storage, source.Offset, count);
+    }
+
     public void WriteTo(System.IO.Stream stream, int count)
     {
       this.Buffer.WriteToStream(stream, this.Offset, count);
@@ -170,6 +178,10 @@ namespace Buffers{
             public byte ReadByte(){
                 byte value = this.buffer.ReadByte(this.offset);
                 return value;
+            }
+
+            public void WriteByte(byte value){
+                this.buffer.WriteByte(this.offset, value);
             }
         }
   }
@@ -429,6 +441,11 @@ namespace Buffers{
                 this.storage = storage;
                 this.offset = offset;
             }
+
+            public byte ReadByte(){
+                byte value = this.storage.ReadByte(this.offset);
+                return value;
+            }
         }
     }
 
@@ -500,13 +517,13 @@ namespace Buffers{
         if (newLength > this.Capacity)
         {
           BufferPosition source = BufferSpan.ToPosition(ref this.Storage);
-          BufferSpan.CopyBytes(ref source, ref span, (Int32)this.Capacity);
+          BufferSpan.Copy(ref source, ref span, (Int32)this.Capacity);
         }
         else
         {
                     BufferPosition position;
                     position = BufferSpan.ToPosition(ref this.Storage);
-          BufferSpan.CopyBytes(ref position, ref span, (Int32)newLength);
+          BufferSpan.Copy(ref position, ref span, (Int32)newLength);
           if (this.ValidLength > newLength)
           {
             this.ValidLength = newLength;
@@ -546,7 +563,7 @@ namespace Buffers{
         public String ReadString(uint codePage){
             String text;
             EncodedText encoded = default(EncodedText);
-            Native.FileNative.ToEncodedText(ref this, ref encoded);
+            Native.FileNative.GetWrittenText(ref this, ref encoded);
             text = Native.FileNative.DecodeString(ref encoded, codePage);
             return text;
         }

@@ -35,9 +35,9 @@ internal partial class GeometryDialog : ValidatedForm
   private System.Windows.Forms.Label messageLabel;
   private System.Windows.Forms.Label nameLabel;
   private int currentPage;
-  private GeometryOption[] driveOptions;
+  private DiskEntry[] driveOptions;
   private uint driveCount;
-  private GeometryOption[] partitionOptions;
+  private DiskEntry[] partitionOptions;
   private uint partitionCount;
   /// <summary>
   /// Starts with the physical-drive source, drive and partition index 0, no size, zero geometry and
@@ -53,7 +53,7 @@ internal partial class GeometryDialog : ValidatedForm
     this.PartitionIndex = 0;
     this.TotalSize = 0;
     this.Geometry.SectorCount = 0;
-    this.Geometry.HeadCount = 0;
+    this.Geometry.TracksPerCylinder = 0;
     this.Geometry.SectorsPerTrack = 0;
     this.Geometry.BytesPerSector = 512;
         Text = ResourceStrings.GetString("OddTitle");
@@ -77,8 +77,8 @@ internal partial class GeometryDialog : ValidatedForm
     this.Controls.Add(nextButton);
     this.Controls.Add(backButton);
     this.geometryPanel.Hide();
-    this.driveOptions = new GeometryOption[8];
-    this.partitionOptions = new GeometryOption[16];
+    this.driveOptions = new DiskEntry[8];
+    this.partitionOptions = new DiskEntry[16];
     this.currentPage = 0;
     // A non-empty name forces the named-image source and disables both device choices, so no drive
     // scan happens in that case.
@@ -104,7 +104,7 @@ internal partial class GeometryDialog : ValidatedForm
     uint num;
     for (num = 0;num < this.driveCount;num ++)
     {
-    this.physicalDriveComboBox.Items.Add(this.driveOptions[(int)num].Name);
+    this.physicalDriveComboBox.Items.Add(this.driveOptions[(int)num].Caption);
     }
     if (this.driveCount > 0)
     {
@@ -121,7 +121,7 @@ internal partial class GeometryDialog : ValidatedForm
     this.physicalDriveComboBox.SelectedIndex = (int)num;
     // The description label is set here because assigning SelectedIndex in code does not raise
     // SelectionChangeCommitted.
-    this.physicalDriveLabel.Text = this.driveOptions[(int)num].Description;
+    this.physicalDriveLabel.Text = this.driveOptions[(int)num].Label;
     }
     else
     {
@@ -133,7 +133,7 @@ internal partial class GeometryDialog : ValidatedForm
     }
     for (num = 0;num < this.partitionCount;num ++)
     {
-    this.partitionComboBox.Items.Add(this.partitionOptions[(int)num].Name);
+    this.partitionComboBox.Items.Add(this.partitionOptions[(int)num].Caption);
     }
     if (this.partitionCount > 0)
     {
@@ -147,7 +147,7 @@ internal partial class GeometryDialog : ValidatedForm
     num = 0;
     }
     this.partitionComboBox.SelectedIndex = (int)num;
-    this.partitionLabel.Text = this.partitionOptions[(int)num].Description;
+    this.partitionLabel.Text = this.partitionOptions[(int)num].Label;
     }
     else
     {
@@ -307,11 +307,11 @@ internal partial class GeometryDialog : ValidatedForm
   /// </summary>
   private void OnPhysicalDriveSelected(System.Object sender, System.EventArgs e)
   {
-    this.physicalDriveLabel.Text = this.driveOptions[this.physicalDriveComboBox.SelectedIndex].Description;
+    this.physicalDriveLabel.Text = this.driveOptions[this.physicalDriveComboBox.SelectedIndex].Label;
   }
   private void OnPartitionSelected(System.Object sender, System.EventArgs e)
   {
-    this.partitionLabel.Text = this.partitionOptions[this.partitionComboBox.SelectedIndex].Description;
+    this.partitionLabel.Text = this.partitionOptions[this.partitionComboBox.SelectedIndex].Label;
   }
   /// <summary>
   /// Maps a byte size to the first list entry whose power of two is at least that size, e.g. 512

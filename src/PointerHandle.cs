@@ -43,9 +43,9 @@ namespace Buffers {
 				[SpecialName()]
 				public static BufferSpan ToCursor(PointerHandle handle)
 				{
-						// Conversion goes through Summary.ais; a null slot is handled only in
+						// Conversion goes through Summary.ToSpan; a null slot is handled only in
 						// Equal, not here.
-						BufferSpan cursor = Summary.ais(handle.slot);
+						BufferSpan cursor = Summary.ToSpan(handle.slot);
 						return cursor;
 				}
 
@@ -141,7 +141,7 @@ namespace Buffers {
 								// index + 1 records.
 								BufferSpan target = BufferSpan.Advance(ref slot.Storage, (int)Summary.Size() * index);
 								source = BufferSpan.ToPosition(ref value.Storage);
-								BufferSpan.yf(ref source, ref target, (int)Summary.Size());
+								BufferSpan.Copy(ref source, ref target, (int)Summary.Size());
 						}
 				}
 		}

@@ -10,11 +10,11 @@ namespace Buffers
 	/// Orders options by Name using culture-sensitive string.Compare. A null Name sorts before any
 	/// non-null Name, and a null option throws when its Name is read.
 	/// </summary>
-	class NameComparer : IComparer<GeometryOption> {
+	class NameComparer : IComparer<DiskEntry> {
 		public NameComparer() {
 		}
-		public virtual int Compare(GeometryOption left, GeometryOption right) {
-			int order = string.Compare(left.Name, right.Name);
+		public virtual int Compare(DiskEntry left, DiskEntry right) {
+			int order = string.Compare(left.Caption, right.Caption);
 			return order;
 		}
 	}

@@ -213,10 +213,15 @@ namespace Buffers {
 						}
 
 						[SpecialName()]
-						public uint Read()
+						public uint ReadUInt32()
 						{
 								uint result = this.memory.ReadUInt32(this.offset);
 								return result;
+						}
+
+						public void WriteUInt32(uint value)
+						{
+								this.memory.WriteUInt32(this.offset, value);
 						}
 				}
 

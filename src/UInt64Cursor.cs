@@ -219,10 +219,15 @@ namespace Buffers {
 						}
 
 						[SpecialName()]
-						public ulong Read()
+						public ulong ReadUInt64()
 						{
 								ulong result = this.memory.ReadUInt64(this.offset);
 								return result;
+						}
+
+						public void WriteUInt64(ulong value)
+						{
+								this.memory.WriteUInt64(this.offset, value);
 						}
 				}
 

@@ -25,8 +25,8 @@ namespace Buffers
         }
 
         /// <summary>
-        /// Byte index i maps to char i / 2, the even byte taken by hp and the odd byte by hq.
-        /// Example: i = 5 reads the byte from hq of Builder[2]. An index past twice the builder's
+        /// Byte index i maps to char i / 2, the even byte taken by LowByte16 and the odd byte by HighByte16.
+        /// Example: i = 5 reads the byte from HighByte16 of Builder[2]. An index past twice the builder's
         /// length makes the indexer throw.
         /// </summary>
         public override byte ReadByte(Int32 i)
@@ -34,11 +34,11 @@ namespace Buffers
             byte b;
             if (i % 2 == 0)
             {
-                b = Native.FileNative.hp(Builder[i / 2]);
+                b = Native.FileNative.LowByte16(Builder[i / 2]);
             }
             else
             {
-                b = Native.FileNative.hq(Builder[i / 2]);
+                b = Native.FileNative.HighByte16(Builder[i / 2]);
             }
             return b;
         }
@@ -62,8 +62,8 @@ namespace Buffers
                 lo = b;
                 hi = ReadByte(i - 1);
             }
-            // hr(hi, lo) puts back the pair in the same order that hp and hq take it apart.
-            Builder[i / 2] = (char)Native.FileNative.hr(hi, lo);
+            // MakeUInt16(hi, lo) puts back the pair in the same order that LowByte16 and HighByte16 take it apart.
+            Builder[i / 2] = (char)Native.FileNative.MakeUInt16(hi, lo);
         }
 
         /// <summary>
@@ -81,7 +81,7 @@ namespace Buffers
             {
                 byte b0 = ReadByte(i);
                 byte b1 = ReadByte(i + 1);
-                w = Native.FileNative.hr(b0, b1);
+                w = Native.FileNative.MakeUInt16(b0, b1);
             }
             return w;
         }
@@ -98,8 +98,8 @@ namespace Buffers
             }
             else
             {
-                byte lo = Native.FileNative.hq(w);
-                byte hi = Native.FileNative.hp(w);
+                byte lo = Native.FileNative.HighByte16(w);
+                byte hi = Native.FileNative.LowByte16(w);
                 WriteByte(i, hi);
                 WriteByte(i + 1, lo);
             }
@@ -114,11 +114,11 @@ namespace Buffers
             UInt32 dw;
             if (i % 2 == 0)
             {
-                dw = Native.FileNative.hz((UInt16)Builder[i / 2], (UInt16)Builder[i / 2 + 1]);
+                dw = Native.FileNative.MakeUInt32((UInt16)Builder[i / 2], (UInt16)Builder[i / 2 + 1]);
             }
             else
             {
-                dw = Native.FileNative.ia(ReadByte(i), (UInt16)Builder[(i + 1) / 2], ReadByte(i + 3));
+                dw = Native.FileNative.MakeUInt32From3(ReadByte(i), (UInt16)Builder[(i + 1) / 2], ReadByte(i + 3));
             }
             return dw;
         }
@@ -131,14 +131,14 @@ namespace Buffers
         {
             if (i % 2 == 0)
             {
-                Builder[i / 2] = (char)Native.FileNative.hw(dw);
-                Builder[i / 2 + 1] = (char)Native.FileNative.hy(dw);
+                Builder[i / 2] = (char)Native.FileNative.Low16Of32(dw);
+                Builder[i / 2 + 1] = (char)Native.FileNative.High16Of32(dw);
             }
             else
             {
-                WriteByte(i, Native.FileNative.hs(dw));
-                Builder[(i + 1) / 2] = (char)Native.FileNative.hx(dw);
-                WriteByte(i + 3, Native.FileNative.hv(dw));
+                WriteByte(i, Native.FileNative.Byte0Of32(dw));
+                Builder[(i + 1) / 2] = (char)Native.FileNative.Middle16Of32(dw);
+                WriteByte(i + 3, Native.FileNative.Byte3Of32(dw));
             }
         }
 
@@ -153,12 +153,12 @@ namespace Buffers
             if (i % 2 == 0)
             {
                 j = i / 2;
-                qw = Native.FileNative.it((UInt16)Builder[j], (UInt16)Builder[j + 1], (UInt16)Builder[j + 2], (UInt16)Builder[j + 3]);
+                qw = Native.FileNative.MakeUInt64((UInt16)Builder[j], (UInt16)Builder[j + 1], (UInt16)Builder[j + 2], (UInt16)Builder[j + 3]);
             }
             else
             {
                 j = (i + 1) / 2;
-                qw = Native.FileNative.iu(ReadByte(i), (UInt16)Builder[j], (UInt16)Builder[j + 1], (UInt16)Builder[j + 2], ReadByte(i + 7)); ;
+                qw = Native.FileNative.MakeUInt64From5(ReadByte(i), (UInt16)Builder[j], (UInt16)Builder[j + 1], (UInt16)Builder[j + 2], ReadByte(i + 7)); ;
             }
             return qw;
         }
@@ -172,19 +172,19 @@ namespace Buffers
             if (i % 2 == 0)
             {
                 Int32 j = i / 2;
-                Builder[j] = (char)Native.FileNative.ik(qw);
-                Builder[j + 1] = (char)Native.FileNative.im(qw);
-                Builder[j + 2] = (char)Native.FileNative.ip(qw);
-                Builder[j + 3] = (char)Native.FileNative.ir(qw);
+                Builder[j] = (char)Native.FileNative.Bits0Of64(qw);
+                Builder[j + 1] = (char)Native.FileNative.Bits16Of64(qw);
+                Builder[j + 2] = (char)Native.FileNative.Bits32Of64(qw);
+                Builder[j + 3] = (char)Native.FileNative.Bits48Of64(qw);
             }
             else
             {
                 Int32 j = (i + 1) / 2;
-                WriteByte(i, Native.FileNative.ib(qw));
-                Builder[j] = (char)Native.FileNative.il(qw);
-                Builder[j + 1] = (char)Native.FileNative.io(qw);
-                Builder[j + 2] = (char)Native.FileNative.iq(qw);
-                WriteByte(i + 7, Native.FileNative.ij(qw));
+                WriteByte(i, Native.FileNative.Byte0Of64(qw));
+                Builder[j] = (char)Native.FileNative.Bits8Of64(qw);
+                Builder[j + 1] = (char)Native.FileNative.Bits24Of64(qw);
+                Builder[j + 2] = (char)Native.FileNative.Bits40Of64(qw);
+                WriteByte(i + 7, Native.FileNative.Byte7Of64(qw));
             }
         }
     }
@@ -210,11 +210,11 @@ namespace Buffers
             byte b;
             if (i % 2 == 0)
             {
-                b = Native.FileNative.hp(Text[i / 2]);
+                b = Native.FileNative.LowByte16(Text[i / 2]);
             }
             else
             {
-                b = Native.FileNative.hq(Text[i / 2]);
+                b = Native.FileNative.HighByte16(Text[i / 2]);
             }
             return b;
         }
@@ -234,7 +234,7 @@ namespace Buffers
             {
                 byte b0 = ReadByte(i);
                 byte b1 = ReadByte(i + 1);
-                w = Native.FileNative.hr(b0, b1);
+                w = Native.FileNative.MakeUInt16(b0, b1);
             }
             return w;
         }
@@ -247,11 +247,11 @@ namespace Buffers
             UInt32 dw;
             if (i % 2 == 0)
             {
-                dw = Native.FileNative.hz((UInt16)Text[i / 2], (UInt16)Text[i / 2 + 1]);
+                dw = Native.FileNative.MakeUInt32((UInt16)Text[i / 2], (UInt16)Text[i / 2 + 1]);
             }
             else
             {
-                dw = Native.FileNative.ia(ReadByte(i), (UInt16)Text[(i + 1) / 2], ReadByte(i + 3));
+                dw = Native.FileNative.MakeUInt32From3(ReadByte(i), (UInt16)Text[(i + 1) / 2], ReadByte(i + 3));
             }
             return dw;
         }
@@ -267,12 +267,12 @@ namespace Buffers
             if (i % 2 == 0)
             {
                 j = i / 2;
-                qw = Native.FileNative.it((UInt16)Text[j], (UInt16)Text[j + 1], (UInt16)Text[j + 2], (UInt16)Text[j + 3]);
+                qw = Native.FileNative.MakeUInt64((UInt16)Text[j], (UInt16)Text[j + 1], (UInt16)Text[j + 2], (UInt16)Text[j + 3]);
             }
             else
             {
                 j = (i + 1) / 2;
-                qw = Native.FileNative.iu(ReadByte(i), (UInt16)Text[j], (UInt16)Text[j + 1], (UInt16)Text[j + 2], ReadByte(i + 7)); ;
+                qw = Native.FileNative.MakeUInt64From5(ReadByte(i), (UInt16)Text[j], (UInt16)Text[j + 1], (UInt16)Text[j + 2], ReadByte(i + 7)); ;
             }
             return qw;
         }
@@ -625,14 +625,14 @@ namespace Buffers
             {
                 byte b;
                 BufferSpan c2 = BufferSpan.Advance(ref Handle, 0);
-                b = BufferSpan.ToCursor(ref c2).apy();
+                b = BufferSpan.ToCursor(ref c2).ReadByte();
                 return b;
             }
 
             set
             {
                 BufferSpan c2 = BufferSpan.Advance(ref Handle, 0);
-                BufferSpan.ToCursor(ref c2).apx((byte)value);
+                BufferSpan.ToCursor(ref c2).WriteByte((byte)value);
             }
         }
 
@@ -642,14 +642,14 @@ namespace Buffers
             {
                 byte b;
                 BufferSpan c2 = BufferSpan.Advance(ref Handle, 1);
-                b = BufferSpan.ToCursor(ref c2).apy();
+                b = BufferSpan.ToCursor(ref c2).ReadByte();
                 return b;
             }
 
             set
             {
                 BufferSpan c2 = BufferSpan.Advance(ref Handle, 1);
-                BufferSpan.ToCursor(ref c2).apx((byte)value);
+                BufferSpan.ToCursor(ref c2).WriteByte((byte)value);
             }
         }
 
@@ -704,7 +704,7 @@ namespace Buffers
         {
             DataCursor jc;
             BufferPosition ref10 = BufferSpan.ToPosition(ref i.Handle);
-            BufferSpan.yf(ref ref10, ref Handle, (int)ByteSize());
+            BufferSpan.Copy(ref ref10, ref Handle, (int)ByteSize());
             jc=this;
             return jc;
         }
@@ -729,18 +729,18 @@ namespace Buffers
         }
 
         /// <summary>
-        /// Word i / 2 gives its bytes to the even index from hp and the odd index from hq.
+        /// Word i / 2 gives its bytes to the even index from LowByte16 and the odd index from HighByte16.
         /// </summary>
         public override byte ReadByte(Int32 i)
         {
             byte b;
             if (i % 2 == 0)
             {
-                b = Native.FileNative.hp(values[i / 2]);
+                b = Native.FileNative.LowByte16(values[i / 2]);
             }
             else
             {
-                b = Native.FileNative.hq(values[i / 2]);
+                b = Native.FileNative.HighByte16(values[i / 2]);
             }
             return b;
         }
@@ -761,7 +761,7 @@ namespace Buffers
                 lo = b;
                 hi = ReadByte(i - 1);
             }
-            values[i / 2] = Native.FileNative.hr(hi, lo);
+            values[i / 2] = Native.FileNative.MakeUInt16(hi, lo);
         }
 
         public override UInt16 ReadUInt16(Int32 i)
@@ -775,7 +775,7 @@ namespace Buffers
             {
                 byte b0 = ReadByte(i);
                 byte b1 = ReadByte(i + 1);
-                w = Native.FileNative.hr(b0, b1);
+                w = Native.FileNative.MakeUInt16(b0, b1);
             }
             return w;
         }
@@ -788,8 +788,8 @@ namespace Buffers
             }
             else
             {
-                byte lo = Native.FileNative.hq(w);
-                byte hi = Native.FileNative.hp(w);
+                byte lo = Native.FileNative.HighByte16(w);
+                byte hi = Native.FileNative.LowByte16(w);
                 WriteByte(i, hi);
                 WriteByte(i + 1, lo);
             }
@@ -800,11 +800,11 @@ namespace Buffers
             UInt32 dw;
             if (i % 2 == 0)
             {
-                dw = Native.FileNative.hz(values[i / 2], values[i / 2 + 1]);
+                dw = Native.FileNative.MakeUInt32(values[i / 2], values[i / 2 + 1]);
             }
             else
             {
-                dw = Native.FileNative.ia(ReadByte(i), values[(i + 1) / 2], ReadByte(i + 3));
+                dw = Native.FileNative.MakeUInt32From3(ReadByte(i), values[(i + 1) / 2], ReadByte(i + 3));
             }
             return dw;
         }
@@ -813,14 +813,14 @@ namespace Buffers
         {
             if (i % 2 == 0)
             {
-                values[i / 2] = Native.FileNative.hw(dw);
-                values[i / 2 + 1] = Native.FileNative.hy(dw);
+                values[i / 2] = Native.FileNative.Low16Of32(dw);
+                values[i / 2 + 1] = Native.FileNative.High16Of32(dw);
             }
             else
             {
-                WriteByte(i, Native.FileNative.hs(dw));
-                values[(i + 1) / 2] = Native.FileNative.hx(dw);
-                WriteByte(i + 3, Native.FileNative.hv(dw));
+                WriteByte(i, Native.FileNative.Byte0Of32(dw));
+                values[(i + 1) / 2] = Native.FileNative.Middle16Of32(dw);
+                WriteByte(i + 3, Native.FileNative.Byte3Of32(dw));
             }
         }
 
@@ -831,12 +831,12 @@ namespace Buffers
             if (i % 2 == 0)
             {
                 j = i / 2;
-                qw = Native.FileNative.it(values[j], values[j + 1], values[j + 2], values[j + 3]);
+                qw = Native.FileNative.MakeUInt64(values[j], values[j + 1], values[j + 2], values[j + 3]);
             }
             else
             {
                 j = (i + 1) / 2;
-                qw = Native.FileNative.iu(ReadByte(i), values[j], values[j + 1], values[j + 2], ReadByte(i + 7)); ;
+                qw = Native.FileNative.MakeUInt64From5(ReadByte(i), values[j], values[j + 1], values[j + 2], ReadByte(i + 7)); ;
             }
             return qw;
         }
@@ -846,25 +846,25 @@ namespace Buffers
             if (i % 2 == 0)
             {
                 Int32 j = i / 2;
-                values[j] = Native.FileNative.ik(qw);
-                values[j + 1] = Native.FileNative.im(qw);
-                values[j + 2] = Native.FileNative.ip(qw);
-                values[j + 3] = Native.FileNative.ir(qw);
+                values[j] = Native.FileNative.Bits0Of64(qw);
+                values[j + 1] = Native.FileNative.Bits16Of64(qw);
+                values[j + 2] = Native.FileNative.Bits32Of64(qw);
+                values[j + 3] = Native.FileNative.Bits48Of64(qw);
             }
             else
             {
                 Int32 j = (i + 1) / 2;
-                WriteByte(i, Native.FileNative.ib(qw));
-                values[j] = Native.FileNative.il(qw);
-                values[j + 1] = Native.FileNative.io(qw);
-                values[j + 2] = Native.FileNative.iq(qw);
-                WriteByte(i + 7, Native.FileNative.ij(qw));
+                WriteByte(i, Native.FileNative.Byte0Of64(qw));
+                values[j] = Native.FileNative.Bits8Of64(qw);
+                values[j + 1] = Native.FileNative.Bits24Of64(qw);
+                values[j + 2] = Native.FileNative.Bits40Of64(qw);
+                WriteByte(i + 7, Native.FileNative.Byte7Of64(qw));
             }
         }
 
         /// <summary>
         /// When both buffers expose arrays, Buffer.BlockCopy works in bytes of the arrays as they
-        /// lie in memory. This may not match the hp/hq order used by ReadByte. get_e is the byte
+        /// lie in memory. This may not match the LowByte16/HighByte16 order used by ReadByte. get_e is the byte
         /// count.
         /// </summary>
         public override void CompareBytes(Int32 i, ReadableBuffer geb, Int32 get_i, Int32 get_e)

@@ -203,13 +203,13 @@ public class SoltaLiaice2 {
   public static string GetDisplayName() { string name; { name="Real device 2"; }; return(name); }
   public static uint GetBaseOffset() { uint offset; { offset=0; }; return(offset); }
   public static uint GetMaxTransfer() { uint size; { size=1280; }; return(size); }
-  public static object CreateHandle() { object handle; { handle=(Native.FileNative.CreateState()); }; return(handle); }
-  public static void ReleaseHandle(object handle) { { Native.FileNative.Release(handle); }; }
+  public static object CreateHandle() { object handle; { handle=(Native.FileNative.CreateContext()); }; return(handle); }
+  public static void ReleaseHandle(object handle) { { Native.FileNative.ReleaseObject(handle); }; }
   /// <summary>
   /// Clears the native handle and all geometry fields without closing anything; CloseHandle closes
   /// the handle first and then calls this.
   /// </summary>
-  public static void ResetHandle(object handle) { { DiskState state = (DiskState)handle; state.NativeHandle=System.IntPtr.Zero; state.Length=0; state.CurrentLayout.SectorCount=0; state.CurrentLayout.Heads=0; state.CurrentLayout.SectorsPerTrack=0; state.CurrentLayout.SectorSize=0; }; }
+  public static void ResetHandle(object handle) { { DiskState state = (DiskState)handle; state.NativeHandle=System.IntPtr.Zero; state.Length=0; state.CurrentLayout.SectorCount=0; state.CurrentLayout.TracksPerCylinder=0; state.CurrentLayout.SectorsPerTrack=0; state.CurrentLayout.BytesPerSector=0; }; }
   /// <summary>
   /// The close runs only for a non-zero handle, so calling this twice closes the handle once.
   /// </summary>
@@ -225,7 +225,7 @@ public class SoltaLiaice2 {
     link = (new Link());
     Handler handler;
     { CallbackBinding binding = (new CallbackBinding()); binding.Handler = (System.Delegate)values[0]; binding.Target = values[1]; link.Source = (new ReadCallback(Native.FileNative.InvokeUlongCallback)); link.Payload = binding; };
-    { handler = (new Handler()); handler.Method = (System.Delegate)values[2]; handler.State = values[3]; link.Target = (new Target(Native.FileNative.InvokeTargetCallback)); link.Meta = handler; };
+    { handler = (new Handler()); handler.Function = (System.Delegate)values[2]; handler.Target = values[3]; link.Target = (new Target(Native.FileNative.InvokeCompareDelegate)); link.Meta = handler; };
     link.Extra = values[4];
     return(link);
   }
@@ -234,7 +234,7 @@ public class SoltaLiaice2 {
     QueryState state = (QueryState)query;
     int result;
     // Maps a native status of 0 to 1 and anything else to 0.
-    result = (Native.FileNative.Query(state.Context, state.Key, state.Flag, state.Value)==0) ? 1 : 0;
+    result = (Native.FileNative.ShowSettingsDialog(state.Context, state.Key, state.Flag, state.Value)==0) ? 1 : 0;
     return(result);
   }
 
@@ -243,7 +243,7 @@ public class SoltaLiaice2 {
   /// track and sector size, in that order.
   /// </summary>
   public static void ReadGeometry(object handle, uint[] values) {
-  { DiskState state = (DiskState)handle; values[0]=state.CurrentLayout.SectorCount; values[1]=state.CurrentLayout.Heads; values[2]=state.CurrentLayout.SectorsPerTrack; values[3]=state.CurrentLayout.SectorSize; }; }
+  { DiskState state = (DiskState)handle; values[0]=state.CurrentLayout.SectorCount; values[1]=state.CurrentLayout.TracksPerCylinder; values[2]=state.CurrentLayout.SectorsPerTrack; values[3]=state.CurrentLayout.BytesPerSector; }; }
 
   /// <summary>
   /// Reads length bytes starting at byte offset into destination, going through whole sectors only.
@@ -252,17 +252,17 @@ public class SoltaLiaice2 {
   /// -202 on a range past the end or any failed read.
   /// </summary>
   public static int ReadAligned(DiskState state, long offset, uint length, BufferSpan destination) {
-    uint sectorSize = state.CurrentLayout.SectorSize;
+    uint sectorSize = state.CurrentLayout.BytesPerSector;
     // The product is formed in ulong because SectorCount * SectorSize can pass uint: 8,388,608
     // sectors of 512 bytes is 4 GiB. A request ending exactly at the last byte is allowed; one
     // byte more is refused.
-    if (offset + (long)(ulong)length > (long)((ulong)state.CurrentLayout.SectorCount * (ulong)state.CurrentLayout.SectorSize)) {
+    if (offset + (long)(ulong)length > (long)((ulong)state.CurrentLayout.SectorCount * (ulong)state.CurrentLayout.BytesPerSector)) {
       return -202;
     }
     // Rounds offset down to its sector start. With 512-byte sectors, offset 1300 gives
     // alignedStart 1024 and skip 276.
     long alignedStart = offset / (long)(ulong)sectorSize * sectorSize;
-    if (alignedStart != 0) {
+    if (offset != alignedStart) {
       uint skip = (uint)(offset - alignedStart);
       // The whole sector is read because the device is only read in sector units. state.Length is
       // added to every position here, so all offsets are relative to it.
@@ -314,7 +314,7 @@ public class SoltaLiaice2 {
     destination = default(BufferSpan);
     int result;
     DiskState state = (DiskState)handle;
-    destination = Native.FileNative.GetBuffer(args);
+    destination = Native.FileNative.SpanFromObjects(args);
     result = ReadAligned(state, offset, length, destination);
     return(result);
   }
@@ -327,13 +327,13 @@ public class SoltaLiaice2 {
   /// </summary>
   public static int WriteBlocks(object handle, long offset, uint length, object[] args) {
     DiskState state = (DiskState)handle;
-    uint sectorSize = state.CurrentLayout.SectorSize;
-    BufferPosition source = Native.FileNative.GetPosition(args);
-    if (offset + (long)(ulong)length > (long)((ulong)state.CurrentLayout.SectorCount * (ulong)state.CurrentLayout.SectorSize)) {
+    uint sectorSize = state.CurrentLayout.BytesPerSector;
+    BufferPosition source = Native.FileNative.PositionFromObjects(args);
+    if (offset + (long)(ulong)length > (long)((ulong)state.CurrentLayout.SectorCount * (ulong)state.CurrentLayout.BytesPerSector)) {
       return -203;
     }
     long alignedStart = offset / (long)(ulong)sectorSize * sectorSize;
-    if (alignedStart != 0) {
+    if (offset != alignedStart) {
       uint skip = (uint)(offset - alignedStart);
       if (!Native.FileNative.TryReadSectors(state.NativeHandle, state.Length + alignedStart, sectorSize, state.PrimaryBuffer)) {
         return -203;
@@ -387,7 +387,7 @@ public class SoltaLiaice2 {
   /// Sets isEmpty to 1 when every checked sector in [first, first+count) holds only zero bytes,
   /// else 0. When binding is non-null, only sectors whose bit is set in the usage bitmap are
   /// checked; unset sectors count as empty. Returns -207 if the range ends past SectorCount, -205
-  /// if the bitmap cannot be allocated, or the status from ReadUsageBitmap or ReadAligned. isEmpty
+  /// if the bitmap cannot be allocated, or the status from InvokeRead or ReadAligned. isEmpty
   /// is left unchanged on any error.
   /// </summary>
   public static int ProcessRange(DiskState state, EventBinding binding, uint first, uint count, ref byte isEmpty, Callback callback, object context) {
@@ -402,7 +402,7 @@ public class SoltaLiaice2 {
         if (BufferSpan.AreEqual((System.ValueType)bitmap, (System.ValueType) null)) {
           return -205;
         }
-        int status = Native.FileNative.ReadUsageBitmap(binding, first, count, bitmap);
+        int status = Native.FileNative.InvokeRead(binding, first, count, bitmap);
         if (status != 0) {
           return status;
         }
@@ -410,23 +410,23 @@ public class SoltaLiaice2 {
       // Walks the range in chunks of 65536 / SectorSize sectors, which is 128 sectors for 512-byte
       // sectors, so one chunk fits the 64 KiB staging read.
       Cursor cursor = default(Cursor);
-      for (Native.FileNative.BeginChunks(ref cursor, 65536u / state.CurrentLayout.SectorSize, count); Native.FileNative.HasChunk(ref cursor) != 0; Native.FileNative.NextChunk(ref cursor)) {
+      for (Native.FileNative.InitCursor(ref cursor, 65536u / state.CurrentLayout.BytesPerSector, count); Native.FileNative.CursorHasMore(ref cursor) != 0; Native.FileNative.AdvanceCursor(ref cursor)) {
         byte loaded = 0;
-        for (uint index = 0; index < cursor.Count; index++) {
+        for (uint index = 0; index < cursor.ChunkLength; index++) {
           if (binding != null) {
             BufferPosition bits = BufferSpan.ToPosition(ref bitmap);
-            if (Native.FileNative.IsBitSet(cursor.Start + index, bits) == 0) {
+            if (Native.FileNative.GetBitLsb(cursor.Position + index, bits) == 0) {
               continue;
             }
           }
-          uint bufferOffset = state.CurrentLayout.SectorSize * index;
+          uint bufferOffset = state.CurrentLayout.BytesPerSector * index;
           // The first sector in a chunk that needs checking reads from itself to the end of the
           // chunk in one call. Later sectors of the same chunk reuse that data at the same buffer
           // offset, which is index * SectorSize.
           if (loaded == 0) {
             // Computed in long because the sector index times SectorSize can pass uint.
-            long position = (long)state.CurrentLayout.SectorSize * (long)(first + cursor.Start + index);
-            uint size = state.CurrentLayout.SectorSize * (cursor.Count - index);
+            long position = (long)state.CurrentLayout.BytesPerSector * (long)(first + cursor.Position + index);
+            uint size = state.CurrentLayout.BytesPerSector * (cursor.ChunkLength - index);
             BufferSpan secondary = state.SecondaryBuffer;
             BufferSpan target = BufferSpan.Advance(ref secondary, (int)bufferOffset);
             int readResult = ReadAligned(state, position, size, target);
@@ -438,7 +438,7 @@ public class SoltaLiaice2 {
           BufferSpan sectorBuffer = state.SecondaryBuffer;
           BufferSpan sector = BufferSpan.Advance(ref sectorBuffer, (int)bufferOffset);
           // Stops at the first sector with a non-zero byte; the remaining chunks are not read.
-          if (Native.FileNative.IsAllZero(BufferSpan.ToPosition(ref sector), state.CurrentLayout.SectorSize) == 0) {
+          if (Native.FileNative.IsAllZero(BufferSpan.ToPosition(ref sector), state.CurrentLayout.BytesPerSector) == 0) {
             isEmpty = 0;
             return 0;
           }
@@ -449,7 +449,7 @@ public class SoltaLiaice2 {
     } finally {
       // Runs on every return path, including the early error returns, so the bitmap is released
       // exactly once when it was allocated.
-      if (BufferSpan.AreNotEqual((System.ValueType)bitmap, (System.ValueType) null)) Native.FileNative.Release(bitmap);
+      if (BufferSpan.AreNotEqual((System.ValueType)bitmap, (System.ValueType) null)) Native.FileNative.ReleaseBuffer(bitmap);
     }
   }
 
@@ -465,9 +465,9 @@ public class SoltaLiaice2 {
     DiskState state = (DiskState)handle;
     { empty = (new EventBinding()); }
     { binding = (Native.FileNative.UnpackDelegates(delegates, EventBinding.Identity(empty))); }
-    { context = (new Context()); context.Handler = handler; context.Target = target; }
+    { context = (new Context()); context.Function = handler; context.Target = target; }
     { flag = flags[0]; }
-    status = ProcessRange(state, binding, first, count, ref flag, new Callback(Native.FileNative.InvokeRangeCallback), context);
+    status = ProcessRange(state, binding, first, count, ref flag, new Callback(Native.FileNative.InvokeByteDelegate), context);
     { flags[0] = flag; }
     result = status;
     return(result);
@@ -514,8 +514,8 @@ public class SoltaLiaice2 {
     try {
       // Number of sectors per 2 MiB step, sized from the target's sector size. For 512-byte
       // sectors this is 4096.
-      uint chunkSectors = 0x200000u / openRequest.Layout.SectorSize;
-      Native.FileNative.GetGeometry(source, ref geometry);
+      uint chunkSectors = 0x200000u / openRequest.Layout.BytesPerSector;
+      Native.FileNative.InvokeGetGeometry(source, ref geometry);
       uint done = 0;
       // Progress is reported against the smaller of the two sector counts. The loop itself runs
       // over all of the source's sectors.
@@ -526,12 +526,12 @@ public class SoltaLiaice2 {
         return 1;
       }
       uint remaining = geometry.SectorCount;
-      uint sectorSize = geometry.SectorSize;
+      uint sectorSize = geometry.BytesPerSector;
       while (remaining > 0) {
         uint step = remaining > chunkSectors ? chunkSectors : remaining;
         // Source and target positions both use the source sector size multiplied by done. Example:
         // after 4096 sectors of 512 bytes, the next read starts at 2,097,152.
-        int status = Native.FileNative.ReadSource(source, (long)sectorSize * (long)done, sectorSize * step, buffer);
+        int status = Native.FileNative.InvokeReadSectors(source, (long)sectorSize * (long)done, sectorSize * step, buffer);
         if (status != 0) {
           return status;
         }
@@ -549,7 +549,7 @@ public class SoltaLiaice2 {
     } finally {
       // Releases the buffer and closes the file on every exit from the loop, including
       // cancellation and errors.
-      Native.FileNative.Release(buffer);
+      Native.FileNative.ReleaseBuffer(buffer);
       Native.FileNative.CloseFileHandle(file);
     }
   }
@@ -568,7 +568,7 @@ public class SoltaLiaice2 {
     slot = (new CallbackSlot());
     slot.Handler = handler;
     slot.Target = target;
-    result = TransferFile(name, source, binding, new ProgressCallback(Native.FileNative.InvokeProgress), slot, request);
+    result = TransferFile(name, source, binding, new ProgressCallback(Native.FileNative.InvokeWriteDelegate), slot, request);
     return(result);
   }
 
@@ -613,7 +613,7 @@ public struct ViewSegment {
   [System.Runtime.CompilerServices.SpecialName]
   public static BufferSpan ToBuffer(ViewSegment segment)
   {
-    BufferSpan result; { result = (Header.ToBuffer(segment.view)); }; return(result);
+    BufferSpan result; { result = (Header.ToSpan(segment.view)); }; return(result);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -720,7 +720,7 @@ public struct ViewHolder {
   public static ViewHolder FromSpan(BufferPosition position)
   {
     ViewHolder result, holder;
-    { BufferSpan buffer= BufferSpan.FromPosition(ref position); (holder = new ViewHolder(buffer)); result=holder; };
+    { BufferSpan buffer= BufferSpan.FromPosition(ref position); holder = new ViewHolder(buffer); result=holder; };
     return(result);
   }
 
@@ -736,7 +736,7 @@ public struct ViewHolder {
   public static BufferPosition ToSpan(ViewHolder holder)
   {
     BufferPosition result;
-    { result = Header.ToBuffer(holder.View); };
+    { result = Header.ToPosition(holder.View); };
     return result;
   }
 
@@ -753,7 +753,7 @@ public struct ViewHolder {
   public static bool IsEqual(ViewHolder left, ViewHolder right)
   {
     bool result;
-    { BufferSpan other= Header.ToBuffer(right.View), own= Header.ToBuffer(left.View); result = BufferSpan.AreEqual(ref own, ref other); };
+    { BufferSpan other= Header.ToSpan(right.View), own= Header.ToSpan(left.View); result = BufferSpan.AreEqual(ref own, ref other); };
     return(result);
   }
 
@@ -825,7 +825,7 @@ public partial struct EntrySegment {
   public static EntrySegment FromSpan(BufferPosition position)
   {
     EntrySegment result, segment;
-    { BufferSpan buffer= BufferSpan.FromPosition(ref position); (segment = new EntrySegment(buffer)); result=segment; };
+    { BufferSpan buffer= BufferSpan.FromPosition(ref position); segment = new EntrySegment(buffer); result=segment; };
     return(result);
   }
 
@@ -841,7 +841,7 @@ public partial struct EntrySegment {
   public static BufferPosition ToSpan(EntrySegment segment)
   {
     BufferPosition result;
-    { result = Segment.ToBuffer(segment.Entries); };
+    { result = Segment.ToPosition(segment.Entries); };
     return result;
   }
 
@@ -914,7 +914,7 @@ public struct BlockSegment2 {
   [System.Runtime.CompilerServices.SpecialName]
   public static BufferSpan ToBuffer(BlockSegment2 segment)
   {
-    BufferSpan result; { result = (DataCursor.ToBuffer(segment.blocks)); }; return(result);
+    BufferSpan result; { result = (DataCursor.ToBufferSpan(segment.blocks)); }; return(result);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -1019,7 +1019,7 @@ public struct BlockHolder {
   public static BlockHolder FromSpan(BufferPosition position)
   {
     BlockHolder result, holder;
-    { BufferSpan buffer= BufferSpan.FromPosition(ref position); (holder = new BlockHolder(buffer)); result=holder; };
+    { BufferSpan buffer= BufferSpan.FromPosition(ref position); holder = new BlockHolder(buffer); result=holder; };
     return(result);
   }
 
@@ -1035,7 +1035,7 @@ public struct BlockHolder {
   public static BufferPosition ToSpan(BlockHolder holder)
   {
     BufferPosition result;
-    { result = DataCursor.ToBuffer(holder.Blocks); };
+    { result = DataCursor.ToBufferPosition(holder.Blocks); };
     return result;
   }
 
@@ -1052,7 +1052,7 @@ public struct BlockHolder {
   public static bool IsEqual(BlockHolder left, BlockHolder right)
   {
     bool result;
-    { BufferSpan other= DataCursor.ToBuffer(right.Blocks), own= DataCursor.ToBuffer(left.Blocks); result = BufferSpan.AreEqual(ref own, ref other); };
+    { BufferSpan other= DataCursor.ToBufferSpan(right.Blocks), own= DataCursor.ToBufferSpan(left.Blocks); result = BufferSpan.AreEqual(ref own, ref other); };
     return(result);
   }
 

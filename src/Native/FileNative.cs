@@ -637,9 +637,8 @@ namespace Native
 				return false;
 			}
 			entry.Geometry = drive.Geometry;
-			// StartingOffset is multiplied by the sector size here, so Offset holds whatever WMI
-			// reported scaled by BytesPerSector.
-			entry.Offset = (long) startingOffset * entry.Geometry.BytesPerSector;
+			// StartingOffset is in bytes, as WMI reports it.
+			entry.Offset = (long) startingOffset;
 			if( !TryReadUlongProperty( partition, "NumberOfBlocks", ref blockCount ) )
 			{
 				return false;
@@ -862,18 +861,18 @@ namespace Native
 			// count becomes the drive's sector count.
 			output.GetRecord( ref record );
 			RecordSet identify = RecordSet.FromStorage( record.Tail );
-			geometry.SectorCount = identify.GetSegment().TotalSectors;
-			geometry.TracksPerCylinder = identify.GetSegment().NumberOfHeads;
-			geometry.SectorsPerTrack = identify.GetSegment().SectorsPerTrack;
+			geometry.SectorCount = identify.GetSegment().Value120;
+			geometry.TracksPerCylinder = identify.GetSegment().Fourth;
+			geometry.SectorsPerTrack = identify.GetSegment().Seventh;
 			// A zero sector size from the device is replaced by 512 so that the size math in
 			// ScanDiskDrives never multiplies by zero.
-			if( identify.GetSegment().BytesPerSector == 0 )
+			if( identify.GetSegment().Sixth == 0 )
 			{
 				geometry.BytesPerSector = 512u;
 			}
 			else
 			{
-				geometry.BytesPerSector = identify.GetSegment().BytesPerSector;
+				geometry.BytesPerSector = identify.GetSegment().Sixth;
 			}
 			return true;
 		}
