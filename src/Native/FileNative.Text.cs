@@ -12,7 +12,8 @@ namespace Native
 		static class EncodingTables
 		{
 			// Encodings comes first: the texts below are built through it while this class initializes.
-			static public readonly Encoding[] Encodings = Array.ConvertAll( new string[] { "shift_jis", "euc-jp", "utf-8", "utf-16LE", "utf-16BE", "utf-32LE", "utf-32BE" }, GetEncodingOrUtf8 );
+			static public readonly Encoding[] Encodings = Array.ConvertAll( new int[] { 932, 51932, 65001, 1200, 1201, 12000, 12001 },
+				number => Encoding.GetEncoding( number, new EncoderExceptionFallback(), new DecoderExceptionFallback() ) );
 			static public readonly CharValidator[] CharValidators = { ValidateShiftJisChar, ValidateEucJpChar, ValidateUtf8Char, ValidateUtf16LeChar, ValidateUtf16BeChar, ValidateUtf32LeChar, ValidateUtf32BeChar };
 			static public readonly CharLengthFunction[] CharLengthFunctions = { GetSjisCharLength, GetEucJpCharLength, GetUtf8CharLength, GetCodePointLength, GetShiftJisLength, GetUtf32LeCharLength, GetUtf32BeCharLength };
 			static public readonly CharComparer[] CharComparers = { CompareShiftJisChars, CompareEucJpChars, CompareCodePoints, CompareUtf16LeChars, CompareUtf16BeChars, CompareUtf32LeChars, CompareUtf32BeChars };
