@@ -21,7 +21,11 @@ namespace Buffers.Tests
 
         public static void Make()
         {
-            Folder = Path.Combine(Path.GetTempPath(), "stub-disks-" + Guid.NewGuid().ToString("N"));
+            Folder = Path.Combine(Path.GetTempPath(), "stub-disks");
+            if (Directory.Exists(Folder))
+            {
+                Directory.Delete(Folder, true);
+            }
             Directory.CreateDirectory(Folder);
             byte[] image = new byte[4 << 20];
             for (int index = 2048 * 512; index < image.Length; index++)
