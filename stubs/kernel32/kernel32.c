@@ -73,14 +73,14 @@ static int check_aligned(intptr_t h, uint32_t count)
     return 1;
 }
 
-int ReadFile(intptr_t h, unsigned char *buffer, uint32_t count, uint32_t *done, void *overlapped)
+/* Reads or writes up to count bytes at the current position, looping over short transfers. */
+static int transfer(intptr_t h, unsigned char *buffer, uint32_t count, uint32_t *done, int writing)
 {
     uint32_t total = 0;
-    (void)overlapped;
     if (done) *done = 0;
     if (!check_aligned(h, count)) return 0;
     while (total < count) {
-        ssize_t n = read((int)h, buffer + total, count - total);
+        ssize_t n = writing ? write((int)h, buffer + total, count - total) : read((int)h, buffer + total, count - total);
         if (n < 0) { if (errno == EINTR) continue; if (done) *done = total; return 0; }
         if (n == 0) break;
         total += (uint32_t)n;
@@ -89,20 +89,16 @@ int ReadFile(intptr_t h, unsigned char *buffer, uint32_t count, uint32_t *done, 
     return 1;
 }
 
+int ReadFile(intptr_t h, unsigned char *buffer, uint32_t count, uint32_t *done, void *overlapped)
+{
+    (void)overlapped;
+    return transfer(h, buffer, count, done, 0);
+}
+
 int WriteFile(intptr_t h, const unsigned char *buffer, uint32_t count, uint32_t *done, void *overlapped)
 {
-    uint32_t total = 0;
     (void)overlapped;
-    if (done) *done = 0;
-    if (!check_aligned(h, count)) return 0;
-    while (total < count) {
-        ssize_t n = write((int)h, buffer + total, count - total);
-        if (n < 0) { if (errno == EINTR) continue; if (done) *done = total; return 0; }
-        if (n == 0) break;
-        total += (uint32_t)n;
-    }
-    if (done) *done = total;
-    return 1;
+    return transfer(h, (unsigned char *)buffer, count, done, 1);
 }
 
 uint32_t SetFilePointer(intptr_t h, int32_t low, int32_t *high, uint32_t method)
