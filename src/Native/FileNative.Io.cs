@@ -21,10 +21,8 @@ namespace Native
 		static byte[] ToBytes( BufferPosition data, uint length )
 		{
 			byte[] bytes = new byte[ length ];
-			for( int index = 0; index < bytes.Length; index++ )
-			{
-				bytes[ index ] = data[ index ];
-			}
+			BufferSpan target = new BufferSpan( new ByteArrayBuffer( bytes ), 0 );
+			BufferSpan.Copy( ref data, ref target, (int) length );
 			return bytes;
 		}
 
