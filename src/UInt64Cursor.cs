@@ -199,8 +199,8 @@ namespace Buffers {
 
 				public static void CopyFromRaw(ref RawUInt64Cursor source, ref UInt64Cursor target, int count)
 				{
-						// Passes both positions and count to CompareBytes on the target buffer;
-						// the result is discarded.
+						// WritableBuffer.CompareBytes copies count bytes from source into the target
+						// buffer.
 						target.Memory.CompareBytes(target.Offset, source.Memory, source.Offset, count);
 				}
 

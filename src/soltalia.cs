@@ -512,10 +512,10 @@ public class SoltaLiaice2 {
       return -205;
     }
     try {
-      // Number of sectors per 2 MiB step, sized from the target's sector size. For 512-byte
-      // sectors this is 4096.
-      uint chunkSectors = 0x200000u / openRequest.Layout.BytesPerSector;
       Native.FileNative.InvokeGetGeometry(source, ref geometry);
+      // Number of sectors per 2 MiB step, sized from the source's sector size, which the reads and
+      // writes below use. For 512-byte sectors this is 4096.
+      uint chunkSectors = 0x200000u / geometry.BytesPerSector;
       uint done = 0;
       // Progress is reported against the smaller of the two sector counts. The loop itself runs
       // over all of the source's sectors.

@@ -165,6 +165,14 @@ namespace Buffers.Tests
             Assert.Equal("0/6144; 4096/6144; 6144/6144; ", steps);
             byte[] image = File.ReadAllBytes(Disks.Drive0);
             Assert.Equal(Disks.Slice(image, 2048 * 512, 6144 * 512), File.ReadAllBytes(target));
+            // Source sectors of 4096 bytes onto a 512-byte target still move in 2 MiB steps.
+            File.WriteAllBytes(target, new byte[16]);
+            steps = "";
+            state.CurrentLayout.BytesPerSector = 4096;
+            state.CurrentLayout.SectorCount = 768;
+            Assert.Equal(0, SoltaLiaice2.PrepareTransfer("copy", SourceTable(), null, progress, ";", Request(target, 6144)));
+            Assert.Equal("0/768; 512/768; 768/768; ", steps);
+            Assert.Equal(Disks.Slice(image, 2048 * 512, 768 * 4096), File.ReadAllBytes(target));
         }
 
         [Fact]

@@ -33,5 +33,15 @@ namespace Buffers.Tests
             Assert.Equal(0, BufferPosition.Compare(ref position, ref expected.Data, (int)expected.ByteLength));
             Assert.Equal("A日", new EncodedText("A日", EncodedText.DefaultCodePage).ReadText());
         }
+
+        [Fact]
+        public void IntegersAreReadInTheByteOrderTheirNamesGive()
+        {
+            BufferPosition data = new BufferPosition(new ByteArrayBuffer(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }), 0);
+            Assert.Equal(0x04030201u, Native.FileNative.ReadUInt32LittleEndian(data));
+            Assert.Equal(0x01020304u, Native.FileNative.ReadUInt32BigEndian(data));
+            Assert.Equal(0x0807060504030201ul, Native.FileNative.ReadUInt64LittleEndian(data));
+            Assert.Equal(0x0102030405060708ul, Native.FileNative.ReadUInt64BigEndian(data));
+        }
     }
 }

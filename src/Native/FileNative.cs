@@ -265,7 +265,7 @@ namespace Native
 		static public uint GetUnixTimeSeconds()
 		{
 			DateTime origin = new DateTime( 2000, 1, 1 );
-			return (uint) ( DateTime.Now - origin ).TotalSeconds;
+			return (uint) ( DateTime.UtcNow - origin ).TotalSeconds;
 		}
 
 		static public uint GenerateRandomUInt32()
@@ -1482,9 +1482,9 @@ namespace Native
 			for( uint index = 0; index < 4; index++ )
 			{
 				value <<= 8;
-				// Byte 3 is taken first and ends up highest. For example, bytes 01 02 03 04 give
-				// 0x04030201.
-				value += data[ 3 - (int) index ];
+				// Byte 0 is taken first and ends up highest. For example, bytes 01 02 03 04 give
+				// 0x01020304.
+				value += data[ (int) index ];
 			}
 			return value;
 		}
@@ -1495,9 +1495,9 @@ namespace Native
 			for( uint index = 0; index < 4; index++ )
 			{
 				value <<= 8;
-				// Byte 0 is taken first and ends up highest. For example, bytes 01 02 03 04 give
-				// 0x01020304.
-				value += data[ (int) index ];
+				// Byte 3 is taken first and ends up highest. For example, bytes 01 02 03 04 give
+				// 0x04030201.
+				value += data[ 3 - (int) index ];
 			}
 			return value;
 		}
@@ -1513,8 +1513,8 @@ namespace Native
 			for( uint index = 0; index < 8; index++ )
 			{
 				value <<= 8;
-				// Byte 7 ends up highest, so bytes are read in reverse order of their position.
-				value += data[ 7 - (int) index ];
+				// Byte 0 ends up highest, so bytes are read in the order of their position.
+				value += data[ (int) index ];
 			}
 			return value;
 		}
@@ -1525,14 +1525,14 @@ namespace Native
 			for( uint index = 0; index < 8; index++ )
 			{
 				value <<= 8;
-				value += data[ (int) index ];
+				value += data[ 7 - (int) index ];
 			}
 			return value;
 		}
 
 		static public ulong ReadUInt64LittleEndian( BufferPosition data )
 		{
-			return ReadUInt64BigEndian( data );
+			return ReadUInt64LittleEndian2( data );
 		}
 
 		static public void WriteUInt16Default( ushort value, BufferSpan buffer )
