@@ -121,7 +121,7 @@ namespace Buffers{
 
         public static BufferSpan.ByteCursor ToCursor(ref BufferSpan span)
     {
-      BufferSpan.ByteCursor cursor = (BufferSpan.ByteCursor)Native.FileNative.ReturnSelf(new BufferSpan.ByteCursor(span.Buffer, span.Offset));
+      BufferSpan.ByteCursor cursor = new BufferSpan.ByteCursor(span.Buffer, span.Offset);
       return cursor;
     }
 
@@ -152,7 +152,7 @@ namespace Buffers{
     /// </summary>
     public static void Copy(ref BufferPosition source, ref BufferSpan target, int count)
     {
-      target.Buffer.CompareBytes(target.Offset, source.Storage, source.Offset, count);
+      target.Buffer.CopyBytes(target.Offset, source.Storage, source.Offset, count);
     }
 
     public void WriteTo(System.IO.Stream stream, int count)
@@ -240,11 +240,11 @@ namespace Buffers{
         /// When the source exposes its array, a single BlockCopy replaces the byte loop; BlockCopy
         /// handles overlapping ranges within one array correctly.
         /// </summary>
-        public override void CompareBytes(int destinationIndex, ReadableBuffer source, int sourceIndex, int count){
+        public override void CopyBytes(int destinationIndex, ReadableBuffer source, int sourceIndex, int count){
             IArrayProvider provider = source as IArrayProvider;
             if (provider == null)
             {
-                base.CompareBytes(destinationIndex, source, sourceIndex, count);
+                base.CopyBytes(destinationIndex, source, sourceIndex, count);
             }
             else
             {
@@ -275,7 +275,7 @@ namespace Buffers{
         /// Picks the copy direction by comparing indices so that overlapping ranges in the same
         /// buffer are not overwritten before they are read.
         /// </summary>
-        public new virtual void CompareBytes(int destinationIndex, ReadableBuffer source, int sourceIndex, int count){
+        public virtual void CopyBytes(int destinationIndex, ReadableBuffer source, int sourceIndex, int count){
             if (destinationIndex < sourceIndex)
             {
                 for (int n = 0; n < count; n++)
@@ -415,7 +415,7 @@ namespace Buffers{
 
         public static BufferPosition.PositionHandle ToHandle(ref BufferPosition position)
     {
-      BufferPosition.PositionHandle handle = (BufferPosition.PositionHandle)Native.FileNative.ReturnSelf(new BufferPosition.PositionHandle(position.Storage, position.Offset));
+      BufferPosition.PositionHandle handle = new BufferPosition.PositionHandle(position.Storage, position.Offset);
       return handle;
     }
 

@@ -129,7 +129,7 @@ namespace Buffers {
 								// storage; for example, with a size of 16, index 3 starts 48 bytes
 								// in.
 								Summary item = new Summary(BufferSpan.Advance(ref slot.Storage, (int)Summary.Size() * index));
-								result = (Summary)Native.FileNative.ReturnSelf(item);
+								result = item;
 								return result;
 						}
 						[SpecialName()]

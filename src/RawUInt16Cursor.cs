@@ -188,7 +188,7 @@ namespace Buffers {
 				{
 						// The box takes the buffer and offset at this moment; later moves of the
 						// cursor do not affect it.
-						RawUInt16Cursor.RawUInt16Box result = (RawUInt16Cursor.RawUInt16Box)Native.FileNative.ReturnSelf(new RawUInt16Cursor.RawUInt16Box(cursor.Memory, cursor.Offset));
+						RawUInt16Cursor.RawUInt16Box result = new RawUInt16Cursor.RawUInt16Box(cursor.Memory, cursor.Offset);
 						return result;
 				}
 

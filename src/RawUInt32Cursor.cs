@@ -176,7 +176,7 @@ namespace Buffers {
 				[SpecialName()]
 				public static RawUInt32Cursor.RawUInt32Box ToBox(ref RawUInt32Cursor cursor)
 				{
-						RawUInt32Cursor.RawUInt32Box result = (RawUInt32Cursor.RawUInt32Box)Native.FileNative.ReturnSelf(new RawUInt32Cursor.RawUInt32Box(cursor.Memory, cursor.Offset));
+						RawUInt32Cursor.RawUInt32Box result = new RawUInt32Cursor.RawUInt32Box(cursor.Memory, cursor.Offset);
 						return result;
 				}
 

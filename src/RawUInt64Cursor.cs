@@ -166,7 +166,7 @@ namespace Buffers {
 				[SpecialName()]
 				public static RawUInt64Cursor.RawUInt64Box ToBox(ref RawUInt64Cursor cursor)
 				{
-						RawUInt64Cursor.RawUInt64Box result = (RawUInt64Cursor.RawUInt64Box)Native.FileNative.ReturnSelf(new RawUInt64Cursor.RawUInt64Box(cursor.Memory, cursor.Offset));
+						RawUInt64Cursor.RawUInt64Box result = new RawUInt64Cursor.RawUInt64Box(cursor.Memory, cursor.Offset);
 						return result;
 				}
 

@@ -826,7 +826,7 @@ namespace Buffers
 				// The returned Segment views the shared buffer in place, so writes through it
 				// change the set.
 				Segment entry = new Segment(BufferSpan.Advance(ref segment.Storage, (int)Segment.Size() * index));
-				result = (Segment)Native.FileNative.ReturnSelf(entry);
+				result = entry;
 				return result;
 			}
 			// Copies all 256 bytes of value into the slot at index × 256 rather than storing a

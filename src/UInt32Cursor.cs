@@ -189,7 +189,7 @@ namespace Buffers {
 				[SpecialName()]
 				public static UInt32Cursor.UInt32Reader ToReader(ref UInt32Cursor cursor)
 				{
-						UInt32Cursor.UInt32Reader result = (UInt32Cursor.UInt32Reader)Native.FileNative.ReturnSelf(new UInt32Cursor.UInt32Reader(cursor.Memory, cursor.Offset));
+						UInt32Cursor.UInt32Reader result = new UInt32Cursor.UInt32Reader(cursor.Memory, cursor.Offset);
 						return result;
 				}
 

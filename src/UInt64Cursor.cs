@@ -184,7 +184,7 @@ namespace Buffers {
 				[SpecialName()]
 				public static UInt64Cursor.UInt64Reader ToReader(ref UInt64Cursor cursor)
 				{
-						UInt64Cursor.UInt64Reader result = (UInt64Cursor.UInt64Reader)Native.FileNative.ReturnSelf(new UInt64Cursor.UInt64Reader(cursor.Memory, cursor.Offset));
+						UInt64Cursor.UInt64Reader result = new UInt64Cursor.UInt64Reader(cursor.Memory, cursor.Offset);
 						return result;
 				}
 
@@ -199,9 +199,9 @@ namespace Buffers {
 
 				public static void CopyFromRaw(ref RawUInt64Cursor source, ref UInt64Cursor target, int count)
 				{
-						// WritableBuffer.CompareBytes copies count bytes from source into the target
+						// WritableBuffer.CopyBytes copies count bytes from source into the target
 						// buffer.
-						target.Memory.CompareBytes(target.Offset, source.Memory, source.Offset, count);
+						target.Memory.CopyBytes(target.Offset, source.Memory, source.Offset, count);
 				}
 
 				/// <summary>

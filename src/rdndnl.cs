@@ -864,19 +864,19 @@ namespace Buffers
 
         /// <summary>
         /// When both buffers expose arrays, Buffer.BlockCopy works in bytes of the arrays as they
-        /// lie in memory. This may not match the LowByte16/HighByte16 order used by ReadByte. get_e is the byte
+        /// lie in memory. This may not match the LowByte16/HighByte16 order used by ReadByte. count is the byte
         /// count.
         /// </summary>
-        public override void CompareBytes(Int32 i, ReadableBuffer geb, Int32 get_i, Int32 get_e)
+        public override void CopyBytes(Int32 i, ReadableBuffer source, Int32 sourceIndex, Int32 count)
         {
-            IArrayProvider bd1 = geb as IArrayProvider;
-            if (bd1 == null)
+            IArrayProvider provider = source as IArrayProvider;
+            if (provider == null)
             {
-                base.CompareBytes(i, geb, get_i, get_e);
+                base.CopyBytes(i, source, sourceIndex, count);
             }
             else
             {
-                System.Buffer.BlockCopy(bd1.AsArray(), get_i, values, i, get_e);
+                System.Buffer.BlockCopy(provider.AsArray(), sourceIndex, values, i, count);
             }
         }
 

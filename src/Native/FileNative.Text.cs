@@ -104,20 +104,20 @@ namespace Native
 			}
 		}
 
-		// Counts are in values; WritableBuffer.CompareBytes copies bytes, overlap-safe.
+		// Counts are in values; WritableBuffer.CopyBytes copies bytes, overlap-safe.
 		static public void CopyUInt16Core( RawUInt16Cursor source, ArrayCursor target, uint count )
 		{
-			target.Memory.CompareBytes( target.Offset, source.Memory, source.Offset, (int) count * 2 );
+			target.Memory.CopyBytes( target.Offset, source.Memory, source.Offset, (int) count * 2 );
 		}
 
 		static public void CopyUInt32Core( RawUInt32Cursor source, UInt32Cursor target, uint count )
 		{
-			target.Memory.CompareBytes( target.Offset, source.Memory, source.Offset, (int) count * 4 );
+			target.Memory.CopyBytes( target.Offset, source.Memory, source.Offset, (int) count * 4 );
 		}
 
 		static public void CopyUInt64Core( RawUInt64Cursor source, UInt64Cursor target, uint count )
 		{
-			target.Memory.CompareBytes( target.Offset, source.Memory, source.Offset, (int) count * 8 );
+			target.Memory.CopyBytes( target.Offset, source.Memory, source.Offset, (int) count * 8 );
 		}
 
 		//========================================

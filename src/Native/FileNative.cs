@@ -1441,11 +1441,6 @@ namespace Native
 				(ulong) low;
 		}
 
-		static public object ReturnSelf( object value )
-		{
-			return value;
-		}
-
 		static public void CopyFieldValues( object source, object target )
 		{
 			// Only public fields are copied, and reference fields are shared, not cloned.

@@ -670,7 +670,7 @@ public struct ViewSegment {
     get
     {
       Header result;
-      { Header item = (new Header(BufferSpan.Advance(ref this.view.Storage, (int)(Header.Size())*index))); result = (Header)Native.FileNative.ReturnSelf(item); };
+      { Header item = (new Header(BufferSpan.Advance(ref this.view.Storage, (int)(Header.Size())*index))); result = item; };
       return(result);
     }
     set
@@ -779,7 +779,7 @@ public struct ViewHolder {
     get
     {
       Header result;
-      { Header item = (new Header(BufferSpan.Advance(ref this.View.Storage, (int)(Header.Size())*index))); result = (Header)Native.FileNative.ReturnSelf(item); };
+      { Header item = (new Header(BufferSpan.Advance(ref this.View.Storage, (int)(Header.Size())*index))); result = item; };
       return(result);
     }
   }
@@ -874,7 +874,7 @@ public partial struct EntrySegment {
     get
     {
       Segment result;
-      { Segment item = (new Segment(BufferSpan.Advance(ref this.Entries.Storage, (int)(Segment.Size())*index))); result = (Segment)Native.FileNative.ReturnSelf(item); };
+      { Segment item = (new Segment(BufferSpan.Advance(ref this.Entries.Storage, (int)(Segment.Size())*index))); result = item; };
       return(result);
     }
   }
@@ -969,7 +969,7 @@ public struct BlockSegment2 {
     get
     {
       DataCursor result;
-      { DataCursor item = (new DataCursor(BufferSpan.Advance(ref this.blocks.Handle, (int)(DataCursor.ByteSize())*index))); result = (DataCursor)Native.FileNative.ReturnSelf(item); };
+      { DataCursor item = (new DataCursor(BufferSpan.Advance(ref this.blocks.Handle, (int)(DataCursor.ByteSize())*index))); result = item; };
       return(result);
     }
     set
@@ -1078,7 +1078,7 @@ public struct BlockHolder {
     get
     {
       DataCursor result;
-      { DataCursor item = (new DataCursor(BufferSpan.Advance(ref this.Blocks.Handle, (int)(DataCursor.ByteSize())*index))); result = (DataCursor)Native.FileNative.ReturnSelf(item); };
+      { DataCursor item = (new DataCursor(BufferSpan.Advance(ref this.Blocks.Handle, (int)(DataCursor.ByteSize())*index))); result = item; };
       return(result);
     }
   }
