@@ -111,8 +111,7 @@ namespace Buffers
 		/// contents.
 		/// </summary>
 		public Frame(Frame other) {
-			ref BufferSpan target = ref Storage;
-			target = other.Storage;
+			Storage = other.Storage;
 		}
 
 		public Frame(BufferSpan storage) {
@@ -124,8 +123,7 @@ namespace Buffers
 		/// zero until written.
 		/// </summary>
 		public Frame() {
-			BufferSpan span = new BufferSpan(new ByteArrayBuffer(new byte[Size()]), 0);
-			Storage = span;
+			Storage = new BufferSpan(new ByteArrayBuffer(new byte[Size()]), 0);
 		}
 
 		[SpecialName]
@@ -153,11 +151,9 @@ namespace Buffers
 		/// </summary>
 		[SpecialName]
 		public Frame CopyFrom(Frame source) {
-			Frame result;
 			BufferPosition position = BufferSpan.ToPosition(ref source.Storage);
 			BufferSpan.Copy(ref position, ref Storage, (int)Size());
-			result = this;
-			return result;
+			return this;
 		}
 
 
@@ -203,8 +199,7 @@ namespace Buffers
 		}
 
 		public Block(Block other) {
-			ref BufferSpan target = ref Storage;
-			target = other.Storage;
+			Storage = other.Storage;
 		}
 
 		public Block(BufferSpan storage) {
@@ -212,8 +207,7 @@ namespace Buffers
 		}
 
 		public Block() {
-			BufferSpan span = new BufferSpan(new ByteArrayBuffer(new byte[Size()]), 0);
-			Storage = span;
+			Storage = new BufferSpan(new ByteArrayBuffer(new byte[Size()]), 0);
 		}
 
 		[SpecialName]
@@ -236,11 +230,9 @@ namespace Buffers
 
 		[SpecialName]
 		public Block CopyFrom(Block source) {
-			Block result;
 			BufferPosition position = BufferSpan.ToPosition(ref source.Storage);
 			BufferSpan.Copy(ref position, ref Storage, (int)Size());
-			result = this;
-			return result;
+			return this;
 		}
 
 
@@ -401,8 +393,7 @@ namespace Buffers
 		/// Takes over the other view's Storage and copies no bytes.
 		/// </summary>
 		public Header(Header other) {
-			ref BufferSpan target = ref Storage;
-			target = other.Storage;
+			Storage = other.Storage;
 		}
 
 		public Header(BufferSpan storage) {
@@ -410,8 +401,7 @@ namespace Buffers
 		}
 
 		public Header() {
-			BufferSpan span = new BufferSpan(new ByteArrayBuffer(new byte[Size()]), 0);
-			Storage = span;
+			Storage = new BufferSpan(new ByteArrayBuffer(new byte[Size()]), 0);
 		}
 
 		[SpecialName]
@@ -437,11 +427,9 @@ namespace Buffers
 		/// </summary>
 		[SpecialName]
 		public Header CopyFrom(Header source) {
-			Header result;
 			BufferPosition position = BufferSpan.ToPosition(ref source.Storage);
 			BufferSpan.Copy(ref position, ref Storage, (int)Size());
-			result = this;
-			return result;
+			return this;
 		}
 
 
@@ -504,8 +492,7 @@ namespace Buffers
 		/// Takes over the other view's Storage and copies no bytes.
 		/// </summary>
 		public Record(Record other) {
-			ref BufferSpan target = ref Storage;
-			target = other.Storage;
+			Storage = other.Storage;
 		}
 
 		public Record(BufferSpan storage) {
@@ -513,8 +500,7 @@ namespace Buffers
 		}
 
 		public Record() {
-			BufferSpan span = new BufferSpan(new ByteArrayBuffer(new byte[Size()]), 0);
-			Storage = span;
+			Storage = new BufferSpan(new ByteArrayBuffer(new byte[Size()]), 0);
 		}
 
 		[SpecialName]
@@ -540,11 +526,9 @@ namespace Buffers
 		/// </summary>
 		[SpecialName]
 		public Record CopyFrom(Record source) {
-			Record result;
 			BufferPosition position = BufferSpan.ToPosition(ref source.Storage);
 			BufferSpan.Copy(ref position, ref Storage, (int)Size());
-			result = this;
-			return result;
+			return this;
 		}
 
 
@@ -668,8 +652,7 @@ namespace Buffers
 		/// Takes over the other view's Storage and copies no bytes.
 		/// </summary>
 		public Flags(Flags other) {
-			ref BufferSpan target = ref Storage;
-			target = other.Storage;
+			Storage = other.Storage;
 		}
 
 		public Flags(BufferSpan storage) {
@@ -677,8 +660,7 @@ namespace Buffers
 		}
 
 		public Flags() {
-			BufferSpan span = new BufferSpan(new ByteArrayBuffer(new byte[Size()]), 0);
-			Storage = span;
+			Storage = new BufferSpan(new ByteArrayBuffer(new byte[Size()]), 0);
 		}
 
 		[SpecialName]
@@ -704,11 +686,9 @@ namespace Buffers
 		/// </summary>
 		[SpecialName]
 		public Flags CopyFrom(Flags source) {
-			Flags result;
 			BufferPosition position = BufferSpan.ToPosition(ref source.Storage);
 			BufferSpan.Copy(ref position, ref Storage, (int)Size());
-			result = this;
-			return result;
+			return this;
 		}
 
 
@@ -741,18 +721,12 @@ namespace Buffers
 
 		[SpecialName]
 		public static RecordSet FromSegment(Segment value) {
-			RecordSet result;
-			RecordSet set = new RecordSet(value);
-			result = set;
-			return result;
+			return new RecordSet(value);
 		}
 
 		[SpecialName]
 		public static RecordSet FromStorage(BufferSpan storage) {
-			RecordSet result;
-			RecordSet set = new RecordSet(storage);
-			result = set;
-			return result;
+			return new RecordSet(storage);
 		}
 
 		[SpecialName]
@@ -805,8 +779,7 @@ namespace Buffers
 		[return : MarshalAs(UnmanagedType.U1)]
 		public static bool IsDifferent(RecordSet left, RecordSet right) {
 			// Defined as the exact negation of IsSame, so both always agree.
-			bool result = !IsSame(left, right);
-			return result;
+			return !IsSame(left, right);
 		}
 
 		[SpecialName]
@@ -822,12 +795,9 @@ namespace Buffers
 		[IndexerName("Entry")]
 		public Segment this[int index] {
 			get {
-				Segment result;
 				// The returned Segment views the shared buffer in place, so writes through it
 				// change the set.
-				Segment entry = new Segment(BufferSpan.Advance(ref segment.Storage, (int)Segment.Size() * index));
-				result = entry;
-				return result;
+				return new Segment(BufferSpan.Advance(ref segment.Storage, (int)Segment.Size() * index));
 			}
 			// Copies all 256 bytes of value into the slot at index × 256 rather than storing a
 			// reference to value.
@@ -1337,8 +1307,7 @@ namespace Buffers
 		/// Takes over the other view's Storage and copies no bytes.
 		/// </summary>
 		public Segment(Segment other) {
-			ref BufferSpan target = ref Storage;
-			target = other.Storage;
+			Storage = other.Storage;
 		}
 
 		public Segment(BufferSpan storage) {
@@ -1346,8 +1315,7 @@ namespace Buffers
 		}
 
 		public Segment() {
-			BufferSpan span = new BufferSpan(new ByteArrayBuffer(new byte[Size()]), 0);
-			Storage = span;
+			Storage = new BufferSpan(new ByteArrayBuffer(new byte[Size()]), 0);
 		}
 
 		[SpecialName]
@@ -1373,11 +1341,9 @@ namespace Buffers
 		/// </summary>
 		[SpecialName]
 		public Segment CopyFrom(Segment source) {
-			Segment result;
 			BufferPosition position = BufferSpan.ToPosition(ref source.Storage);
 			BufferSpan.Copy(ref position, ref Storage, (int)Size());
-			result = this;
-			return result;
+			return this;
 		}
 
 
@@ -1432,8 +1398,7 @@ namespace Buffers
 		/// Takes over the other view's Storage and copies no bytes.
 		/// </summary>
 		public Envelope(Envelope other) {
-			ref BufferSpan target = ref Storage;
-			target = other.Storage;
+			Storage = other.Storage;
 		}
 
 		public Envelope(BufferSpan storage) {
@@ -1441,8 +1406,7 @@ namespace Buffers
 		}
 
 		public Envelope() {
-			BufferSpan span = new BufferSpan(new ByteArrayBuffer(new byte[Size()]), 0);
-			Storage = span;
+			Storage = new BufferSpan(new ByteArrayBuffer(new byte[Size()]), 0);
 		}
 
 		[SpecialName]
@@ -1465,11 +1429,9 @@ namespace Buffers
 
 		[SpecialName]
 		public Envelope CopyFrom(Envelope source) {
-			Envelope result;
 			BufferPosition position = BufferSpan.ToPosition(ref source.Storage);
 			BufferSpan.Copy(ref position, ref Storage, (int)Size());
-			result = this;
-			return result;
+			return this;
 		}
 	}
 
@@ -1500,8 +1462,7 @@ namespace Buffers
 		/// Takes over the other view's Storage and copies no bytes.
 		/// </summary>
 		public Stamp(Stamp other) {
-			ref BufferSpan target = ref Storage;
-			target = other.Storage;
+			Storage = other.Storage;
 		}
 
 		public Stamp(BufferSpan storage) {
@@ -1509,8 +1470,7 @@ namespace Buffers
 		}
 
 		public Stamp() {
-			BufferSpan span = new BufferSpan(new ByteArrayBuffer(new byte[Size()]), 0);
-			Storage = span;
+			Storage = new BufferSpan(new ByteArrayBuffer(new byte[Size()]), 0);
 		}
 
 		[SpecialName]
@@ -1536,11 +1496,9 @@ namespace Buffers
 		/// </summary>
 		[SpecialName]
 		public Stamp CopyFrom(Stamp source) {
-			Stamp result;
 			BufferPosition position = BufferSpan.ToPosition(ref source.Storage);
 			BufferSpan.Copy(ref position, ref Storage, (int)Size());
-			result = this;
-			return result;
+			return this;
 		}
 
 
@@ -1644,8 +1602,7 @@ namespace Buffers
 		/// Takes over the other view's Storage and copies no bytes.
 		/// </summary>
 		public Summary(Summary other) {
-			ref BufferSpan target = ref Storage;
-			target = other.Storage;
+			Storage = other.Storage;
 		}
 
 		public Summary(BufferSpan storage) {
@@ -1653,8 +1610,7 @@ namespace Buffers
 		}
 
 		public Summary() {
-			BufferSpan span = new BufferSpan(new ByteArrayBuffer(new byte[Size()]), 0);
-			Storage = span;
+			Storage = new BufferSpan(new ByteArrayBuffer(new byte[Size()]), 0);
 		}
 
 		[SpecialName]
@@ -1680,11 +1636,9 @@ namespace Buffers
 		/// </summary>
 		[SpecialName]
 		public Summary CopyFrom(Summary source) {
-			Summary result;
 			BufferPosition position = BufferSpan.ToPosition(ref source.Storage);
 			BufferSpan.Copy(ref position, ref Storage, (int)Size());
-			result = this;
-			return result;
+			return this;
 		}
 
 
