@@ -191,9 +191,8 @@ namespace Buffers
 
 		public BufferSpan Body {
 			get {
-				// Offset 17 is Record.Size(). Changing the Record layout means moving this offset
-				// with it.
-				BufferSpan span = BufferSpan.Advance(ref Storage, 17);
+				// Body starts right after the Record, at offset Record.Size() = 17.
+				BufferSpan span = BufferSpan.Advance(ref Storage, (int)Record.Size());
 				return span;
 			}
 		}
@@ -1375,15 +1374,15 @@ namespace Buffers
 
 		[SpecialName]
 		public void GetStamp(ref Stamp stamp) {
-			// Offset 24 equals Summary.Size(). Resizing Summary means moving this offset and Tail.
-			BufferSpan span = BufferSpan.Advance(ref Storage, 24);
+			// Offset 24 equals Summary.Size(). Resizing Summary also means moving Tail.
+			BufferSpan span = BufferSpan.Advance(ref Storage, (int)Summary.Size());
 			stamp = new Stamp(span);
 		}
 
 		[SpecialName]
 		public void SetStamp(Stamp stamp) {
 			// Copies Stamp.Size() = 8 bytes into offset 24.
-			Stamp target = new Stamp(BufferSpan.Advance(ref Storage, 24));
+			Stamp target = new Stamp(BufferSpan.Advance(ref Storage, (int)Summary.Size()));
 			target.CopyFrom(stamp);
 		}
 
@@ -1534,14 +1533,14 @@ namespace Buffers
 			get {
 				uint result;
 				UInt32Cursor cursor;
-				BufferSpan span = BufferSpan.Advance(ref Storage, 8);
+				BufferSpan span = BufferSpan.Advance(ref Storage, (int)Stamp.Size());
 				cursor = UInt32Cursor.FromCursor(ref span);
 				result = UInt32Cursor.ToReader(ref cursor).ReadUInt32();
 				return result;
 			}
 			set {
 				UInt32Cursor cursor;
-				BufferSpan span = BufferSpan.Advance(ref Storage, 8);
+				BufferSpan span = BufferSpan.Advance(ref Storage, (int)Stamp.Size());
 				cursor = UInt32Cursor.FromCursor(ref span);
 				UInt32Cursor.ToReader(ref cursor).WriteUInt32(value);
 			}
