@@ -14,8 +14,7 @@ namespace Buffers
 		public NameComparer() {
 		}
 		public virtual int Compare(DiskEntry left, DiskEntry right) {
-			int order = string.Compare(left.Caption, right.Caption);
-			return order;
+			return string.Compare(left.Caption, right.Caption);
 		}
 	}
 	
@@ -128,8 +127,7 @@ namespace Buffers
 
 		[SpecialName]
 		public static Frame Wrap(Frame frame) {
-			Frame result = frame;
-			return result;
+			return frame;
 		}
 
 		[SpecialName]
@@ -162,8 +160,7 @@ namespace Buffers
 		/// and it must match every record laid out in the same buffer.
 		/// </summary>
 		public static uint Size() {
-			uint result = 33u;
-			return result;
+			return 33u;
 		}
 	}
 
@@ -211,8 +208,7 @@ namespace Buffers
 
 		[SpecialName]
 		public static Block Wrap(Block block) {
-			Block result = block;
-			return result;
+			return block;
 		}
 
 		[SpecialName]
@@ -239,8 +235,7 @@ namespace Buffers
 		/// 17 bytes of Record plus 511 bytes of Body give 528.
 		/// </summary>
 		public static uint Size() {
-			uint result = 528u;
-			return result;
+			return 528u;
 		}
 	}
 
@@ -405,8 +400,7 @@ namespace Buffers
 
 		[SpecialName]
 		public static Header Wrap(Header header) {
-			Header result = header;
-			return result;
+			return header;
 		}
 
 		[SpecialName]
@@ -436,8 +430,7 @@ namespace Buffers
 		/// 4 single bytes plus 5 × 4-byte fields give 24.
 		/// </summary>
 		public static uint Size() {
-			uint result = 24u;
-			return result;
+			return 24u;
 		}
 	}
 
@@ -504,8 +497,7 @@ namespace Buffers
 
 		[SpecialName]
 		public static Record Wrap(Record record) {
-			Record result = record;
-			return result;
+			return record;
 		}
 
 		[SpecialName]
@@ -532,8 +524,7 @@ namespace Buffers
 
 
 		public static uint Size() {
-			uint result = 17u;
-			return result;
+			return 17u;
 		}
 	}
 
@@ -664,8 +655,7 @@ namespace Buffers
 
 		[SpecialName]
 		public static Flags Wrap(Flags flags) {
-			Flags result = flags;
-			return result;
+			return flags;
 		}
 
 		[SpecialName]
@@ -692,8 +682,7 @@ namespace Buffers
 
 
 		public static uint Size() {
-			uint result = 8u;
-			return result;
+			return 8u;
 		}
 	}
 
@@ -730,20 +719,17 @@ namespace Buffers
 
 		[SpecialName]
 		public static BufferSpan ToStorage(RecordSet set) {
-			BufferSpan result = Segment.ToSpan(set.segment);
-			return result;
+			return Segment.ToSpan(set.segment);
 		}
 
 		[SpecialName]
 		public Segment GetSegment() {
-			Segment result = this.segment;
-			return result;
+			return this.segment;
 		}
 
 		[SpecialName]
 		public Segment ReadSegment() {
-			Segment result = this.segment;
-			return result;
+			return this.segment;
 		}
 
 		[SpecialName]
@@ -783,8 +769,7 @@ namespace Buffers
 
 		[SpecialName]
 		public static Segment SegmentOf(RecordSet set) {
-			Segment result = set.segment;
-			return result;
+			return set.segment;
 		}
 
 		/// <summary>
@@ -1319,8 +1304,7 @@ namespace Buffers
 
 		[SpecialName]
 		public static Segment Wrap(Segment segment) {
-			Segment result = segment;
-			return result;
+			return segment;
 		}
 
 		[SpecialName]
@@ -1347,8 +1331,7 @@ namespace Buffers
 
 
 		public static uint Size() {
-			uint result = 256u;
-			return result;
+			return 256u;
 		}
 	}
 
@@ -1410,8 +1393,7 @@ namespace Buffers
 
 		[SpecialName]
 		public static Envelope Wrap(Envelope envelope) {
-			Envelope result = envelope;
-			return result;
+			return envelope;
 		}
 
 		[SpecialName]
@@ -1474,8 +1456,7 @@ namespace Buffers
 
 		[SpecialName]
 		public static Stamp Wrap(Stamp stamp) {
-			Stamp result = stamp;
-			return result;
+			return stamp;
 		}
 
 		[SpecialName]
@@ -1502,8 +1483,7 @@ namespace Buffers
 
 
 		public static uint Size() {
-			uint result = 8u;
-			return result;
+			return 8u;
 		}
 	}
 
@@ -1614,8 +1594,7 @@ namespace Buffers
 
 		[SpecialName]
 		public static Summary Wrap(Summary summary) {
-			Summary result = summary;
-			return result;
+			return summary;
 		}
 
 		[SpecialName]
@@ -1645,8 +1624,7 @@ namespace Buffers
 		/// 8 bytes of Stamp plus 4 × 4-byte fields give 24.
 		/// </summary>
 		public static uint Size() {
-			uint result = 24u;
-			return result;
+			return 24u;
 		}
 	}
 }
