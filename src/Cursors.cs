@@ -56,7 +56,7 @@ namespace Buffers
             }
             else
             {
-                copy = new NodeCursor(((NodeCursor)(object)value).Items, ((NodeCursor)(object)value).Offset);
+                copy = new NodeCursor(((NodeCursor)value).Items, ((NodeCursor)value).Offset);
 
                 result = copy;
             }
@@ -86,11 +86,11 @@ namespace Buffers
             }
             else if (object.ReferenceEquals(right, null))
             {
-                result = object.ReferenceEquals(((NodeCursor)(object)left).Items, null);
+                result = object.ReferenceEquals(((NodeCursor)left).Items, null);
             }
             else if (object.ReferenceEquals(left, null))
             {
-                result = object.ReferenceEquals(((NodeCursor)(object)right).Items, null);
+                result = object.ReferenceEquals(((NodeCursor)right).Items, null);
             }
             else
             {
@@ -98,7 +98,7 @@ namespace Buffers
 
                 // The arrays are compared by reference, so two distinct arrays with equal contents
                 // are still unequal.
-                if (object.ReferenceEquals(((NodeCursor)(object)left).Items, ((NodeCursor)(object)right).Items) && ((NodeCursor)(object)left).Offset == ((NodeCursor)(object)right).Offset)
+                if (object.ReferenceEquals(((NodeCursor)left).Items, ((NodeCursor)right).Items) && ((NodeCursor)left).Offset == ((NodeCursor)right).Offset)
                 {
                     same = 1;
                 }
@@ -264,7 +264,7 @@ namespace Buffers
             }
             else
             {
-                copy = new PartCursor(((PartCursor)(object)value).Items, ((PartCursor)(object)value).Offset);
+                copy = new PartCursor(((PartCursor)value).Items, ((PartCursor)value).Offset);
 
                 result = copy;
             }
@@ -291,17 +291,17 @@ namespace Buffers
             }
             else if (object.ReferenceEquals(right, null))
             {
-                result = object.ReferenceEquals(((PartCursor)(object)left).Items, null);
+                result = object.ReferenceEquals(((PartCursor)left).Items, null);
             }
             else if (object.ReferenceEquals(left, null))
             {
-                result = object.ReferenceEquals(((PartCursor)(object)right).Items, null);
+                result = object.ReferenceEquals(((PartCursor)right).Items, null);
             }
             else
             {
                 int same;
 
-                if (object.ReferenceEquals(((PartCursor)(object)left).Items, ((PartCursor)(object)right).Items) && ((PartCursor)(object)left).Offset == ((PartCursor)(object)right).Offset)
+                if (object.ReferenceEquals(((PartCursor)left).Items, ((PartCursor)right).Items) && ((PartCursor)left).Offset == ((PartCursor)right).Offset)
                 {
                     same = 1;
                 }
@@ -455,7 +455,7 @@ namespace Buffers
             }
             else
             {
-                copy = new FrameCursor(((FrameCursor)(object)value).Items, ((FrameCursor)(object)value).Offset);
+                copy = new FrameCursor(((FrameCursor)value).Items, ((FrameCursor)value).Offset);
 
                 result = copy;
             }
@@ -482,17 +482,17 @@ namespace Buffers
             }
             else if (object.ReferenceEquals(right, null))
             {
-                result = object.ReferenceEquals(((FrameCursor)(object)left).Items, null);
+                result = object.ReferenceEquals(((FrameCursor)left).Items, null);
             }
             else if (object.ReferenceEquals(left, null))
             {
-                result = object.ReferenceEquals(((FrameCursor)(object)right).Items, null);
+                result = object.ReferenceEquals(((FrameCursor)right).Items, null);
             }
             else
             {
                 int same;
 
-                if (object.ReferenceEquals(((FrameCursor)(object)left).Items, ((FrameCursor)(object)right).Items) && ((FrameCursor)(object)left).Offset == ((FrameCursor)(object)right).Offset)
+                if (object.ReferenceEquals(((FrameCursor)left).Items, ((FrameCursor)right).Items) && ((FrameCursor)left).Offset == ((FrameCursor)right).Offset)
                 {
                     same = 1;
                 }
@@ -646,7 +646,7 @@ namespace Buffers
             }
             else
             {
-                copy = new TokenCursor2(((TokenCursor2)(object)value).Items, ((TokenCursor2)(object)value).Offset);
+                copy = new TokenCursor2(((TokenCursor2)value).Items, ((TokenCursor2)value).Offset);
 
                 result = copy;
             }
@@ -673,17 +673,17 @@ namespace Buffers
             }
             else if (object.ReferenceEquals(right, null))
             {
-                result = object.ReferenceEquals(((TokenCursor2)(object)left).Items, null);
+                result = object.ReferenceEquals(((TokenCursor2)left).Items, null);
             }
             else if (object.ReferenceEquals(left, null))
             {
-                result = object.ReferenceEquals(((TokenCursor2)(object)right).Items, null);
+                result = object.ReferenceEquals(((TokenCursor2)right).Items, null);
             }
             else
             {
                 int same;
 
-                if (object.ReferenceEquals(((TokenCursor2)(object)left).Items, ((TokenCursor2)(object)right).Items) && ((TokenCursor2)(object)left).Offset == ((TokenCursor2)(object)right).Offset)
+                if (object.ReferenceEquals(((TokenCursor2)left).Items, ((TokenCursor2)right).Items) && ((TokenCursor2)left).Offset == ((TokenCursor2)right).Offset)
                 {
                     same = 1;
                 }
@@ -835,7 +835,7 @@ namespace Buffers
             }
             else
             {
-                copy = new EntryCursor(((EntryCursor)(object)value).Items, ((EntryCursor)(object)value).Offset);
+                copy = new EntryCursor(((EntryCursor)value).Items, ((EntryCursor)value).Offset);
 
                 result = copy;
             }
@@ -862,17 +862,17 @@ namespace Buffers
             }
             else if (object.ReferenceEquals(right, null))
             {
-                result = object.ReferenceEquals(((EntryCursor)(object)left).Items, null);
+                result = object.ReferenceEquals(((EntryCursor)left).Items, null);
             }
             else if (object.ReferenceEquals(left, null))
             {
-                result = object.ReferenceEquals(((EntryCursor)(object)right).Items, null);
+                result = object.ReferenceEquals(((EntryCursor)right).Items, null);
             }
             else
             {
                 int same;
 
-                if (object.ReferenceEquals(((EntryCursor)(object)left).Items, ((EntryCursor)(object)right).Items) && ((EntryCursor)(object)left).Offset == ((EntryCursor)(object)right).Offset)
+                if (object.ReferenceEquals(((EntryCursor)left).Items, ((EntryCursor)right).Items) && ((EntryCursor)left).Offset == ((EntryCursor)right).Offset)
                 {
                     same = 1;
                 }
@@ -1017,7 +1017,7 @@ namespace Buffers
             }
             else
             {
-                copy = new FieldCursor(((FieldCursor)(object)value).Items, ((FieldCursor)(object)value).Offset);
+                copy = new FieldCursor(((FieldCursor)value).Items, ((FieldCursor)value).Offset);
 
                 result = copy;
             }
@@ -1044,17 +1044,17 @@ namespace Buffers
             }
             else if (object.ReferenceEquals(right, null))
             {
-                result = object.ReferenceEquals(((FieldCursor)(object)left).Items, null);
+                result = object.ReferenceEquals(((FieldCursor)left).Items, null);
             }
             else if (object.ReferenceEquals(left, null))
             {
-                result = object.ReferenceEquals(((FieldCursor)(object)right).Items, null);
+                result = object.ReferenceEquals(((FieldCursor)right).Items, null);
             }
             else
             {
                 int same;
 
-                if (object.ReferenceEquals(((FieldCursor)(object)left).Items, ((FieldCursor)(object)right).Items) && ((FieldCursor)(object)left).Offset == ((FieldCursor)(object)right).Offset)
+                if (object.ReferenceEquals(((FieldCursor)left).Items, ((FieldCursor)right).Items) && ((FieldCursor)left).Offset == ((FieldCursor)right).Offset)
                 {
                     same = 1;
                 }
@@ -1242,7 +1242,7 @@ namespace Buffers
             }
             else
             {
-                copy = new SlotCursor2(((SlotCursor2)(object)value).Slots, ((SlotCursor2)(object)value).Offset);
+                copy = new SlotCursor2(((SlotCursor2)value).Slots, ((SlotCursor2)value).Offset);
 
                 result = copy;
             }
@@ -1263,17 +1263,17 @@ namespace Buffers
             }
             else if (object.ReferenceEquals(right, null))
             {
-                result = object.ReferenceEquals(((SlotCursor2)(object)left).Slots, null);
+                result = object.ReferenceEquals(((SlotCursor2)left).Slots, null);
             }
             else if (object.ReferenceEquals(left, null))
             {
-                result = object.ReferenceEquals(((SlotCursor2)(object)right).Slots, null);
+                result = object.ReferenceEquals(((SlotCursor2)right).Slots, null);
             }
             else
             {
                 int same;
 
-                if (object.ReferenceEquals(((SlotCursor2)(object)left).Slots, ((SlotCursor2)(object)right).Slots) && ((SlotCursor2)(object)left).Offset == ((SlotCursor2)(object)right).Offset)
+                if (object.ReferenceEquals(((SlotCursor2)left).Slots, ((SlotCursor2)right).Slots) && ((SlotCursor2)left).Offset == ((SlotCursor2)right).Offset)
                 {
                     same = 1;
                 }
@@ -1411,7 +1411,7 @@ namespace Buffers
             }
             else
             {
-                copy = new ItemCursor(((ItemCursor)(object)value).Items, ((ItemCursor)(object)value).Offset);
+                copy = new ItemCursor(((ItemCursor)value).Items, ((ItemCursor)value).Offset);
 
                 result = copy;
             }
@@ -1432,17 +1432,17 @@ namespace Buffers
             }
             else if (object.ReferenceEquals(right, null))
             {
-                result = object.ReferenceEquals(((ItemCursor)(object)left).Items, null);
+                result = object.ReferenceEquals(((ItemCursor)left).Items, null);
             }
             else if (object.ReferenceEquals(left, null))
             {
-                result = object.ReferenceEquals(((ItemCursor)(object)right).Items, null);
+                result = object.ReferenceEquals(((ItemCursor)right).Items, null);
             }
             else
             {
                 int same;
 
-                if (object.ReferenceEquals(((ItemCursor)(object)left).Items, ((ItemCursor)(object)right).Items) && ((ItemCursor)(object)left).Offset == ((ItemCursor)(object)right).Offset)
+                if (object.ReferenceEquals(((ItemCursor)left).Items, ((ItemCursor)right).Items) && ((ItemCursor)left).Offset == ((ItemCursor)right).Offset)
                 {
                     same = 1;
                 }
