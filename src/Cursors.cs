@@ -45,20 +45,15 @@ namespace Buffers
         {
             // A null input yields the default cursor, with null Items and offset 0. Any other
             // value must be a boxed NodeCursor, or the unboxing cast throws.
-            NodeCursor result, copy;
+            NodeCursor result;
 
             if (object.ReferenceEquals(value, null))
             {
-                NodeCursor empty;
-                empty = default(NodeCursor);
-
-                result = empty;
+                result = default(NodeCursor);
             }
             else
             {
-                copy = new NodeCursor(((NodeCursor)value).Items, ((NodeCursor)value).Offset);
-
-                result = copy;
+                result = new NodeCursor(((NodeCursor)value).Items, ((NodeCursor)value).Offset);
             }
 
             return result;
@@ -251,22 +246,17 @@ namespace Buffers
         [System.Runtime.CompilerServices.SpecialName]
         public static PartCursor FromValue(ValueType value)
         {
-            PartCursor result, copy;
+            PartCursor result;
 
             // A null input yields the default cursor. Any other value must be a boxed PartCursor,
             // or the cast throws.
             if (object.ReferenceEquals(value, null))
             {
-                PartCursor empty;
-                empty = default(PartCursor);
-
-                result = empty;
+                result = default(PartCursor);
             }
             else
             {
-                copy = new PartCursor(((PartCursor)value).Items, ((PartCursor)value).Offset);
-
-                result = copy;
+                result = new PartCursor(((PartCursor)value).Items, ((PartCursor)value).Offset);
             }
 
             return result;
@@ -444,20 +434,15 @@ namespace Buffers
         [System.Runtime.CompilerServices.SpecialName]
         public static FrameCursor FromValue(ValueType value)
         {
-            FrameCursor result, copy;
+            FrameCursor result;
 
             if (object.ReferenceEquals(value, null))
             {
-                FrameCursor empty;
-                empty = default(FrameCursor);
-
-                result = empty;
+                result = default(FrameCursor);
             }
             else
             {
-                copy = new FrameCursor(((FrameCursor)value).Items, ((FrameCursor)value).Offset);
-
-                result = copy;
+                result = new FrameCursor(((FrameCursor)value).Items, ((FrameCursor)value).Offset);
             }
 
             return result;
@@ -635,20 +620,15 @@ namespace Buffers
         [System.Runtime.CompilerServices.SpecialName]
         public static TokenCursor2 FromValue(ValueType value)
         {
-            TokenCursor2 result, copy;
+            TokenCursor2 result;
 
             if (object.ReferenceEquals(value, null))
             {
-                TokenCursor2 empty;
-                empty = default(TokenCursor2);
-
-                result = empty;
+                result = default(TokenCursor2);
             }
             else
             {
-                copy = new TokenCursor2(((TokenCursor2)value).Items, ((TokenCursor2)value).Offset);
-
-                result = copy;
+                result = new TokenCursor2(((TokenCursor2)value).Items, ((TokenCursor2)value).Offset);
             }
 
             return result;
@@ -824,20 +804,15 @@ namespace Buffers
         [System.Runtime.CompilerServices.SpecialName]
         public static EntryCursor FromValue(ValueType value)
         {
-            EntryCursor result, copy;
+            EntryCursor result;
 
             if (object.ReferenceEquals(value, null))
             {
-                EntryCursor empty;
-                empty = default(EntryCursor);
-
-                result = empty;
+                result = default(EntryCursor);
             }
             else
             {
-                copy = new EntryCursor(((EntryCursor)value).Items, ((EntryCursor)value).Offset);
-
-                result = copy;
+                result = new EntryCursor(((EntryCursor)value).Items, ((EntryCursor)value).Offset);
             }
 
             return result;
@@ -1006,20 +981,15 @@ namespace Buffers
         [System.Runtime.CompilerServices.SpecialName]
         public static FieldCursor FromValue(ValueType value)
         {
-            FieldCursor result, copy;
+            FieldCursor result;
 
             if (object.ReferenceEquals(value, null))
             {
-                FieldCursor empty;
-                empty = default(FieldCursor);
-
-                result = empty;
+                result = default(FieldCursor);
             }
             else
             {
-                copy = new FieldCursor(((FieldCursor)value).Items, ((FieldCursor)value).Offset);
-
-                result = copy;
+                result = new FieldCursor(((FieldCursor)value).Items, ((FieldCursor)value).Offset);
             }
 
             return result;
@@ -1231,20 +1201,15 @@ namespace Buffers
         [System.Runtime.CompilerServices.SpecialName]
         public static SlotCursor2 FromValue(ValueType value)
         {
-            SlotCursor2 result, copy;
+            SlotCursor2 result;
 
             if (object.ReferenceEquals(value, null))
             {
-                SlotCursor2 empty;
-                empty = default(SlotCursor2);
-
-                result = empty;
+                result = default(SlotCursor2);
             }
             else
             {
-                copy = new SlotCursor2(((SlotCursor2)value).Slots, ((SlotCursor2)value).Offset);
-
-                result = copy;
+                result = new SlotCursor2(((SlotCursor2)value).Slots, ((SlotCursor2)value).Offset);
             }
 
             return result;
@@ -1400,20 +1365,15 @@ namespace Buffers
         [System.Runtime.CompilerServices.SpecialName]
         public static ItemCursor FromValue(ValueType value)
         {
-            ItemCursor result, copy;
+            ItemCursor result;
 
             if (object.ReferenceEquals(value, null))
             {
-                ItemCursor empty;
-                empty = default(ItemCursor);
-
-                result = empty;
+                result = default(ItemCursor);
             }
             else
             {
-                copy = new ItemCursor(((ItemCursor)value).Items, ((ItemCursor)value).Offset);
-
-                result = copy;
+                result = new ItemCursor(((ItemCursor)value).Items, ((ItemCursor)value).Offset);
             }
 
             return result;
