@@ -89,20 +89,16 @@ namespace Buffers
             }
             else
             {
-                int same;
-
                 // The arrays are compared by reference, so two distinct arrays with equal contents
                 // are still unequal.
                 if (object.ReferenceEquals(((NodeCursor)left).Items, ((NodeCursor)right).Items) && ((NodeCursor)left).Offset == ((NodeCursor)right).Offset)
                 {
-                    same = 1;
+                    result = true;
                 }
                 else
                 {
-                    same = 0;
+                    result = false;
                 }
-
-                result = same != 0;
             }
 
             return result;
@@ -132,7 +128,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreNotEqual(ValueType left, ValueType right)
         {
-            bool result = (AreEqual(left, right) ? 0 : 1) != 0;
+            bool result = !AreEqual(left, right);
 
             return result;
         }
@@ -141,7 +137,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreNotEqual(ref NodeCursor left, ref NodeCursor right)
         {
-            bool result = (AreEqual(ref left, ref right) ? 0 : 1) != 0;
+            bool result = !AreEqual(ref left, ref right);
 
             return result;
         }
@@ -289,18 +285,14 @@ namespace Buffers
             }
             else
             {
-                int same;
-
                 if (object.ReferenceEquals(((PartCursor)left).Items, ((PartCursor)right).Items) && ((PartCursor)left).Offset == ((PartCursor)right).Offset)
                 {
-                    same = 1;
+                    result = true;
                 }
                 else
                 {
-                    same = 0;
+                    result = false;
                 }
-
-                result = same != 0;
             }
 
             return result;
@@ -330,7 +322,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreNotEqual(ValueType left, ValueType right)
         {
-            bool result = (AreEqual(left, right) ? 0 : 1) != 0;
+            bool result = !AreEqual(left, right);
 
             return result;
         }
@@ -339,7 +331,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreNotEqual(ref PartCursor left, ref PartCursor right)
         {
-            bool result = (AreEqual(ref left, ref right) ? 0 : 1) != 0;
+            bool result = !AreEqual(ref left, ref right);
 
             return result;
         }
@@ -475,18 +467,14 @@ namespace Buffers
             }
             else
             {
-                int same;
-
                 if (object.ReferenceEquals(((FrameCursor)left).Items, ((FrameCursor)right).Items) && ((FrameCursor)left).Offset == ((FrameCursor)right).Offset)
                 {
-                    same = 1;
+                    result = true;
                 }
                 else
                 {
-                    same = 0;
+                    result = false;
                 }
-
-                result = same != 0;
             }
 
             return result;
@@ -516,7 +504,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreNotEqual(ValueType left, ValueType right)
         {
-            bool result = (AreEqual(left, right) ? 0 : 1) != 0;
+            bool result = !AreEqual(left, right);
 
             return result;
         }
@@ -525,7 +513,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreNotEqual(ref FrameCursor left, ref FrameCursor right)
         {
-            bool result = (AreEqual(ref left, ref right) ? 0 : 1) != 0;
+            bool result = !AreEqual(ref left, ref right);
 
             return result;
         }
@@ -661,18 +649,14 @@ namespace Buffers
             }
             else
             {
-                int same;
-
                 if (object.ReferenceEquals(((TokenCursor2)left).Items, ((TokenCursor2)right).Items) && ((TokenCursor2)left).Offset == ((TokenCursor2)right).Offset)
                 {
-                    same = 1;
+                    result = true;
                 }
                 else
                 {
-                    same = 0;
+                    result = false;
                 }
-
-                result = same != 0;
             }
 
             return result;
@@ -702,7 +686,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreNotEqual(ValueType left, ValueType right)
         {
-            bool result = (AreEqual(left, right) ? 0 : 1) != 0;
+            bool result = !AreEqual(left, right);
 
             return result;
         }
@@ -711,7 +695,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreNotEqual(ref TokenCursor2 left, ref TokenCursor2 right)
         {
-            bool result = (AreEqual(ref left, ref right) ? 0 : 1) != 0;
+            bool result = !AreEqual(ref left, ref right);
 
             return result;
         }
@@ -845,18 +829,14 @@ namespace Buffers
             }
             else
             {
-                int same;
-
                 if (object.ReferenceEquals(((EntryCursor)left).Items, ((EntryCursor)right).Items) && ((EntryCursor)left).Offset == ((EntryCursor)right).Offset)
                 {
-                    same = 1;
+                    result = true;
                 }
                 else
                 {
-                    same = 0;
+                    result = false;
                 }
-
-                result = same != 0;
             }
 
             return result;
@@ -886,7 +866,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreNotEqual(ValueType left, ValueType right)
         {
-            bool result = (AreEqual(left, right) ? 0 : 1) != 0;
+            bool result = !AreEqual(left, right);
 
             return result;
         }
@@ -895,7 +875,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreNotEqual(ref EntryCursor left, ref EntryCursor right)
         {
-            bool result = (AreEqual(ref left, ref right) ? 0 : 1) != 0;
+            bool result = !AreEqual(ref left, ref right);
 
             return result;
         }
@@ -1022,18 +1002,14 @@ namespace Buffers
             }
             else
             {
-                int same;
-
                 if (object.ReferenceEquals(((FieldCursor)left).Items, ((FieldCursor)right).Items) && ((FieldCursor)left).Offset == ((FieldCursor)right).Offset)
                 {
-                    same = 1;
+                    result = true;
                 }
                 else
                 {
-                    same = 0;
+                    result = false;
                 }
-
-                result = same != 0;
             }
 
             return result;
@@ -1063,7 +1039,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreNotEqual(ValueType left, ValueType right)
         {
-            bool result = (AreEqual(left, right) ? 0 : 1) != 0;
+            bool result = !AreEqual(left, right);
 
             return result;
         }
@@ -1072,7 +1048,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreNotEqual(ref FieldCursor left, ref FieldCursor right)
         {
-            bool result = (AreEqual(ref left, ref right) ? 0 : 1) != 0;
+            bool result = !AreEqual(ref left, ref right);
 
             return result;
         }
@@ -1236,18 +1212,14 @@ namespace Buffers
             }
             else
             {
-                int same;
-
                 if (object.ReferenceEquals(((SlotCursor2)left).Slots, ((SlotCursor2)right).Slots) && ((SlotCursor2)left).Offset == ((SlotCursor2)right).Offset)
                 {
-                    same = 1;
+                    result = true;
                 }
                 else
                 {
-                    same = 0;
+                    result = false;
                 }
-
-                result = same != 0;
             }
 
             return result;
@@ -1277,7 +1249,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreNotEqual(ValueType left, ValueType right)
         {
-            bool result = (AreEqual(left, right) ? 0 : 1) != 0;
+            bool result = !AreEqual(left, right);
 
             return result;
         }
@@ -1286,7 +1258,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreNotEqual(ref SlotCursor2 left, ref SlotCursor2 right)
         {
-            bool result = (AreEqual(ref left, ref right) ? 0 : 1) != 0;
+            bool result = !AreEqual(ref left, ref right);
 
             return result;
         }
@@ -1400,18 +1372,14 @@ namespace Buffers
             }
             else
             {
-                int same;
-
                 if (object.ReferenceEquals(((ItemCursor)left).Items, ((ItemCursor)right).Items) && ((ItemCursor)left).Offset == ((ItemCursor)right).Offset)
                 {
-                    same = 1;
+                    result = true;
                 }
                 else
                 {
-                    same = 0;
+                    result = false;
                 }
-
-                result = same != 0;
             }
 
             return result;
@@ -1441,7 +1409,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreNotEqual(ValueType left, ValueType right)
         {
-            bool result = (AreEqual(left, right) ? 0 : 1) != 0;
+            bool result = !AreEqual(left, right);
 
             return result;
         }
@@ -1450,7 +1418,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreNotEqual(ref ItemCursor left, ref ItemCursor right)
         {
-            bool result = (AreEqual(ref left, ref right) ? 0 : 1) != 0;
+            bool result = !AreEqual(ref left, ref right);
 
             return result;
         }
