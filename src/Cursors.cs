@@ -1116,9 +1116,7 @@ namespace Buffers
         [System.Runtime.CompilerServices.SpecialName]
         public static Slot Same(Slot slot)
         {
-            Slot result = slot;
-
-            return result;
+            return slot;
         }
 
         [System.Runtime.CompilerServices.SpecialName]
@@ -1128,9 +1126,7 @@ namespace Buffers
             // returned so the assignment keeps referring to the same object.
             Native.FileNative.CopyFieldValues(Same(source), this);
 
-            Slot result = this;
-
-            return result;
+            return this;
         }
     }
 
