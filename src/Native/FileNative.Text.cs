@@ -20,16 +20,16 @@ namespace Native
 			static public readonly DigitParser[] DigitParsers = { ParseShiftJisDigit, ParseEucJpDigit, ParseAsciiDigit, ParseUtf16LeDigit, ParseUtf16BeDigit, ParseUtf32LeDigit, ParseUtf32BeDigit };
 			static public readonly LetterTest[] LetterTests = { IsShiftJisLetter, IsEucJpLetter, IsAsciiLetter, IsUtf16LeLetter, IsUtf16BeLetter, IsUtf32LeLetter, IsUtf32BeLetter };
 			// The data of an empty text is its terminator.
-			static public readonly BufferPosition[] NullTerminators = Chars( "" ), BackslashChars = Chars( "\\" ), SlashChars = Chars( "/" ), ExtraChars = Chars( "." );
+			static public readonly BufferPosition[] NullTerminators = Chars( "" ), BackslashChars = Chars( "\\" ), SlashChars = Chars( "/" ), DotChars = Chars( "." );
 			static public readonly EncodedText[] LineBreakChars = Texts( "\r\n" ), CarriageReturns = Texts( "\r" ), LineFeeds = Texts( "\n" ), WhitespaceChars = Texts( " \t" ),
-				TextTableA = Texts( "." ), ParentTexts = Texts( ".." ), TextTableB = Texts( "*" ), Colons = Texts( ":" ), Backslashes = Texts( "\\" ), Slashes = Texts( "/" ),
+				Dots = Texts( "." ), ParentTexts = Texts( ".." ), Asterisks = Texts( "*" ), Colons = Texts( ":" ), Backslashes = Texts( "\\" ), Slashes = Texts( "/" ),
 				InvalidWindowsChars = Texts( "\"*/:<>?|" ), InvalidUnixChars = Texts( "\0" ), WindowsForbiddenSequences = Texts( "\\\\" ), UnixForbiddenSequences = Texts( "//" ),
 				PlusSigns = Texts( "+" ), MinusSigns = Texts( "-" );
 			// Decimal and hexadecimal digit sets; the byte-oriented pages share the ASCII form.
-			static public EncodedText DefaultTextA = new EncodedText( "0123456789", 2 ), Utf16LeTextA = new EncodedText( "0123456789", 3 ), Utf16BeTextA = new EncodedText( "0123456789", 4 ),
-				Utf32LeTextA = new EncodedText( "0123456789", 5 ), Utf32BeTextA = new EncodedText( "0123456789", 6 );
-			static public EncodedText DefaultTextB = new EncodedText( "0123456789ABCDEFabcdef", 2 ), Utf16LeTextB = new EncodedText( "0123456789ABCDEFabcdef", 3 ),
-				Utf16BeTextB = new EncodedText( "0123456789ABCDEFabcdef", 4 ), Utf32LeTextB = new EncodedText( "0123456789ABCDEFabcdef", 5 ), Utf32BeTextB = new EncodedText( "0123456789ABCDEFabcdef", 6 );
+			static public EncodedText DefaultDecimalDigits = new EncodedText( "0123456789", 2 ), Utf16LeDecimalDigits = new EncodedText( "0123456789", 3 ), Utf16BeDecimalDigits = new EncodedText( "0123456789", 4 ),
+				Utf32LeDecimalDigits = new EncodedText( "0123456789", 5 ), Utf32BeDecimalDigits = new EncodedText( "0123456789", 6 );
+			static public EncodedText DefaultHexDigits = new EncodedText( "0123456789ABCDEFabcdef", 2 ), Utf16LeHexDigits = new EncodedText( "0123456789ABCDEFabcdef", 3 ),
+				Utf16BeHexDigits = new EncodedText( "0123456789ABCDEFabcdef", 4 ), Utf32LeHexDigits = new EncodedText( "0123456789ABCDEFabcdef", 5 ), Utf32BeHexDigits = new EncodedText( "0123456789ABCDEFabcdef", 6 );
 
 			static EncodedText[] Texts( string value )
 			{

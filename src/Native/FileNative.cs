@@ -1852,7 +1852,7 @@ namespace Native
 
 		static public BufferPosition GetExtraChar( uint codePage )
 		{
-			return EncodingTables.ExtraChars[ (int) codePage ];
+			return EncodingTables.DotChars[ (int) codePage ];
 		}
 
 		static public ref EncodedText GetLineBreakChars( uint codePage )
@@ -1877,7 +1877,7 @@ namespace Native
 
 		static public ref EncodedText GetTextTableA( uint codePage )
 		{
-			return ref EncodingTables.TextTableA[ (int) codePage ];
+			return ref EncodingTables.Dots[ (int) codePage ];
 		}
 
 		static public ref EncodedText GetParentText( uint codePage )
@@ -1887,7 +1887,7 @@ namespace Native
 
 		static public ref EncodedText GetTextTableB( uint codePage )
 		{
-			return ref EncodingTables.TextTableB[ (int) codePage ];
+			return ref EncodingTables.Asterisks[ (int) codePage ];
 		}
 
 		static public ref EncodedText GetColonText( uint codePage )
@@ -1939,20 +1939,20 @@ namespace Native
 		{
 			// Only the UTF-16 and UTF-32 pages have their own set; the byte-oriented pages share
 			// the default one.
-			if( codePage == 3 ) { return ref EncodingTables.Utf16LeTextA; }
-			if( codePage == 4 ) { return ref EncodingTables.Utf16BeTextA; }
-			if( codePage == 5 ) { return ref EncodingTables.Utf32LeTextA; }
-			if( codePage == 6 ) { return ref EncodingTables.Utf32BeTextA; }
-			return ref EncodingTables.DefaultTextA;
+			if( codePage == 3 ) { return ref EncodingTables.Utf16LeDecimalDigits; }
+			if( codePage == 4 ) { return ref EncodingTables.Utf16BeDecimalDigits; }
+			if( codePage == 5 ) { return ref EncodingTables.Utf32LeDecimalDigits; }
+			if( codePage == 6 ) { return ref EncodingTables.Utf32BeDecimalDigits; }
+			return ref EncodingTables.DefaultDecimalDigits;
 		}
 
 		static public ref EncodedText GetTextSetB( uint codePage )
 		{
-			if( codePage == 3 ) { return ref EncodingTables.Utf16LeTextB; }
-			if( codePage == 4 ) { return ref EncodingTables.Utf16BeTextB; }
-			if( codePage == 5 ) { return ref EncodingTables.Utf32LeTextB; }
-			if( codePage == 6 ) { return ref EncodingTables.Utf32BeTextB; }
-			return ref EncodingTables.DefaultTextB;
+			if( codePage == 3 ) { return ref EncodingTables.Utf16LeHexDigits; }
+			if( codePage == 4 ) { return ref EncodingTables.Utf16BeHexDigits; }
+			if( codePage == 5 ) { return ref EncodingTables.Utf32LeHexDigits; }
+			if( codePage == 6 ) { return ref EncodingTables.Utf32BeHexDigits; }
+			return ref EncodingTables.DefaultHexDigits;
 		}
 
 		static public ref EncodedText GetPathSeparator()
@@ -2709,10 +2709,10 @@ namespace Native
 			}
 			// A lead byte that fits none of the one-, two- or three-byte patterns is decoded as
 			// four bytes; callers must have validated first.
-			byte next1 = text[ 1 ];
-			byte next2 = text[ 2 ];
-			byte next3 = text[ 3 ];
-			return ( ( first & 0x07u ) << 18 ) | ( ( next1 & 0x3Fu ) << 12 ) | ( ( next2 & 0x3Fu ) << 6 ) | ( next3 & 0x3Fu );
+			byte secondByte = text[ 1 ];
+			byte thirdByte = text[ 2 ];
+			byte fourthByte = text[ 3 ];
+			return ( ( first & 0x07u ) << 18 ) | ( ( secondByte & 0x3Fu ) << 12 ) | ( ( thirdByte & 0x3Fu ) << 6 ) | ( fourthByte & 0x3Fu );
 		}
 
 		static public int CompareCodeValues( uint left, uint right, byte ignoreCase )
