@@ -31,8 +31,7 @@ namespace Native
 
 		static public IntPtr OpenFile( string fileName, uint access, uint share, uint security, uint creation, uint flags, uint template )
 		{
-			IntPtr handle = CreateFile( fileName, access, share, new IntPtr( (long) security ), creation, flags, new IntPtr( (long) template ) );
-			return handle;
+			return CreateFile( fileName, access, share, new IntPtr( (long) security ), creation, flags, new IntPtr( (long) template ) );
 		}
 
 		static public bool CloseFileHandle( IntPtr handle )
@@ -372,8 +371,7 @@ namespace Native
 				EncodedText text = default( EncodedText );
 				InitSegment( ref text, path, EncodedText.FallbackCodePage );
 				string fileName = text.ReadText( EncodedText.FallbackCodePage );
-				FileInfo info = new FileInfo( fileName );
-				size = info.Length;
+				size = new FileInfo( fileName ).Length;
 				return 1;
 			}
 			catch
@@ -397,9 +395,8 @@ namespace Native
 				return 0;
 			}
 			DateTime origin = new DateTime( 2000, 1, 1 );
-			TimeSpan elapsed = writeTime - origin;
 			// The result is seconds since the start of 2000, truncated to uint.
-			seconds = (uint) elapsed.TotalSeconds;
+			seconds = (uint) ( writeTime - origin ).TotalSeconds;
 			return 1;
 		}
 
@@ -536,11 +533,11 @@ namespace Native
 					// use 1024-based units, so the two sizes of one disk need not match.
 					if( size < 1000000000L )
 					{
-						entry.Caption = string.Format( "{0}MB {1}", (uint) (int) ( size / 1000L / 1000L ), caption );
+						entry.Caption = string.Format( "{0}MB {1}", (uint) ( size / 1000L / 1000L ), caption );
 					}
 					else
 					{
-						entry.Caption = string.Format( "{0}GB {1}", (uint) (int) ( size / 1000L / 1000L / 1000L ), caption );
+						entry.Caption = string.Format( "{0}GB {1}", (uint) ( size / 1000L / 1000L / 1000L ), caption );
 					}
 					entry.DevicePath = deviceId;
 					entry.Label = deviceId;
@@ -614,11 +611,11 @@ namespace Native
 				// becomes ceil(1.5) = 2GB, and 10,485,761 bytes becomes 11MB.
 				if( size < 1073741824L )
 				{
-					entry.Label = string.Format( "{0}MB\n{1}", (uint) (int) CeilDivideLong( size, 1048576L ), letters[ (int) letterCount ] );
+					entry.Label = string.Format( "{0}MB\n{1}", (uint) CeilDivideLong( size, 1048576L ), letters[ (int) letterCount ] );
 				}
 				else
 				{
-					entry.Label = string.Format( "{0}GB\n{1}", (uint) (int) CeilDivideLong( size, 1073741824L ), letters[ (int) letterCount ] );
+					entry.Label = string.Format( "{0}GB\n{1}", (uint) CeilDivideLong( size, 1073741824L ), letters[ (int) letterCount ] );
 				}
 				// Each partition takes a slot in letters even without a drive letter, so
 				// letterCount here equals the number of partitions on the drive.
@@ -1691,8 +1688,7 @@ namespace Native
 		//========================================
 		static public void ResetHolder( Holder holder )
 		{
-			ObjectCursor empty = ObjectCursor.FromBoxed( null );
-			holder.Slot = empty;
+			holder.Slot = ObjectCursor.FromBoxed( null );
 			holder.Start = 0;
 			holder.End = 0;
 		}
@@ -1988,8 +1984,7 @@ namespace Native
 		//========================================
 		static public void ClearText( ref EncodedText text )
 		{
-			BufferPosition empty = BufferPosition.CastFromValue( null );
-			text.Data = empty;
+			text.Data = BufferPosition.CastFromValue( null );
 			text.ByteLength = 0;
 		}
 
@@ -2003,8 +1998,7 @@ namespace Native
 		{
 			// Skipping moves the start and shortens the length together, so the text keeps ending
 			// at the same byte. count must not exceed ByteLength, or the uint wraps.
-			BufferPosition next = BufferPosition.Advance( ref text.Data, (int) count );
-			text.Data = next;
+			text.Data = BufferPosition.Advance( ref text.Data, (int) count );
 			text.ByteLength -= count;
 		}
 
@@ -3450,8 +3444,7 @@ namespace Native
 			// last is the offset of the last kept character, so its length is added to get the
 			// end.
 			last += GetCharacterLengthWithCodePage( lastChar, codePage );
-			BufferPosition start = BufferPosition.Advance( ref text.Data, (int) first );
-			trimmed.Data = start;
+			trimmed.Data = BufferPosition.Advance( ref text.Data, (int) first );
 			trimmed.ByteLength = last - first;
 		}
 
@@ -3924,8 +3917,7 @@ namespace Native
 		//========================================
 		static public void ResetWriter( ref TextBuffer writer )
 		{
-			BufferSpan empty = BufferSpan.CastFromValue( null );
-			writer.Storage = empty;
+			writer.Storage = BufferSpan.CastFromValue( null );
 			writer.ValidLength = 0;
 			writer.Capacity = 0;
 		}
@@ -3968,8 +3960,7 @@ namespace Native
 
 		static public void GetWrittenText( ref TextBuffer writer, ref EncodedText text )
 		{
-			BufferPosition data = BufferSpan.ToPosition( ref writer.Storage );
-			text.Data = data;
+			text.Data = BufferSpan.ToPosition( ref writer.Storage );
 			text.ByteLength = writer.ValidLength;
 		}
 
