@@ -19,13 +19,13 @@ namespace Buffers
 	}
 	
 	/// <summary>
-	/// View over a 33-byte record. Bytes 0..3 hold Timestamp, 4..11 a Flags record, 12 Priority,
+	/// View over a 33-byte record. Bytes 0..3 hold BufferSize, 4..11 a Flags record, 12 DriveNumber,
 	/// and 13 onward the payload.
 	/// </summary>
 	public class Frame
 	{
 		public BufferSpan Storage;
-		public uint Timestamp {
+		public uint BufferSize {
 			get {
 				uint result;
 				UInt32Cursor cursor;
@@ -45,7 +45,7 @@ namespace Buffers
 		[SpecialName]
 		public void GetFlags(ref Flags flags) {
 			// The Flags view starts at offset 4 and spans Flags.Size() = 8 bytes, ending at byte
-			// 11, just before Priority.
+			// 11, just before DriveNumber.
 			BufferSpan span = BufferSpan.Advance(ref Storage, 4);
 			// Returns a view into this frame's buffer, so writes through the returned Flags change
 			// this frame.
@@ -60,7 +60,7 @@ namespace Buffers
 			target.CopyFrom(flags);
 		}
 
-		public byte Priority {
+		public byte DriveNumber {
 			get {
 				byte result;
 				BufferSpan span = BufferSpan.Advance(ref Storage, 12);
@@ -73,7 +73,7 @@ namespace Buffers
 			}
 		}
 		/// <summary>
-		/// Starts right after Priority. It overlaps Trailer (16) and Tail (32), so writes here can
+		/// Starts right after DriveNumber. It overlaps Trailer (16) and Tail (32), so writes here can
 		/// change those regions.
 		/// </summary>
 		public BufferSpan PayloadView {
@@ -285,7 +285,7 @@ namespace Buffers
 			}
 		}
 
-		public byte Reserved {
+		public byte DeviceMap {
 			get {
 				byte result;
 				BufferSpan span = BufferSpan.Advance(ref Storage, 3);
@@ -529,12 +529,12 @@ namespace Buffers
 	}
 
 	/// <summary>
-	/// Eight one-byte fields at offsets 0..7. Each holds any byte value, not just 0 or 1.
+	/// Eight one-byte fields at offsets 0..7, the registers of one drive command.
 	/// </summary>
 	public class Flags
 	{
 		public BufferSpan Storage;
-		public byte Enabled {
+		public byte Features {
 			get {
 				byte result;
 				BufferSpan span = BufferSpan.Advance(ref Storage, 0);
@@ -547,7 +547,7 @@ namespace Buffers
 			}
 		}
 
-		public byte Visible {
+		public byte SectorCount {
 			get {
 				byte result;
 				BufferSpan span = BufferSpan.Advance(ref Storage, 1);
@@ -560,7 +560,7 @@ namespace Buffers
 			}
 		}
 
-		public byte Locked {
+		public byte SectorNumber {
 			get {
 				byte result;
 				BufferSpan span = BufferSpan.Advance(ref Storage, 2);
@@ -573,7 +573,7 @@ namespace Buffers
 			}
 		}
 
-		public byte Hidden {
+		public byte CylinderLow {
 			get {
 				byte result;
 				BufferSpan span = BufferSpan.Advance(ref Storage, 3);
@@ -586,7 +586,7 @@ namespace Buffers
 			}
 		}
 
-		public byte Active {
+		public byte CylinderHigh {
 			get {
 				byte result;
 				BufferSpan span = BufferSpan.Advance(ref Storage, 4);
@@ -599,7 +599,7 @@ namespace Buffers
 			}
 		}
 
-		public byte Dirty {
+		public byte DriveHead {
 			get {
 				byte result;
 				BufferSpan span = BufferSpan.Advance(ref Storage, 5);
@@ -612,7 +612,7 @@ namespace Buffers
 			}
 		}
 
-		public byte Pinned {
+		public byte Command {
 			get {
 				byte result;
 				BufferSpan span = BufferSpan.Advance(ref Storage, 6);
@@ -854,7 +854,7 @@ namespace Buffers
 			}
 		}
 
-		public ushort Fourth {
+		public ushort NumberOfHeads {
 			get {
 				ushort result;
 				ArrayCursor cursor;
@@ -888,7 +888,7 @@ namespace Buffers
 			}
 		}
 
-		public ushort Sixth {
+		public ushort BytesPerSector {
 			get {
 				ushort result;
 				ArrayCursor cursor;
@@ -905,7 +905,7 @@ namespace Buffers
 			}
 		}
 
-		public ushort Seventh {
+		public ushort SectorsPerTrack {
 			get {
 				ushort result;
 				ArrayCursor cursor;
@@ -1226,7 +1226,7 @@ namespace Buffers
 		/// <summary>
 		/// A 32-bit field spanning bytes 120..123, which is why the next field starts at 124.
 		/// </summary>
-		public uint Value120 {
+		public uint TotalSectors {
 			get {
 				uint result;
 				UInt32Cursor cursor;
@@ -1422,7 +1422,7 @@ namespace Buffers
 	public class Stamp
 	{
 		public BufferSpan Storage;
-		public ulong Ticks {
+		public ulong Value {
 			get {
 				ulong result;
 				UInt64Cursor cursor;
@@ -1526,7 +1526,7 @@ namespace Buffers
 			}
 		}
 
-		public uint Minimum {
+		public uint TracksPerCylinder {
 			get {
 				uint result;
 				UInt32Cursor cursor;
@@ -1543,7 +1543,7 @@ namespace Buffers
 			}
 		}
 
-		public uint Maximum {
+		public uint SectorsPerTrack {
 			get {
 				uint result;
 				UInt32Cursor cursor;
@@ -1560,7 +1560,7 @@ namespace Buffers
 			}
 		}
 
-		public uint Average {
+		public uint BytesPerSector {
 			get {
 				uint result;
 				UInt32Cursor cursor;

@@ -781,13 +781,12 @@ namespace Native
 			Frame command = new Frame();
 			Block output = new Block();
 			Record record = default( Record );
-			Flags enabledFlags = default( Flags ), visibleFlags = default( Flags ), lockedFlags = default( Flags ),
-				hiddenFlags = default( Flags ), activeFlags = default( Flags ), dirtyFlags = default( Flags ), pinnedFlags = default( Flags );
+			Flags registers = default( Flags );
 			uint returned = 0;
 			bool succeeded;
 			try
 			{
-				// The first control call only fills version; its Reserved bits are used below to
+				// The first control call only fills version; its DeviceMap bits are used below to
 				// pick the operation for this drive.
 				BufferSpan versionBuffer = Header.ToSpan( Header.Wrap( version ) );
 				BufferPosition empty = BufferPosition.CastFromValue( null );
@@ -809,27 +808,22 @@ namespace Native
 				return false;
 			}
 			byte drive = (byte) ( last - '0' );
-			command.Timestamp = 512u;
-			// Each flags view is fetched from command before it is set; the stores go into the
-			// command sent below.
-			command.GetFlags( ref enabledFlags );
-			enabledFlags.Enabled = 0;
-			command.GetFlags( ref visibleFlags );
-			visibleFlags.Visible = 1;
-			command.GetFlags( ref lockedFlags );
-			lockedFlags.Locked = 1;
-			command.GetFlags( ref hiddenFlags );
-			hiddenFlags.Hidden = 0;
-			command.GetFlags( ref activeFlags );
-			activeFlags.Active = 0;
-			command.GetFlags( ref dirtyFlags );
+			command.BufferSize = 512u;
+			// The registers view is fetched from command; the stores go into the command sent
+			// below.
+			command.GetFlags( ref registers );
+			registers.Features = 0;
+			registers.SectorCount = 1;
+			registers.SectorNumber = 1;
+			registers.CylinderLow = 0;
+			registers.CylinderHigh = 0;
 			// Bit 4 of this byte carries the low bit of the drive number; the other bits are the
 			// fixed value 160.
-			dirtyFlags.Dirty = (byte) ( ( drive & 1 ) << 4 | 160 );
+			registers.DriveHead = (byte) ( ( drive & 1 ) << 4 | 160 );
 			int operation;
-			// Bit 4 of Reserved, after shifting by the drive number, selects between the two
-			// operation codes; the drive number is not range-checked against Reserved.
-			if( ( ( version.Reserved >> drive ) & 16 ) != 0 )
+			// Bit 4 of DeviceMap, after shifting by the drive number, selects between the two
+			// operation codes; the drive number is not range-checked against DeviceMap.
+			if( ( ( version.DeviceMap >> drive ) & 16 ) != 0 )
 			{
 				operation = 161;
 			}
@@ -837,9 +831,8 @@ namespace Native
 			{
 				operation = 236;
 			}
-			command.GetFlags( ref pinnedFlags );
-			pinnedFlags.Pinned = (byte) operation;
-			command.Priority = drive;
+			registers.Command = (byte) operation;
+			command.DriveNumber = drive;
 			try
 			{
 				BufferSpan outputBuffer = Block.ToSpan( Block.Wrap( output ) );
@@ -858,18 +851,18 @@ namespace Native
 			// count becomes the drive's sector count.
 			output.GetRecord( ref record );
 			RecordSet identify = RecordSet.FromStorage( record.Tail );
-			geometry.SectorCount = identify.GetSegment().Value120;
-			geometry.TracksPerCylinder = identify.GetSegment().Fourth;
-			geometry.SectorsPerTrack = identify.GetSegment().Seventh;
+			geometry.SectorCount = identify.GetSegment().TotalSectors;
+			geometry.TracksPerCylinder = identify.GetSegment().NumberOfHeads;
+			geometry.SectorsPerTrack = identify.GetSegment().SectorsPerTrack;
 			// A zero sector size from the device is replaced by 512 so that the size math in
 			// ScanDiskDrives never multiplies by zero.
-			if( identify.GetSegment().Sixth == 0 )
+			if( identify.GetSegment().BytesPerSector == 0 )
 			{
 				geometry.BytesPerSector = 512u;
 			}
 			else
 			{
-				geometry.BytesPerSector = identify.GetSegment().Sixth;
+				geometry.BytesPerSector = identify.GetSegment().BytesPerSector;
 			}
 			return true;
 		}
@@ -892,15 +885,15 @@ namespace Native
 			// leave the 268435455 value behind.
 			if( geometry.SectorCount != 268435455u )
 			{
-				geometry.TracksPerCylinder = diskGeometry.GetSlot().Minimum;
-				geometry.SectorsPerTrack = diskGeometry.GetSlot().Maximum;
+				geometry.TracksPerCylinder = diskGeometry.GetSlot().TracksPerCylinder;
+				geometry.SectorsPerTrack = diskGeometry.GetSlot().SectorsPerTrack;
 			}
 			info.GetStamp( ref length );
 			// Sector count is the reported length divided by the sector size. For example,
 			// 1,000,204,886,016 bytes over 512 gives 1,953,525,168 sectors. A zero sector size
 			// would throw here.
-			geometry.SectorCount = (uint) ( length.Ticks / diskGeometry.GetSlot().Average );
-			geometry.BytesPerSector = diskGeometry.GetSlot().Average;
+			geometry.SectorCount = (uint) ( length.Value / diskGeometry.GetSlot().BytesPerSector );
+			geometry.BytesPerSector = diskGeometry.GetSlot().BytesPerSector;
 			return true;
 		}
 
@@ -920,12 +913,12 @@ namespace Native
 			}
 			// Sectors per cylinder is the product of the two geometry fields. For example, 255
 			// times 63 is 16,065.
-			long sectorsPerCylinder = diskGeometry.Minimum * diskGeometry.Maximum;
+			long sectorsPerCylinder = diskGeometry.TracksPerCylinder * diskGeometry.SectorsPerTrack;
 			diskGeometry.GetStamp( ref cylinders );
 			// The last sector the reported cylinder count covers is read first; if even that
 			// fails, the probe gives up.
-			long lastSector = sectorsPerCylinder * (long) cylinders.Ticks - 1L;
-			if( !TryReadSectors( handle, lastSector * diskGeometry.Average, 512u, sector ) )
+			long lastSector = sectorsPerCylinder * (long) cylinders.Value - 1L;
+			if( !TryReadSectors( handle, lastSector * diskGeometry.BytesPerSector, 512u, sector ) )
 			{
 				return false;
 			}
@@ -934,12 +927,12 @@ namespace Native
 			// fails.
 			for( long index = lastSector + 1L; index < lastSector + sectorsPerCylinder * 2L; index++ )
 			{
-				if( !TryReadSectors( handle, index * diskGeometry.Average, 512u, sector ) )
+				if( !TryReadSectors( handle, index * diskGeometry.BytesPerSector, 512u, sector ) )
 				{
 					geometry.SectorCount = (uint) index;
-					geometry.TracksPerCylinder = diskGeometry.Minimum;
-					geometry.SectorsPerTrack = diskGeometry.Maximum;
-					geometry.BytesPerSector = diskGeometry.Average;
+					geometry.TracksPerCylinder = diskGeometry.TracksPerCylinder;
+					geometry.SectorsPerTrack = diskGeometry.SectorsPerTrack;
+					geometry.BytesPerSector = diskGeometry.BytesPerSector;
 					return true;
 				}
 			}
