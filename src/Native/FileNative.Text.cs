@@ -15,7 +15,7 @@ namespace Native
 			static public readonly Encoding[] Encodings = Array.ConvertAll( new int[] { 932, 51932, 65001, 1200, 1201, 12000, 12001 },
 				number => Encoding.GetEncoding( number, new EncoderExceptionFallback(), new DecoderExceptionFallback() ) );
 			static public readonly CharValidator[] CharValidators = { ValidateShiftJisChar, ValidateEucJpChar, ValidateUtf8Char, ValidateUtf16LeChar, ValidateUtf16BeChar, ValidateUtf32LeChar, ValidateUtf32BeChar };
-			static public readonly CharLengthFunction[] CharLengthFunctions = { GetSjisCharLength, GetEucJpCharLength, GetUtf8CharLength, GetCodePointLength, GetShiftJisLength, GetUtf32LeCharLength, GetUtf32BeCharLength };
+			static public readonly CharLengthFunction[] CharLengthFunctions = { GetSjisCharLength, GetEucJpCharLength, GetUtf8CharLength, GetUtf16LeCharLength, GetUtf16BeCharLength, GetUtf32LeCharLength, GetUtf32BeCharLength };
 			static public readonly CharComparer[] CharComparers = { CompareShiftJisChars, CompareEucJpChars, CompareCodePoints, CompareUtf16LeChars, CompareUtf16BeChars, CompareUtf32LeChars, CompareUtf32BeChars };
 			static public readonly DigitParser[] DigitParsers = { ParseShiftJisDigit, ParseEucJpDigit, ParseAsciiDigit, ParseUtf16LeDigit, ParseUtf16BeDigit, ParseUtf32LeDigit, ParseUtf32BeDigit };
 			static public readonly LetterTest[] LetterTests = { IsShiftJisLetter, IsEucJpLetter, IsAsciiLetter, IsUtf16LeLetter, IsUtf16BeLetter, IsUtf32LeLetter, IsUtf32BeLetter };
@@ -258,7 +258,7 @@ namespace Native
 		{
 			EncodedText file = default( EncodedText );
 			SplitPathCore( ref path, ref directory, ref file, separator, codePage );
-			uint dot = FindLastIndexWithCodePage( ref file, GetExtraChar( codePage ), codePage );
+			uint dot = FindLastIndexWithCodePage( ref file, GetDotChar( codePage ), codePage );
 			if( dot == uint.MaxValue )
 			{
 				dot = file.ByteLength;
@@ -274,7 +274,7 @@ namespace Native
 		static public byte NormalizePathTail( ref EncodedText path, ref TextBuffer writer, byte relative, uint codePage, uint platform )
 		{
 			ref EncodedText separator = ref GetPathSeparatorForPlatform( codePage, platform );
-			ref EncodedText current = ref GetTextTableA( codePage );
+			ref EncodedText current = ref GetDotText( codePage );
 			ref EncodedText parent = ref GetParentText( codePage );
 			BufferPosition stop = BufferPosition.CastFromValue( null );
 			EncodedText rest = path;

@@ -261,7 +261,7 @@ namespace Native
 			return value;
 		}
 
-		static public uint GetUnixTimeSeconds()
+		static public uint GetSecondsSince2000()
 		{
 			DateTime origin = new DateTime( 2000, 1, 1 );
 			return (uint) ( DateTime.UtcNow - origin ).TotalSeconds;
@@ -758,11 +758,11 @@ namespace Native
 			{
 				found = true;
 			}
-			else if( TryReadDiskExtentInfo( handle, deviceId, ref geometry ) )
+			else if( TryReadDriveGeometryEx( handle, deviceId, ref geometry ) )
 			{
 				found = true;
 			}
-			else if( TryReadMbrGeometry( handle, deviceId, ref geometry ) )
+			else if( TryProbeDriveGeometry( handle, deviceId, ref geometry ) )
 			{
 				found = true;
 			}
@@ -867,7 +867,7 @@ namespace Native
 			return true;
 		}
 
-		static public bool TryReadDiskExtentInfo( IntPtr handle, string deviceId, ref Geometry geometry )
+		static public bool TryReadDriveGeometryEx( IntPtr handle, string deviceId, ref Geometry geometry )
 		{
 			Envelope info = new Envelope();
 			Stamp length = default( Stamp );
@@ -897,7 +897,7 @@ namespace Native
 			return true;
 		}
 
-		static public bool TryReadMbrGeometry( IntPtr handle, string deviceId, ref Geometry geometry )
+		static public bool TryProbeDriveGeometry( IntPtr handle, string deviceId, ref Geometry geometry )
 		{
 			Stamp cylinders = default( Stamp );
 			uint returned = 0;
@@ -1126,7 +1126,7 @@ namespace Native
 			}
 		}
 
-		static public ulong GetBitPosition( ref BlockWalker64 walker )
+		static public ulong GetBytePosition( ref BlockWalker64 walker )
 		{
 			// This gives the byte position where the current chunk starts. For example, block 3 at
 			// offset 0 with 512-byte blocks is 1536.
@@ -1839,7 +1839,7 @@ namespace Native
 			return EncodingTables.SlashChars[ (int) codePage ];
 		}
 
-		static public BufferPosition GetExtraChar( uint codePage )
+		static public BufferPosition GetDotChar( uint codePage )
 		{
 			return EncodingTables.DotChars[ (int) codePage ];
 		}
@@ -1864,7 +1864,7 @@ namespace Native
 			return ref EncodingTables.WhitespaceChars[ (int) codePage ];
 		}
 
-		static public ref EncodedText GetTextTableA( uint codePage )
+		static public ref EncodedText GetDotText( uint codePage )
 		{
 			return ref EncodingTables.Dots[ (int) codePage ];
 		}
@@ -2475,14 +2475,13 @@ namespace Native
 			return 0;
 		}
 
-		static public uint GetCodePointLength( BufferPosition text )
+		static public uint GetUtf16LeCharLength( BufferPosition text )
 		{
-			// These two pass the little-endian and big-endian flags to the UTF-16 length test,
-			// whatever their names say.
+			// These two pass the little-endian and big-endian flags to the UTF-16 length test.
 			return GetUtf16CharLength( text, 1 );
 		}
 
-		static public uint GetShiftJisLength( BufferPosition text )
+		static public uint GetUtf16BeCharLength( BufferPosition text )
 		{
 			return GetUtf16CharLength( text, 0 );
 		}
@@ -5141,9 +5140,9 @@ namespace Native
 			return GetNullTerminator( codePage );
 		}
 
-		static public ref EncodedText GetTextTableAByIndex( uint index )
+		static public ref EncodedText GetDotTextByIndex( uint index )
 		{
-			return ref GetTextTableA( index );
+			return ref GetDotText( index );
 		}
 
 		static public ref EncodedText GetTextTableBByIndex( uint index )
