@@ -235,45 +235,45 @@ internal partial class GeometryDialog : ValidatedForm
   /// </summary>
   private void BuildGeometryPanel()
   {
-    System.Windows.Forms.Label label;
-    System.Windows.Forms.Label label2;
-    System.Windows.Forms.Label label3;
-    System.Windows.Forms.Label label4;
-    System.Windows.Forms.Label label5;
-    System.Windows.Forms.Label label6;
-    System.Windows.Forms.Label label7;
-    System.Windows.Forms.Label label8;
+    System.Windows.Forms.Label offsetLabel;
+    System.Windows.Forms.Label sectorNumLabel;
+    System.Windows.Forms.Label offsetExplanationLabel;
+    System.Windows.Forms.Label headNumLabel;
+    System.Windows.Forms.Label sectorLabel;
+    System.Windows.Forms.Label titleLabel;
+    System.Windows.Forms.Label explanationLabel;
+    System.Windows.Forms.Label bytesPerSectorLabel;
     System.Windows.Forms.Panel panel;
     System.Drawing.Point location;
     System.Drawing.Size size;
-    uint count;
-    int num;
+    uint sectorSize;
+    int shift;
     int selected;
     string item;
-    label6 = ControlFactory.CreateLabel(1, 1, 27, 2, "OddGpGeometryTitleLabel", 0);
-    label7 = ControlFactory.CreateLabel(1, 3, 37, 4, "OddGpGeometryExplanationLabel", 1);
-    label = ControlFactory.CreateLabel(1, 8, 7, 2, "OddGpOffsetLabel", 2);
+    titleLabel = ControlFactory.CreateLabel(1, 1, 27, 2, "OddGpGeometryTitleLabel", 0);
+    explanationLabel = ControlFactory.CreateLabel(1, 3, 37, 4, "OddGpGeometryExplanationLabel", 1);
+    offsetLabel = ControlFactory.CreateLabel(1, 8, 7, 2, "OddGpOffsetLabel", 2);
     this.offsetTextBox = ControlFactory.CreateDigitsTextBox(8, 8, 8, 2, 3);
-    label3 = ControlFactory.CreateLabel(17, 8, 15, 2, "OddGpOffsetExplanationLabel", 4);
-    label2 = ControlFactory.CreateLabel(1, 11, 7, 2, "OddGpSectorNumLabel", 5);
+    offsetExplanationLabel = ControlFactory.CreateLabel(17, 8, 15, 2, "OddGpOffsetExplanationLabel", 4);
+    sectorNumLabel = ControlFactory.CreateLabel(1, 11, 7, 2, "OddGpSectorNumLabel", 5);
     this.sectorNumTextBox = ControlFactory.CreateDigitsTextBox(8, 11, 8, 2, 6);
-    label4 = ControlFactory.CreateLabel(20, 11, 7, 2, "OddGpHeadNumLabel", 7);
+    headNumLabel = ControlFactory.CreateLabel(20, 11, 7, 2, "OddGpHeadNumLabel", 7);
     this.headNumTextBox = ControlFactory.CreateDigitsTextBox(27, 11, 8, 2, 8);
-    label5 = ControlFactory.CreateLabel(1, 14, 7, 2, "OddGpSectorLabel", 9);
+    sectorLabel = ControlFactory.CreateLabel(1, 14, 7, 2, "OddGpSectorLabel", 9);
     this.sectorTextBox = ControlFactory.CreateDigitsTextBox(8, 14, 8, 2, 10);
-    label8 = ControlFactory.CreateLabel(20, 14, 7, 2, "OddGpBytesPerSectorLabel", 11);
+    bytesPerSectorLabel = ControlFactory.CreateLabel(20, 14, 7, 2, "OddGpBytesPerSectorLabel", 11);
     this.bytesPerSectorComboBox = ControlFactory.CreateComboBox(27, 14, 8, 2, 12);
     selected = 2;
     // Lists the powers of two from 2^7 to 2^15, so item i stands for 128 << i; 512 is 2^9 and
     // lands at index 2, matching the default.
-    for (num = 7; num < 16; num++)
+    for (shift = 7; shift < 16; shift++)
     {
-      count = 1U << num;
-      item = string.Format("{0}", count);
+      sectorSize = 1U << shift;
+      item = string.Format("{0}", sectorSize);
       this.bytesPerSectorComboBox.Items.Add(item);
-      if (count == 512)
+      if (sectorSize == 512)
       {
-        selected = num - 7;
+        selected = shift - 7;
       }
     }
     this.bytesPerSectorComboBox.SelectedIndex = selected;
@@ -284,18 +284,18 @@ internal partial class GeometryDialog : ValidatedForm
     panel.Location = location;
     size = new System.Drawing.Size(ValidatedForm.ScaleX(40), ValidatedForm.ScaleY(25));
     panel.Size = size;
-    panel.Controls.Add(label6);
-    panel.Controls.Add(label7);
-    panel.Controls.Add(label);
+    panel.Controls.Add(titleLabel);
+    panel.Controls.Add(explanationLabel);
+    panel.Controls.Add(offsetLabel);
     panel.Controls.Add(this.offsetTextBox);
-    panel.Controls.Add(label3);
-    panel.Controls.Add(label2);
+    panel.Controls.Add(offsetExplanationLabel);
+    panel.Controls.Add(sectorNumLabel);
     panel.Controls.Add(this.sectorNumTextBox);
-    panel.Controls.Add(label4);
+    panel.Controls.Add(headNumLabel);
     panel.Controls.Add(this.headNumTextBox);
-    panel.Controls.Add(label5);
+    panel.Controls.Add(sectorLabel);
     panel.Controls.Add(this.sectorTextBox);
-    panel.Controls.Add(label8);
+    panel.Controls.Add(bytesPerSectorLabel);
     panel.Controls.Add(this.bytesPerSectorComboBox);
     panel.Controls.Add(this.messageLabel);
     panel.Controls.Add(this.nameLabel);
