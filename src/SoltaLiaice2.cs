@@ -89,7 +89,7 @@ public struct ItemSegment {
 
 public class DeviceTypeProvider {
 
-  public static string GetTypeName() { string name; { name="Buffers.SoltaLiaice2"; }; return(name); }
+  public static string GetTypeName() { return "Buffers.SoltaLiaice2"; }
 
 }
 
@@ -200,20 +200,20 @@ internal class OpenRequest {
 
 public class SoltaLiaice2 {
 
-  public static string GetDisplayName() { string name; { name="Real device 2"; }; return(name); }
-  public static uint GetBaseOffset() { uint offset; { offset=0; }; return(offset); }
-  public static uint GetMaxTransfer() { uint size; { size=1280; }; return(size); }
-  public static object CreateHandle() { object handle; { handle=(Native.FileNative.CreateContext()); }; return(handle); }
-  public static void ReleaseHandle(object handle) { { Native.FileNative.ReleaseObject(handle); }; }
+  public static string GetDisplayName() { return "Real device 2"; }
+  public static uint GetBaseOffset() { return 0; }
+  public static uint GetMaxTransfer() { return 1280; }
+  public static object CreateHandle() { return Native.FileNative.CreateContext(); }
+  public static void ReleaseHandle(object handle) { Native.FileNative.ReleaseObject(handle); }
   /// <summary>
   /// Clears the native handle and all geometry fields without closing anything; CloseHandle closes
   /// the handle first and then calls this.
   /// </summary>
-  public static void ResetHandle(object handle) { { DiskState state = (DiskState)handle; state.NativeHandle=System.IntPtr.Zero; state.Length=0; state.CurrentLayout.SectorCount=0; state.CurrentLayout.TracksPerCylinder=0; state.CurrentLayout.SectorsPerTrack=0; state.CurrentLayout.BytesPerSector=0; }; }
+  public static void ResetHandle(object handle) { DiskState state = (DiskState)handle; state.NativeHandle=System.IntPtr.Zero; state.Length=0; state.CurrentLayout.SectorCount=0; state.CurrentLayout.TracksPerCylinder=0; state.CurrentLayout.SectorsPerTrack=0; state.CurrentLayout.BytesPerSector=0; }
   /// <summary>
   /// The close runs only for a non-zero handle, so calling this twice closes the handle once.
   /// </summary>
-  public static void CloseHandle(object handle) { { DiskState state = (DiskState)handle; if(state.NativeHandle!=System.IntPtr.Zero) Native.FileNative.CloseFileHandle(state.NativeHandle); ResetHandle(handle); }; }
+  public static void CloseHandle(object handle) { DiskState state = (DiskState)handle; if(state.NativeHandle!=System.IntPtr.Zero) Native.FileNative.CloseFileHandle(state.NativeHandle); ResetHandle(handle); }
 
   /// <summary>
   /// callbacks must be an object[] of at least five elements: handler and target for the read path,
@@ -222,20 +222,18 @@ public class SoltaLiaice2 {
   public static Link ToCallbackSet(object callbacks) {
     Link link;
     object[] values = (object[])callbacks;
-    link = (new Link());
+    link = new Link();
     Handler handler;
-    { CallbackBinding binding = (new CallbackBinding()); binding.Handler = (System.Delegate)values[0]; binding.Target = values[1]; link.Source = (new ReadCallback(Native.FileNative.InvokeUlongCallback)); link.Payload = binding; };
-    { handler = (new Handler()); handler.Function = (System.Delegate)values[2]; handler.Target = values[3]; link.Target = (new Target(Native.FileNative.InvokeCompareDelegate)); link.Meta = handler; };
+    CallbackBinding binding = new CallbackBinding(); binding.Handler = (System.Delegate)values[0]; binding.Target = values[1]; link.Source = new ReadCallback(Native.FileNative.InvokeUlongCallback); link.Payload = binding;
+    handler = new Handler(); handler.Function = (System.Delegate)values[2]; handler.Target = values[3]; link.Target = new Target(Native.FileNative.InvokeCompareDelegate); link.Meta = handler;
     link.Extra = values[4];
     return(link);
   }
 
   public static int CheckStatus(object query) {
     QueryState state = (QueryState)query;
-    int result;
     // Maps a native status of 0 to 1 and anything else to 0.
-    result = (Native.FileNative.ShowSettingsDialog(state.Context, state.Key, state.Flag, state.Value)==0) ? 1 : 0;
-    return(result);
+    return (Native.FileNative.ShowSettingsDialog(state.Context, state.Key, state.Flag, state.Value)==0) ? 1 : 0;
   }
 
   /// <summary>
@@ -243,7 +241,7 @@ public class SoltaLiaice2 {
   /// track and sector size, in that order.
   /// </summary>
   public static void ReadGeometry(object handle, uint[] values) {
-  { DiskState state = (DiskState)handle; values[0]=state.CurrentLayout.SectorCount; values[1]=state.CurrentLayout.TracksPerCylinder; values[2]=state.CurrentLayout.SectorsPerTrack; values[3]=state.CurrentLayout.BytesPerSector; }; }
+    DiskState state = (DiskState)handle; values[0]=state.CurrentLayout.SectorCount; values[1]=state.CurrentLayout.TracksPerCylinder; values[2]=state.CurrentLayout.SectorsPerTrack; values[3]=state.CurrentLayout.BytesPerSector; }
 
   /// <summary>
   /// Reads length bytes starting at byte offset into destination, going through whole sectors only.
@@ -256,12 +254,12 @@ public class SoltaLiaice2 {
     // The product is formed in ulong because SectorCount * SectorSize can pass uint: 8,388,608
     // sectors of 512 bytes is 4 GiB. A request ending exactly at the last byte is allowed; one
     // byte more is refused.
-    if (offset + (long)(ulong)length > (long)((ulong)state.CurrentLayout.SectorCount * (ulong)state.CurrentLayout.BytesPerSector)) {
+    if (offset + length > (long)((ulong)state.CurrentLayout.SectorCount * (ulong)state.CurrentLayout.BytesPerSector)) {
       return -202;
     }
     // Rounds offset down to its sector start. With 512-byte sectors, offset 1300 gives
     // alignedStart 1024 and skip 276.
-    long alignedStart = offset / (long)(ulong)sectorSize * sectorSize;
+    long alignedStart = offset / sectorSize * sectorSize;
     if (offset != alignedStart) {
       uint skip = (uint)(offset - alignedStart);
       // The whole sector is read because the device is only read in sector units. state.Length is
@@ -311,12 +309,9 @@ public class SoltaLiaice2 {
 
   public static int ReadBlocks(object handle, long offset, uint length, object[] args) {
     BufferSpan destination;
-    destination = default(BufferSpan);
-    int result;
     DiskState state = (DiskState)handle;
     destination = Native.FileNative.SpanFromObjects(args);
-    result = ReadAligned(state, offset, length, destination);
-    return(result);
+    return ReadAligned(state, offset, length, destination);
   }
 
   /// <summary>
@@ -329,10 +324,10 @@ public class SoltaLiaice2 {
     DiskState state = (DiskState)handle;
     uint sectorSize = state.CurrentLayout.BytesPerSector;
     BufferPosition source = Native.FileNative.PositionFromObjects(args);
-    if (offset + (long)(ulong)length > (long)((ulong)state.CurrentLayout.SectorCount * (ulong)state.CurrentLayout.BytesPerSector)) {
+    if (offset + length > (long)((ulong)state.CurrentLayout.SectorCount * (ulong)state.CurrentLayout.BytesPerSector)) {
       return -203;
     }
-    long alignedStart = offset / (long)(ulong)sectorSize * sectorSize;
+    long alignedStart = offset / sectorSize * sectorSize;
     if (offset != alignedStart) {
       uint skip = (uint)(offset - alignedStart);
       if (!Native.FileNative.TryReadSectors(state.NativeHandle, state.Length + alignedStart, sectorSize, state.PrimaryBuffer)) {
@@ -394,12 +389,12 @@ public class SoltaLiaice2 {
     if (first + count > state.CurrentLayout.SectorCount) {
       return -207;
     }
-    BufferSpan bitmap = BufferSpan.CastFromValue((System.ValueType) null);
+    BufferSpan bitmap = BufferSpan.CastFromValue(null);
     try {
       if (binding != null) {
         // One bit per sector, rounded up: 13 sectors need 2 bytes.
         bitmap = Native.FileNative.AllocateBuffer(Native.FileNative.CeilDivideUInt(count, 8u));
-        if (BufferSpan.AreEqual((System.ValueType)bitmap, (System.ValueType) null)) {
+        if (BufferSpan.AreEqual(bitmap, null)) {
           return -205;
         }
         int status = Native.FileNative.InvokeRead(binding, first, count, bitmap);
@@ -449,7 +444,7 @@ public class SoltaLiaice2 {
     } finally {
       // Runs on every return path, including the early error returns, so the bitmap is released
       // exactly once when it was allocated.
-      if (BufferSpan.AreNotEqual((System.ValueType)bitmap, (System.ValueType) null)) Native.FileNative.ReleaseBuffer(bitmap);
+      if (BufferSpan.AreNotEqual(bitmap, null)) Native.FileNative.ReleaseBuffer(bitmap);
     }
   }
 
@@ -459,18 +454,17 @@ public class SoltaLiaice2 {
   /// </summary>
   public static int ProcessRequest(object handle, object[] delegates, uint first, uint count, byte[] flags, System.Delegate handler, object target) {
     Context context;
-    int result, status;
+    int status;
     byte flag;
     EventBinding binding, empty;
     DiskState state = (DiskState)handle;
-    { empty = (new EventBinding()); }
-    { binding = (Native.FileNative.UnpackDelegates(delegates, EventBinding.Identity(empty))); }
-    { context = (new Context()); context.Function = handler; context.Target = target; }
-    { flag = flags[0]; }
+    empty = new EventBinding();
+    binding = Native.FileNative.UnpackDelegates(delegates, EventBinding.Identity(empty));
+    context = new Context(); context.Function = handler; context.Target = target;
+    flag = flags[0];
     status = ProcessRange(state, binding, first, count, ref flag, new Callback(Native.FileNative.InvokeByteDelegate), context);
-    { flags[0] = flag; }
-    result = status;
-    return(result);
+    flags[0] = flag;
+    return status;
   }
 
   /// <summary>
@@ -488,7 +482,7 @@ public class SoltaLiaice2 {
   }
 
   public static object CreateRequest() {
-  object request; { OpenRequest created = (new OpenRequest()); request=(created == null) ? null : created; return(request); }; }
+    return new OpenRequest(); }
 
   public static void ReleaseRequest(object request) { }
 
@@ -506,7 +500,7 @@ public class SoltaLiaice2 {
       return -209;
     }
     BufferSpan buffer = Native.FileNative.AllocateBuffer(0x200000u);
-    if (BufferSpan.AreEqual((System.ValueType)buffer, (System.ValueType) null)) {
+    if (BufferSpan.AreEqual(buffer, null)) {
       // The file is closed here because the finally block below is not yet in effect.
       Native.FileNative.CloseFileHandle(file);
       return -205;
@@ -559,24 +553,23 @@ public class SoltaLiaice2 {
   /// report progress through them.
   /// </summary>
   public static int PrepareTransfer(string name, object[] sourceDelegates, object[] delegates, System.Delegate handler, object target, object request) {
-    CallbackSlot slot; int result;
+    CallbackSlot slot;
     EventBinding binding, emptyBinding;
     ExtendedEventBinding source, emptySource = new ExtendedEventBinding();
     source = Native.FileNative.UnpackCallbackTable(sourceDelegates, ExtendedEventBinding.Identity(emptySource));
     emptyBinding = new EventBinding();
-    binding = (Native.FileNative.UnpackDelegates(delegates, EventBinding.Identity(emptyBinding)));
-    slot = (new CallbackSlot());
+    binding = Native.FileNative.UnpackDelegates(delegates, EventBinding.Identity(emptyBinding));
+    slot = new CallbackSlot();
     slot.Handler = handler;
     slot.Target = target;
-    result = TransferFile(name, source, binding, new ProgressCallback(Native.FileNative.InvokeWriteDelegate), slot, request);
-    return(result);
+    return TransferFile(name, source, binding, new ProgressCallback(Native.FileNative.InvokeWriteDelegate), slot, request);
   }
 
   public static byte GetFlag(object handle, object[] delegates, uint index, uint[] values) {
-  byte flag; { flag=(byte)0; }; return(flag); }
+    return 0; }
 
   public static byte GetStatusByte(object[] delegates, uint index, uint[] values) {
-  byte status; { status=(byte)0; }; return(status); }
+    return 0; }
 
 }
 
@@ -641,9 +634,9 @@ public struct ViewSegment {
     // empty buffer.
     if (left.view==null && right.view==null) result = true;
     else {
-    if (left.view==null) { BufferSpan other = (ToBuffer(right)); BufferSpan empty=BufferSpan.CastFromValue((System.ValueType) null); result = BufferSpan.AreEqual(ref empty, ref other); }
-    else if (right.view==null) { BufferSpan empty= BufferSpan.CastFromValue((System.ValueType) null); BufferSpan own = (ToBuffer(left)); result=BufferSpan.AreEqual(ref own, ref empty); }
-    else { BufferSpan other = (ToBuffer(right)); BufferSpan own = (ToBuffer(left)); result=BufferSpan.AreEqual(ref own, ref other); }
+    if (left.view==null) { BufferSpan other = ToBuffer(right); BufferSpan empty=BufferSpan.CastFromValue(null); result = BufferSpan.AreEqual(ref empty, ref other); }
+    else if (right.view==null) { BufferSpan empty= BufferSpan.CastFromValue(null); BufferSpan own = ToBuffer(left); result=BufferSpan.AreEqual(ref own, ref empty); }
+    else { BufferSpan other = ToBuffer(right); BufferSpan own = ToBuffer(left); result=BufferSpan.AreEqual(ref own, ref other); }
     }
     return(result);
   }
@@ -940,9 +933,9 @@ public struct BlockSegment2 {
     bool result;
     if (left.blocks==null && right.blocks==null) result = true;
     else {
-    if (left.blocks==null) { BufferSpan other = (ToBuffer(right)); BufferSpan empty=BufferSpan.CastFromValue((System.ValueType) null); result = BufferSpan.AreEqual(ref empty, ref other); }
-    else if (right.blocks==null) { BufferSpan empty= BufferSpan.CastFromValue((System.ValueType) null); BufferSpan own = (ToBuffer(left)); result=BufferSpan.AreEqual(ref own, ref empty); }
-    else { BufferSpan other = (ToBuffer(right)); BufferSpan own = (ToBuffer(left)); result=BufferSpan.AreEqual(ref own, ref other); }
+    if (left.blocks==null) { BufferSpan other = ToBuffer(right); BufferSpan empty=BufferSpan.CastFromValue(null); result = BufferSpan.AreEqual(ref empty, ref other); }
+    else if (right.blocks==null) { BufferSpan empty= BufferSpan.CastFromValue(null); BufferSpan own = ToBuffer(left); result=BufferSpan.AreEqual(ref own, ref empty); }
+    else { BufferSpan other = ToBuffer(right); BufferSpan own = ToBuffer(left); result=BufferSpan.AreEqual(ref own, ref other); }
     }
     return(result);
   }
