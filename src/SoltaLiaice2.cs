@@ -29,9 +29,9 @@ public struct ItemSegment {
   [System.Runtime.CompilerServices.SpecialName]
   public static ItemSegment FromObject(System.ValueType value)
   {
-    ItemSegment result, segment;
-    { if(value == null) segment = new ItemSegment(); else segment = new ItemSegment(((ItemSegment)value).Items, ((ItemSegment)value).Offset); result = segment; };
-    return(result);
+    ItemSegment segment;
+    if(value == null) segment = new ItemSegment(); else segment = new ItemSegment(((ItemSegment)value).Items, ((ItemSegment)value).Offset);
+    return segment;
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -48,9 +48,7 @@ public struct ItemSegment {
   [return: MarshalAs(UnmanagedType.U1)]
   public static bool IsEqual(ref ItemSegment left, ref ItemSegment right)
   {
-    bool result;
-    { result = ((left.Items==right.Items) && (left.Offset==right.Offset)); };
-    return(result);
+    return (left.Items==right.Items) && (left.Offset==right.Offset);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -75,13 +73,11 @@ public struct ItemSegment {
   {
     get
     {
-      EventBinding item;
-      { item = (this.Items[this.Offset+index]); };
-      return(item);
+      return this.Items[this.Offset+index];
     }
     set
     {
-      { (this.Items[this.Offset+index]).Combine(value); };
+      this.Items[this.Offset+index].Combine(value);
     }
   }
 
@@ -115,9 +111,9 @@ public struct HandleSegment {
   [System.Runtime.CompilerServices.SpecialName]
   public static HandleSegment FromObject(System.ValueType value)
   {
-    HandleSegment result, segment;
-    { if(value == null) segment = new HandleSegment(); else segment = new HandleSegment(((HandleSegment)value).Items, ((HandleSegment)value).Offset); result = segment; };
-    return(result);
+    HandleSegment segment;
+    if(value == null) segment = new HandleSegment(); else segment = new HandleSegment(((HandleSegment)value).Items, ((HandleSegment)value).Offset);
+    return segment;
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -134,9 +130,7 @@ public struct HandleSegment {
   [return: MarshalAs(UnmanagedType.U1)]
   public static bool IsEqual(ref HandleSegment left, ref HandleSegment right)
   {
-    bool result;
-    { result = ((left.Items==right.Items) && (left.Offset==right.Offset)); };
-    return(result);
+    return (left.Items==right.Items) && (left.Offset==right.Offset);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -160,22 +154,18 @@ public struct HandleSegment {
   [System.Runtime.CompilerServices.SpecialName]
   public static HandleSegment Advance(ref HandleSegment segment, int count)
   {
-    HandleSegment result;
-    { HandleSegment moved = (new HandleSegment(segment.Items, segment.Offset+count)); result = moved; };
-    return(result);
+    return new HandleSegment(segment.Items, segment.Offset+count);
   }
 
   public DiskState this[int index]
   {
     get
     {
-      DiskState item;
-      { item = (this.Items[this.Offset+index]); };
-      return(item);
+      return this.Items[this.Offset+index];
     }
     set
     {
-      { (this.Items[this.Offset+index]).LinkTo(value); };
+      this.Items[this.Offset+index].LinkTo(value);
     }
   }
 
@@ -662,13 +652,11 @@ public struct ViewSegment {
   {
     get
     {
-      Header result;
-      { Header item = (new Header(BufferSpan.Advance(ref this.view.Storage, (int)(Header.Size())*index))); result = item; };
-      return(result);
+      return new Header(BufferSpan.Advance(ref this.view.Storage, (int)Header.Size()*index));
     }
     set
     {
-      { BufferSpan target = BufferSpan.Advance(ref this.view.Storage, (int)(Header.Size())*index); BufferPosition source = (BufferSpan.ToPosition(ref value.Storage)); BufferSpan.Copy(ref source, ref target, (int)Header.Size()); };
+      BufferSpan target = BufferSpan.Advance(ref this.view.Storage, (int)Header.Size()*index); BufferPosition source = BufferSpan.ToPosition(ref value.Storage); BufferSpan.Copy(ref source, ref target, (int)Header.Size());
     }
   }
 
@@ -680,7 +668,7 @@ public struct ViewHolder {
 
   public ViewHolder(BufferPosition position)
   {
-    { BufferSpan buffer= BufferSpan.FromPosition(ref position); View = (new Header(buffer)); };
+    BufferSpan buffer = BufferSpan.FromPosition(ref position); View = new Header(buffer);
   }
 
   public ViewHolder(BufferSpan buffer)
@@ -771,9 +759,7 @@ public struct ViewHolder {
   {
     get
     {
-      Header result;
-      { Header item = (new Header(BufferSpan.Advance(ref this.View.Storage, (int)(Header.Size())*index))); result = item; };
-      return(result);
+      return new Header(BufferSpan.Advance(ref this.View.Storage, (int)Header.Size()*index));
     }
   }
 
@@ -785,7 +771,7 @@ public partial struct EntrySegment {
 
   public EntrySegment(BufferPosition position)
   {
-    { BufferSpan buffer= BufferSpan.FromPosition(ref position); Entries = (new Segment(buffer)); };
+    BufferSpan buffer = BufferSpan.FromPosition(ref position); Entries = new Segment(buffer);
   }
 
   public EntrySegment(BufferSpan buffer)
@@ -866,9 +852,7 @@ public partial struct EntrySegment {
   {
     get
     {
-      Segment result;
-      { Segment item = (new Segment(BufferSpan.Advance(ref this.Entries.Storage, (int)(Segment.Size())*index))); result = item; };
-      return(result);
+      return new Segment(BufferSpan.Advance(ref this.Entries.Storage, (int)Segment.Size()*index));
     }
   }
 
@@ -961,13 +945,11 @@ public struct BlockSegment2 {
   {
     get
     {
-      DataCursor result;
-      { DataCursor item = (new DataCursor(BufferSpan.Advance(ref this.blocks.Handle, (int)(DataCursor.ByteSize())*index))); result = item; };
-      return(result);
+      return new DataCursor(BufferSpan.Advance(ref this.blocks.Handle, (int)DataCursor.ByteSize()*index));
     }
     set
     {
-      { BufferSpan target = BufferSpan.Advance(ref this.blocks.Handle, (int)(DataCursor.ByteSize())*index); BufferPosition source = (BufferSpan.ToPosition(ref value.Handle)); BufferSpan.Copy(ref source, ref target, (int)DataCursor.ByteSize()); };
+      BufferSpan target = BufferSpan.Advance(ref this.blocks.Handle, (int)DataCursor.ByteSize()*index); BufferPosition source = BufferSpan.ToPosition(ref value.Handle); BufferSpan.Copy(ref source, ref target, (int)DataCursor.ByteSize());
     }
   }
 
@@ -979,7 +961,7 @@ public struct BlockHolder {
 
   public BlockHolder(BufferPosition position)
   {
-    { BufferSpan buffer= BufferSpan.FromPosition(ref position); Blocks = (new DataCursor(buffer)); };
+    BufferSpan buffer = BufferSpan.FromPosition(ref position); Blocks = new DataCursor(buffer);
   }
 
   public BlockHolder(BufferSpan buffer)
@@ -1070,9 +1052,7 @@ public struct BlockHolder {
   {
     get
     {
-      DataCursor result;
-      { DataCursor item = (new DataCursor(BufferSpan.Advance(ref this.Blocks.Handle, (int)(DataCursor.ByteSize())*index))); result = item; };
-      return(result);
+      return new DataCursor(BufferSpan.Advance(ref this.Blocks.Handle, (int)DataCursor.ByteSize()*index));
     }
   }
 

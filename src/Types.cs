@@ -218,8 +218,7 @@ namespace Buffers
         /// </summary>
         public static uint Size()
         {
-            uint result = 40u;
-            return result;
+            return 40u;
         }
     }
 
