@@ -19,9 +19,9 @@ namespace Buffers
     {
         public StringBuilder Builder;
 
-        public StringBuilderMemory(StringBuilder i)
+        public StringBuilderMemory(StringBuilder builder)
         {
-            Builder = i;
+            Builder = builder;
         }
 
         /// <summary>
@@ -54,16 +54,16 @@ namespace Buffers
             {
                 // The partner byte at i + 1 is read before the char is overwritten, so its old
                 // value is kept.
-                lo = ReadByte(i + 1);
-                hi = b;
+                hi = ReadByte(i + 1);
+                lo = b;
             }
             else
             {
-                lo = b;
-                hi = ReadByte(i - 1);
+                hi = b;
+                lo = ReadByte(i - 1);
             }
-            // MakeUInt16(hi, lo) puts back the pair in the same order that LowByte16 and HighByte16 take it apart.
-            Builder[i / 2] = (char)Native.FileNative.MakeUInt16(hi, lo);
+            // MakeUInt16(lo, hi) puts back the pair in the same order that LowByte16 and HighByte16 take it apart.
+            Builder[i / 2] = (char)Native.FileNative.MakeUInt16(lo, hi);
         }
 
         /// <summary>
@@ -98,10 +98,10 @@ namespace Buffers
             }
             else
             {
-                byte lo = Native.FileNative.HighByte16(w);
-                byte hi = Native.FileNative.LowByte16(w);
-                WriteByte(i, hi);
-                WriteByte(i + 1, lo);
+                byte hi = Native.FileNative.HighByte16(w);
+                byte lo = Native.FileNative.LowByte16(w);
+                WriteByte(i, lo);
+                WriteByte(i + 1, hi);
             }
         }
 
@@ -196,9 +196,9 @@ namespace Buffers
     {
         public string Text;
 
-        public StringMemory(string i)
+        public StringMemory(string text)
         {
-            Text = i;
+            Text = text;
         }
 
         /// <summary>
@@ -220,7 +220,7 @@ namespace Buffers
         }
 
         /// <summary>
-        /// An odd offset straddles two chars and is joined with hr in the same byte order as the
+        /// An odd offset straddles two chars and is joined with MakeUInt16 in the same byte order as the
         /// writable views.
         /// </summary>
         public override UInt16 ReadUInt16(Int32 i)
@@ -298,16 +298,16 @@ namespace Buffers
         /// Returns true only when the text parses as a UInt32 and lies within [dwL, dwH], both ends
         /// included. On failure the box gets focus with all its text selected.
         /// </summary>
-        protected static bool TryReadUIntInRange(System.Windows.Forms.TextBox i, ref DWORD j, DWORD dwL, DWORD dwH)
+        protected static bool TryReadUIntInRange(System.Windows.Forms.TextBox textBox, ref DWORD value, DWORD dwL, DWORD dwH)
         {
             bool Result = true;
 
             // UInt32 に変換できるか？
             try
             {
-                // j is written only when parsing succeeds, so a failed parse leaves the caller's
+                // value is written only when parsing succeeds, so a failed parse leaves the caller's
                 // value as it was.
-                j = UInt32.Parse(i.Text);
+                value = UInt32.Parse(textBox.Text);
             }
             catch (System.Exception e)
             {
@@ -317,9 +317,9 @@ namespace Buffers
             // そして、[dwL, dwH]に収まるか？
             if (Result)
             {
-                // A value that parses but falls outside the range still overwrites j before false
+                // A value that parses but falls outside the range still overwrites value before false
                 // is returned.
-                if (j<dwL || j > dwH)
+                if (value<dwL || value > dwH)
                 {
                     Result = false;
                 }
@@ -328,8 +328,8 @@ namespace Buffers
             // もしエラーなら、ユーザに再入力を促す
             if (!Result)
             {
-                i.Focus();
-                i.SelectAll();
+                textBox.Focus();
+                textBox.SelectAll();
             }
             return Result;
         }
@@ -343,15 +343,15 @@ namespace Buffers
         /// </summary>
         public DigitsTextBox()
         {
-            bool disposing = false;
+            bool constructed = false;
             try
             {
                 this.TextChanged += new System.EventHandler(this.OnDigitsTextChanged);
-                disposing = true;
+                constructed = true;
             }
             finally
             {
-                if (!disposing)
+                if (!constructed)
                 {
                     Dispose(true);
                 }
@@ -387,12 +387,12 @@ namespace Buffers
         /// Returns null when the lookup throws. The caller also gets null when the key is not
         /// found.
         /// </summary>
-        public static string GetString(string i)
+        public static string GetString(string key)
         {
             string s;
             try
             {
-                s = resourceManager.GetString(i, resourceCulture);
+                s = resourceManager.GetString(key, resourceCulture);
             }
             catch (Exception e)
             {
@@ -404,15 +404,15 @@ namespace Buffers
         /// <summary>
         /// Returns null when the resource is missing or is not an Icon.
         /// </summary>
-        public static Icon GetIcon(string i)
+        public static Icon GetIcon(string key)
         {
-            Icon ic = resourceManager.GetObject(i, resourceCulture) as Icon;
+            Icon ic = resourceManager.GetObject(key, resourceCulture) as Icon;
             return ic;
         }
 
-        public static Bitmap GetBitmap(string i)
+        public static Bitmap GetBitmap(string key)
         {
-            Bitmap bmp = resourceManager.GetObject(i, resourceCulture) as Bitmap;
+            Bitmap bmp = resourceManager.GetObject(key, resourceCulture) as Bitmap;
             return bmp;
         }
     }
@@ -607,9 +607,9 @@ namespace Buffers
             c2=i.Handle;
         }
 
-        public DataCursor(BufferSpan i)
+        public DataCursor(BufferSpan span)
         {
-            Handle = i;
+            Handle = span;
         }
 
         public DataCursor()
@@ -753,15 +753,15 @@ namespace Buffers
             byte hi, lo;
             if (i % 2 == 0)
             {
-                lo = ReadByte(i + 1);
-                hi = b;
+                hi = ReadByte(i + 1);
+                lo = b;
             }
             else
             {
-                lo = b;
-                hi = ReadByte(i - 1);
+                hi = b;
+                lo = ReadByte(i - 1);
             }
-            values[i / 2] = Native.FileNative.MakeUInt16(hi, lo);
+            values[i / 2] = Native.FileNative.MakeUInt16(lo, hi);
         }
 
         public override UInt16 ReadUInt16(Int32 i)
@@ -788,10 +788,10 @@ namespace Buffers
             }
             else
             {
-                byte lo = Native.FileNative.HighByte16(w);
-                byte hi = Native.FileNative.LowByte16(w);
-                WriteByte(i, hi);
-                WriteByte(i + 1, lo);
+                byte hi = Native.FileNative.HighByte16(w);
+                byte lo = Native.FileNative.LowByte16(w);
+                WriteByte(i, lo);
+                WriteByte(i + 1, hi);
             }
         }
 
@@ -900,11 +900,11 @@ namespace Buffers
         public Int32 Offset;
         public Int32 Stride;
 
-        public MemoryPointer(ReadableBuffer ar, int i, int j)
+        public MemoryPointer(ReadableBuffer storage, int offset, int stride)
         {
-            Storage = ar;
-            Offset = i;
-            Stride = j;
+            Storage = storage;
+            Offset = offset;
+            Stride = stride;
         }
 
         public MemoryPointer(int arg) : this()
@@ -1087,13 +1087,13 @@ namespace Buffers
         /// <summary>
         /// A null span leaves Memory null and Offset 0 and keeps only the stride.
         /// </summary>
-        public BytePointer(ref BufferSpan i, uint stride) : this()
+        public BytePointer(ref BufferSpan span, uint stride) : this()
         {
             Stride = (int)stride;
-            if (BufferSpan.AreNotEqual(i, null))
+            if (BufferSpan.AreNotEqual(span, null))
             {
-                Memory = i.Buffer;
-                Offset = i.Offset;
+                Memory = span.Buffer;
+                Offset = span.Offset;
             }
         }
 
@@ -1363,17 +1363,17 @@ namespace Buffers
     {
         public FileDropTextBox()
         {
-            bool disposing = false;
+            bool constructed = false;
             try
             {
                 this.AllowDrop = true;
                 this.DragDrop += new System.Windows.Forms.DragEventHandler(this.OnFileDragDrop);
                 this.DragEnter += new System.Windows.Forms.DragEventHandler(this.OnFileDragEnter);
-                disposing = true;
+                constructed = true;
             }
             finally
             {
-                if (!disposing)
+                if (!constructed)
                 {
                     Dispose(true);
                 }
