@@ -406,8 +406,7 @@ namespace Buffers
         /// </summary>
         public static Icon GetIcon(string key)
         {
-            Icon ic = resourceManager.GetObject(key, resourceCulture) as Icon;
-            return ic;
+            return resourceManager.GetObject(key, resourceCulture) as Icon;
         }
 
         public static Bitmap GetBitmap(string key)
@@ -601,10 +600,9 @@ namespace Buffers
         /// <summary>
         /// Only the span is copied, so both objects point to the same bytes.
         /// </summary>
-        public DataCursor(DataCursor i)
+        public DataCursor(DataCursor source)
         {
-            ref BufferSpan c2 = ref Handle;
-            c2=i.Handle;
+            Handle = source.Handle;
         }
 
         public DataCursor(BufferSpan span)
@@ -614,9 +612,8 @@ namespace Buffers
 
         public DataCursor()
         {
-            ref BufferSpan c2 = ref Handle;
             // With no source, the record gets its own zeroed buffer of ByteSize() bytes.
-            c2 = new BufferSpan(new ByteArrayBuffer(new byte[ByteSize()]), 0);
+            Handle = new BufferSpan(new ByteArrayBuffer(new byte[ByteSize()]), 0);
         }
 
         public byte FirstByte
@@ -657,9 +654,7 @@ namespace Buffers
         {
             get
             {
-                BufferSpan c2;
-                c2 = BufferSpan.Advance(ref Handle, 2);
-                return c2;
+                return BufferSpan.Advance(ref Handle, 2);
             }
         }
 
@@ -675,10 +670,9 @@ namespace Buffers
         }
 
         [SpecialName]
-        public static DataCursor UnaryPlus(DataCursor i)
+        public static DataCursor UnaryPlus(DataCursor cursor)
         {
-            DataCursor jb = i;
-            return jb;
+            return cursor;
         }
 
         [SpecialName]
@@ -696,17 +690,15 @@ namespace Buffers
         }
 
         /// <summary>
-        /// Copies ByteSize() bytes from i's buffer into this one and returns this object, so copies
+        /// Copies ByteSize() bytes from source's buffer into this one and returns this object, so copies
         /// can be chained.
         /// </summary>
         [SpecialName]
-        public DataCursor CopyFrom(DataCursor i)
+        public DataCursor CopyFrom(DataCursor source)
         {
-            DataCursor jc;
-            BufferPosition ref10 = BufferSpan.ToPosition(ref i.Handle);
-            BufferSpan.Copy(ref ref10, ref Handle, (int)ByteSize());
-            jc=this;
-            return jc;
+            BufferPosition position = BufferSpan.ToPosition(ref source.Handle);
+            BufferSpan.Copy(ref position, ref Handle, (int)ByteSize());
+            return this;
         }
 
         /// <summary>
@@ -885,8 +877,7 @@ namespace Buffers
         /// </summary>
         public virtual System.Array AsArray()
         {
-            System.Array ary = values;
-            return ary;
+            return values;
         }
     }
 
@@ -918,21 +909,13 @@ namespace Buffers
         [SpecialName]
         public static MemoryPointer ConvertFromValue(ValueType vt)
         {
-            MemoryPointer jd;
-
             if (object.ReferenceEquals(vt, null))
             {
-                MemoryPointer jf;
-                jd = new MemoryPointer(0);
-                jf = jd;
-                return jf;
+                return new MemoryPointer(0);
             }
             else
             {
-                MemoryPointer ji;
-                jd = new MemoryPointer(((MemoryPointer)vt).Storage, ((MemoryPointer)vt).Offset, ((MemoryPointer)vt).Stride);
-                ji = jd;
-                return ji;
+                return new MemoryPointer(((MemoryPointer)vt).Storage, ((MemoryPointer)vt).Offset, ((MemoryPointer)vt).Stride);
             }
         }
 
@@ -1040,20 +1023,14 @@ namespace Buffers
         {
             get
             {
-                RawUInt32Cursor p;
-                RawUInt32Cursor apVal = new RawUInt32Cursor(Storage, Offset + Stride * 4 * (int)i);
-                p = apVal;
-                return p;
+                return new RawUInt32Cursor(Storage, Offset + Stride * 4 * i);
             }
         }
 
         [SpecialName]
-        public static MemoryPointer Advance(ref MemoryPointer bt, int i)
+        public static MemoryPointer Advance(ref MemoryPointer pointer, int i)
         {
-            MemoryPointer bt2;
-            MemoryPointer bt3 = new MemoryPointer(bt.Storage, bt.Offset + bt.Stride * 4 * (int)i, bt.Stride);
-            bt2 = bt3;
-            return bt2;
+            return new MemoryPointer(pointer.Storage, pointer.Offset + pointer.Stride * 4 * i, pointer.Stride);
         }
 
         /// <summary>
@@ -1061,20 +1038,17 @@ namespace Buffers
         /// stride of 0 throws a DivideByZeroException.
         /// </summary>
         [SpecialName]
-        public static Int32 Distance(ref MemoryPointer bt, ref MemoryPointer bt2)
+        public static Int32 Distance(ref MemoryPointer x, ref MemoryPointer y)
         {
             int i;
-            i = (int)((bt.Offset - bt2.Offset) / (bt.Stride * 4));
+            i = (x.Offset - y.Offset) / (x.Stride * 4);
             return i;
         }
 
         [SpecialName]
-        public static BufferPosition ToSpan(ref MemoryPointer i)
+        public static BufferPosition ToSpan(ref MemoryPointer pointer)
         {
-            BufferPosition f;
-            BufferPosition f2 = new BufferPosition(i.Storage, i.Offset);
-            f = f2;
-            return f;
+            return new BufferPosition(pointer.Storage, pointer.Offset);
         }
     }
 
@@ -1113,32 +1087,21 @@ namespace Buffers
         /// Storage that is not writable becomes a null Memory instead of throwing.
         /// </summary>
         [SpecialName]
-        public static BytePointer FromPointer(ref MemoryPointer bt)
+        public static BytePointer FromPointer(ref MemoryPointer pointer)
         {
-            BytePointer bu;
-            BytePointer bu2 = new BytePointer(bt.Storage as WritableBuffer, bt.Offset, bt.Stride);
-            bu = bu2;
-            return bu;
+            return new BytePointer(pointer.Storage as WritableBuffer, pointer.Offset, pointer.Stride);
         }
 
         [SpecialName]
         public static BytePointer ConvertFromValue(ValueType vt)
         {
-            BytePointer bu;
-
             if (object.ReferenceEquals(vt, null))
             {
-                BytePointer bu3;
-                bu = new BytePointer(0);
-                bu3 = bu;
-                return bu3;
+                return new BytePointer(0);
             }
             else
             {
-                BytePointer bu4;
-                bu = new BytePointer(((BytePointer)vt).Memory, ((BytePointer)vt).Offset, ((BytePointer)vt).Stride);
-                bu4 = bu;
-                return bu4;
+                return new BytePointer(((BytePointer)vt).Memory, ((BytePointer)vt).Offset, ((BytePointer)vt).Stride);
             }
         }
 
@@ -1232,20 +1195,14 @@ namespace Buffers
         {
             get
             {
-                UInt32Cursor q;
-                UInt32Cursor aqVal = new UInt32Cursor(Memory, Offset + Stride * 4 * (int)i);
-                q = aqVal;
-                return q;
+                return new UInt32Cursor(Memory, Offset + Stride * 4 * i);
             }
         }
 
         [SpecialName]
-        public static BytePointer Advance(ref BytePointer bu, int i)
+        public static BytePointer Advance(ref BytePointer pointer, int i)
         {
-            BytePointer bu2;
-            BytePointer bu3 = new BytePointer(bu.Memory, bu.Offset + bu.Stride * 4 * (int)i, bu.Stride);
-            bu2 = bu3;
-            return bu2;
+            return new BytePointer(pointer.Memory, pointer.Offset + pointer.Stride * 4 * i, pointer.Stride);
         }
 
         /// <summary>
@@ -1253,20 +1210,17 @@ namespace Buffers
         /// give 3.
         /// </summary>
         [SpecialName]
-        public static Int32 Distance(ref BytePointer bu, ref BytePointer bu2)
+        public static Int32 Distance(ref BytePointer x, ref BytePointer y)
         {
             int i;
-            i = (int)((bu.Offset - bu2.Offset) / (bu.Stride * 4));
+            i = (x.Offset - y.Offset) / (x.Stride * 4);
             return i;
         }
 
         [SpecialName]
-        public static MemoryPointer ToMemoryPointer(ref BytePointer i)
+        public static MemoryPointer ToMemoryPointer(ref BytePointer pointer)
         {
-            MemoryPointer bt;
-            MemoryPointer bt2 = new MemoryPointer((ReadableBuffer)i.Memory, i.Offset, i.Stride);
-            bt = bt2;
-            return bt;
+            return new MemoryPointer(pointer.Memory, pointer.Offset, pointer.Stride);
         }
 
         /// <summary>
@@ -1282,21 +1236,15 @@ namespace Buffers
         }
 
         [SpecialName]
-        public static BufferSpan ToBufferSpan(ref BytePointer i)
+        public static BufferSpan ToBufferSpan(ref BytePointer pointer)
         {
-            BufferSpan c;
-            BufferSpan c2 = new BufferSpan(i.Memory, i.Offset);
-            c = c2;
-            return c;
+            return new BufferSpan(pointer.Memory, pointer.Offset);
         }
 
         [SpecialName]
-        public static BufferPosition ToBufferPosition(ref BytePointer i)
+        public static BufferPosition ToBufferPosition(ref BytePointer pointer)
         {
-            BufferPosition f;
-            BufferPosition f2 = new BufferPosition(i.Memory, i.Offset);
-            f = f2;
-            return f;
+            return new BufferPosition(pointer.Memory, pointer.Offset);
         }
     }
 
@@ -1313,10 +1261,9 @@ namespace Buffers
         /// <summary>
         /// Copies only the cursor. A source holding a plain value gives a holder with a value of 0.
         /// </summary>
-        public ValueHolder(ValueHolder i)
+        public ValueHolder(ValueHolder source)
         {
-            ref UInt32Cursor aq2 = ref cursor;
-            aq2 = i.cursor;
+            cursor = source.cursor;
         }
 
         public ValueHolder(UInt32Cursor i)
