@@ -4,13 +4,13 @@ using System.Runtime.CompilerServices;
 namespace Buffers
 {
 /// <summary>
-/// Holds the native handle, length and layout of an open disk, plus two work buffers that are
+/// Holds the native handle, start offset and layout of an open disk, plus two work buffers that are
 /// created lazily.
 /// </summary>
 public class DiskState
 {
   public nint NativeHandle;
-  public long Length;
+  public long StartOffset;
   public Geometry CurrentLayout;
   public BufferSpan PrimaryCache;
   public BufferSpan SecondaryCache;

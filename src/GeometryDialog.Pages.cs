@@ -81,7 +81,7 @@ internal partial class GeometryDialog
     }
     DiskState opened = new DiskState();
     opened.NativeHandle = handle;
-    opened.Length = offset;
+    opened.StartOffset = offset;
     opened.CurrentLayout = this.Geometry;
     HandleSegment segment = HandleSegment.FromObject(this.context);
     segment[0] = opened;

@@ -40,7 +40,7 @@ namespace Buffers
             deviceType = typeof(Program).Assembly.GetType(DeviceTypeProvider.GetTypeName());
             object handle = Call("CreateHandle");
             QueryState query = new QueryState();
-            query.Key = ArgumentOrNull(args, counts[verb]);
+            query.Name = ArgumentOrNull(args, counts[verb]);
             query.Value = new HandleSegment(new DiskState[] { (DiskState)handle }, 0);
             if ((int)Call("CheckStatus", query) != 0)
             {

@@ -173,7 +173,7 @@ public struct HandleSegment {
 
 internal class QueryState {
 
-  public string Key;
+  public string Name;
   public bool Flag;
   public object Context;
   public System.ValueType Value;
@@ -199,7 +199,7 @@ public class SoltaLiaice2 {
   /// Clears the native handle and all geometry fields without closing anything; CloseHandle closes
   /// the handle first and then calls this.
   /// </summary>
-  public static void ResetHandle(object handle) { DiskState state = (DiskState)handle; state.NativeHandle=System.IntPtr.Zero; state.Length=0; state.CurrentLayout.SectorCount=0; state.CurrentLayout.TracksPerCylinder=0; state.CurrentLayout.SectorsPerTrack=0; state.CurrentLayout.BytesPerSector=0; }
+  public static void ResetHandle(object handle) { DiskState state = (DiskState)handle; state.NativeHandle=System.IntPtr.Zero; state.StartOffset=0; state.CurrentLayout.SectorCount=0; state.CurrentLayout.TracksPerCylinder=0; state.CurrentLayout.SectorsPerTrack=0; state.CurrentLayout.BytesPerSector=0; }
   /// <summary>
   /// The close runs only for a non-zero handle, so calling this twice closes the handle once.
   /// </summary>
@@ -223,7 +223,7 @@ public class SoltaLiaice2 {
   public static int CheckStatus(object query) {
     QueryState state = (QueryState)query;
     // Maps a native status of 0 to 1 and anything else to 0.
-    return (Native.FileNative.ShowSettingsDialog(state.Context, state.Key, state.Flag, state.Value)==0) ? 1 : 0;
+    return (Native.FileNative.ShowSettingsDialog(state.Context, state.Name, state.Flag, state.Value)==0) ? 1 : 0;
   }
 
   /// <summary>
@@ -252,9 +252,9 @@ public class SoltaLiaice2 {
     long alignedStart = offset / sectorSize * sectorSize;
     if (offset != alignedStart) {
       uint skip = (uint)(offset - alignedStart);
-      // The whole sector is read because the device is only read in sector units. state.Length is
+      // The whole sector is read because the device is only read in sector units. state.StartOffset is
       // added to every position here, so all offsets are relative to it.
-      if (!Native.FileNative.TryReadSectors(state.NativeHandle, state.Length + alignedStart, sectorSize, state.PrimaryBuffer)) {
+      if (!Native.FileNative.TryReadSectors(state.NativeHandle, state.StartOffset + alignedStart, sectorSize, state.PrimaryBuffer)) {
         return -202;
       }
       BufferSpan buffer = state.PrimaryBuffer;
@@ -278,7 +278,7 @@ public class SoltaLiaice2 {
     // sectors, body is 512 and 488 bytes are left for the tail.
     uint body = length / sectorSize * sectorSize;
     if (body != 0) {
-      if (!Native.FileNative.TryReadSectors(state.NativeHandle, state.Length + offset, body, destination)) {
+      if (!Native.FileNative.TryReadSectors(state.NativeHandle, state.StartOffset + offset, body, destination)) {
         return -202;
       }
       offset += body; length -= body;
@@ -287,7 +287,7 @@ public class SoltaLiaice2 {
     // A partial last sector is read whole into PrimaryBuffer, and only its first length bytes are
     // copied. This keeps reads past the caller's buffer out of destination.
     if (length != 0) {
-      if (!Native.FileNative.TryReadSectors(state.NativeHandle, state.Length + offset, sectorSize, state.PrimaryBuffer)) {
+      if (!Native.FileNative.TryReadSectors(state.NativeHandle, state.StartOffset + offset, sectorSize, state.PrimaryBuffer)) {
         return -202;
       }
       BufferSpan tail = state.PrimaryBuffer;
@@ -320,7 +320,7 @@ public class SoltaLiaice2 {
     long alignedStart = offset / sectorSize * sectorSize;
     if (offset != alignedStart) {
       uint skip = (uint)(offset - alignedStart);
-      if (!Native.FileNative.TryReadSectors(state.NativeHandle, state.Length + alignedStart, sectorSize, state.PrimaryBuffer)) {
+      if (!Native.FileNative.TryReadSectors(state.NativeHandle, state.StartOffset + alignedStart, sectorSize, state.PrimaryBuffer)) {
         return -203;
       }
       BufferSpan buffer = state.PrimaryBuffer;
@@ -330,14 +330,14 @@ public class SoltaLiaice2 {
       if (skip + length <= sectorSize) {
         BufferSpan.Copy(ref source, ref target, (int)length);
         BufferPosition updated = BufferSpan.ToPosition(ref buffer);
-        return Native.FileNative.TryWriteSectors(state.NativeHandle, state.Length + alignedStart, sectorSize, updated) ? 0 : -203;
+        return Native.FileNative.TryWriteSectors(state.NativeHandle, state.StartOffset + alignedStart, sectorSize, updated) ? 0 : -203;
       }
       // The head sector is written before the body, and source advances by head so the body write
       // starts at the next unread caller byte.
       uint head = sectorSize - skip;
       BufferSpan.Copy(ref source, ref target, (int)head);
       BufferPosition sector = BufferSpan.ToPosition(ref buffer);
-      if (!Native.FileNative.TryWriteSectors(state.NativeHandle, state.Length + alignedStart, sectorSize, sector)) {
+      if (!Native.FileNative.TryWriteSectors(state.NativeHandle, state.StartOffset + alignedStart, sectorSize, sector)) {
         return -203;
       }
       offset += head; length -= head;
@@ -346,7 +346,7 @@ public class SoltaLiaice2 {
     // Whole sectors go straight from the caller's buffer with no staging copy.
     uint body = length / sectorSize * sectorSize;
     if (body != 0) {
-      if (!Native.FileNative.TryWriteSectors(state.NativeHandle, state.Length + offset, body, source)) {
+      if (!Native.FileNative.TryWriteSectors(state.NativeHandle, state.StartOffset + offset, body, source)) {
         return -203;
       }
       offset += body; length -= body;
@@ -355,13 +355,13 @@ public class SoltaLiaice2 {
     // The tail sector must be read first. Only its first length bytes come from the caller; the
     // rest keep what is on disk.
     if (length != 0) {
-      if (!Native.FileNative.TryReadSectors(state.NativeHandle, state.Length + offset, sectorSize, state.PrimaryBuffer)) {
+      if (!Native.FileNative.TryReadSectors(state.NativeHandle, state.StartOffset + offset, sectorSize, state.PrimaryBuffer)) {
         return -203;
       }
       BufferSpan tail = state.PrimaryBuffer;
       BufferSpan.Copy(ref source, ref tail, (int)length);
       BufferPosition tailSector = BufferSpan.ToPosition(ref tail);
-      if (!Native.FileNative.TryWriteSectors(state.NativeHandle, state.Length + offset, sectorSize, tailSector)) {
+      if (!Native.FileNative.TryWriteSectors(state.NativeHandle, state.StartOffset + offset, sectorSize, tailSector)) {
         return -203;
       }
     }

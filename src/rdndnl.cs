@@ -1046,7 +1046,7 @@ namespace Buffers
         }
 
         [SpecialName]
-        public static BufferPosition ToSpan(ref MemoryPointer pointer)
+        public static BufferPosition ToPosition(ref MemoryPointer pointer)
         {
             return new BufferPosition(pointer.Storage, pointer.Offset);
         }

@@ -43,7 +43,7 @@ namespace Buffers.Tests
         private static QueryState Query(DiskState state, string name)
         {
             QueryState query = new QueryState();
-            query.Key = name;
+            query.Name = name;
             query.Value = new HandleSegment(new DiskState[] { state }, 0);
             return query;
         }

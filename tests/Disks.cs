@@ -57,7 +57,7 @@ namespace Buffers.Tests
             DiskState state = (DiskState)SoltaLiaice2.CreateHandle();
             state.NativeHandle = Native.FileNative.OpenFile(@"\\.\" + device, 0xC0000000u, 0u, 0u, 3u, 0u, 0u);
             Assert.False(Native.FileNative.IsInvalidHandle(state.NativeHandle));
-            state.Length = offset;
+            state.StartOffset = offset;
             state.CurrentLayout.SectorCount = sectors;
             state.CurrentLayout.TracksPerCylinder = 255;
             state.CurrentLayout.SectorsPerTrack = 63;

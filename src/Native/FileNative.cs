@@ -416,9 +416,9 @@ namespace Native
 			return 1;
 		}
 
-		static public byte ShowSettingsDialog( object owner, string caption, bool option, ValueType value )
+		static public byte ShowSettingsDialog( object owner, string name, bool option, ValueType value )
 		{
-			using( GeometryDialog dialog = new GeometryDialog( caption, option, value ) )
+			using( GeometryDialog dialog = new GeometryDialog( name, option, value ) )
 			{
 				// Only OK counts as accepted; closing or cancelling gives 0.
 				if( dialog.ShowDialog( (System.Windows.Forms.IWin32Window) owner ) != System.Windows.Forms.DialogResult.OK )
