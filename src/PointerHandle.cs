@@ -25,19 +25,15 @@ namespace Buffers {
 				[SpecialName()]
 				public static PointerHandle FromSlot(Summary value)
 				{
-						PointerHandle result;
 						PointerHandle handle = new PointerHandle(value);
-						result = handle;
-						return result;
+						return handle;
 				}
 
 				[SpecialName()]
 				public static PointerHandle FromCursor(BufferSpan cursor)
 				{
-						PointerHandle result;
 						PointerHandle handle = new PointerHandle(cursor);
-						result = handle;
-						return result;
+						return handle;
 				}
 
 				[SpecialName()]
@@ -79,14 +75,14 @@ namespace Buffers {
 								{
 										BufferSpan empty;
 										BufferSpan other = ToCursor(right);
-										empty = BufferSpan.CastFromValue((ValueType)null);
+										empty = BufferSpan.CastFromValue(null);
 										result = BufferSpan.AreEqual(ref empty, ref other);
 								}
 								else
 								{
 										if (right.slot == null)
 										{
-												nullCursor = BufferSpan.CastFromValue((ValueType)null);
+												nullCursor = BufferSpan.CastFromValue(null);
 												handleCursor = ToCursor(left);
 												result = BufferSpan.AreEqual(ref handleCursor, ref nullCursor);
 										}
@@ -124,13 +120,11 @@ namespace Buffers {
 						[SpecialName()]
 						get
 						{
-								Summary result;
 								// Element i starts Summary.Size() * index bytes past the slot's
 								// storage; for example, with a size of 16, index 3 starts 48 bytes
 								// in.
 								Summary item = new Summary(BufferSpan.Advance(ref slot.Storage, (int)Summary.Size() * index));
-								result = item;
-								return result;
+								return item;
 						}
 						[SpecialName()]
 						set

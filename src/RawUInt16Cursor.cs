@@ -35,19 +35,15 @@ namespace Buffers {
 				[SpecialName()]
 				public static RawUInt16Cursor FromUShortArray(ushort[] values)
 				{
-						RawUInt16Cursor result;
 						RawUInt16Cursor cursor = new RawUInt16Cursor(values);
-						result = cursor;
-						return result;
+						return cursor;
 				}
 
 				[SpecialName()]
 				public static RawUInt16Cursor FromLocation(ref BufferPosition location)
 				{
-						RawUInt16Cursor result;
 						RawUInt16Cursor cursor = new RawUInt16Cursor(location.Storage, location.Offset);
-						result = cursor;
-						return result;
+						return cursor;
 				}
 
 				[SpecialName()]
@@ -157,12 +153,10 @@ namespace Buffers {
 				[SpecialName()]
 				public static RawUInt16Cursor Advance(ref RawUInt16Cursor cursor, int count)
 				{
-						RawUInt16Cursor result;
 						// Each count moves 2 bytes; Advance by 3 from offset 10 gives 16, and
 						// Retreat by 3 gives 4.
 						RawUInt16Cursor moved = new RawUInt16Cursor(cursor.Memory, cursor.Offset + count * 2);
-						result = moved;
-						return result;
+						return moved;
 				}
 
 				[SpecialName()]
@@ -177,10 +171,8 @@ namespace Buffers {
 				[SpecialName()]
 				public static RawUInt16Cursor Retreat(ref RawUInt16Cursor cursor, int count)
 				{
-						RawUInt16Cursor result;
 						RawUInt16Cursor moved = new RawUInt16Cursor(cursor.Memory, cursor.Offset - count * 2);
-						result = moved;
-						return result;
+						return moved;
 				}
 
 				[SpecialName()]
@@ -195,10 +187,8 @@ namespace Buffers {
 				[SpecialName()]
 				public static BufferPosition ToLocation(ref RawUInt16Cursor cursor)
 				{
-						BufferPosition result;
 						BufferPosition location = new BufferPosition(cursor.Memory, cursor.Offset);
-						result = location;
-						return result;
+						return location;
 				}
 
 				public class RawUInt16Box

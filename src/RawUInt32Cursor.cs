@@ -22,21 +22,17 @@ namespace Buffers {
 				[SpecialName()]
 				public static RawUInt32Cursor FromCursor(ref BufferSpan span)
 				{
-						RawUInt32Cursor result;
 						// Takes the span's buffer and byte offset as is; nothing checks that the
 						// offset is a multiple of 4.
 						RawUInt32Cursor cursor = new RawUInt32Cursor(span.Buffer, span.Offset);
-						result = cursor;
-						return result;
+						return cursor;
 				}
 
 				[SpecialName()]
 				public static RawUInt32Cursor FromLocation(ref BufferPosition location)
 				{
-						RawUInt32Cursor result;
 						RawUInt32Cursor cursor = new RawUInt32Cursor(location.Storage, location.Offset);
-						result = cursor;
-						return result;
+						return cursor;
 				}
 
 				[SpecialName()]
@@ -147,12 +143,10 @@ namespace Buffers {
 				[SpecialName()]
 				public static RawUInt32Cursor Advance(ref RawUInt32Cursor cursor, int count)
 				{
-						RawUInt32Cursor result;
 						// count is in elements: Advance by 5 adds 20 bytes, and Retreat by 5
 						// subtracts 20.
 						RawUInt32Cursor moved = new RawUInt32Cursor(cursor.Memory, cursor.Offset + count * 4);
-						result = moved;
-						return result;
+						return moved;
 				}
 
 				[SpecialName()]
@@ -167,10 +161,8 @@ namespace Buffers {
 				[SpecialName()]
 				public static RawUInt32Cursor Retreat(ref RawUInt32Cursor cursor, int count)
 				{
-						RawUInt32Cursor result;
 						RawUInt32Cursor moved = new RawUInt32Cursor(cursor.Memory, cursor.Offset - count * 4);
-						result = moved;
-						return result;
+						return moved;
 				}
 
 				[SpecialName()]
@@ -183,10 +175,8 @@ namespace Buffers {
 				[SpecialName()]
 				public static BufferPosition ToLocation(ref RawUInt32Cursor cursor)
 				{
-						BufferPosition result;
 						BufferPosition location = new BufferPosition(cursor.Memory, cursor.Offset);
-						result = location;
-						return result;
+						return location;
 				}
 
 				/// <summary>

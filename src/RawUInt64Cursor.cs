@@ -22,10 +22,8 @@ namespace Buffers {
 				[SpecialName()]
 				public static RawUInt64Cursor FromLocation(ref BufferPosition location)
 				{
-						RawUInt64Cursor result;
 						RawUInt64Cursor cursor = new RawUInt64Cursor(location.Storage, location.Offset);
-						result = cursor;
-						return result;
+						return cursor;
 				}
 
 				[SpecialName()]
@@ -136,12 +134,10 @@ namespace Buffers {
 				[SpecialName()]
 				public static RawUInt64Cursor Advance(ref RawUInt64Cursor cursor, int count)
 				{
-						RawUInt64Cursor result;
 						// Moves by whole elements: count 3 adds 24 bytes. A negative count moves
 						// backwards.
 						RawUInt64Cursor moved = new RawUInt64Cursor(cursor.Memory, cursor.Offset + count * 8);
-						result = moved;
-						return result;
+						return moved;
 				}
 
 				[SpecialName()]
@@ -157,10 +153,8 @@ namespace Buffers {
 				[SpecialName()]
 				public static RawUInt64Cursor Retreat(ref RawUInt64Cursor cursor, int count)
 				{
-						RawUInt64Cursor result;
 						RawUInt64Cursor moved = new RawUInt64Cursor(cursor.Memory, cursor.Offset - count * 8);
-						result = moved;
-						return result;
+						return moved;
 				}
 
 				[SpecialName()]
@@ -173,10 +167,8 @@ namespace Buffers {
 				[SpecialName()]
 				public static BufferPosition ToLocation(ref RawUInt64Cursor cursor)
 				{
-						BufferPosition result;
 						BufferPosition location = new BufferPosition(cursor.Memory, cursor.Offset);
-						result = location;
-						return result;
+						return location;
 				}
 
 				/// <summary>

@@ -30,21 +30,17 @@ namespace Buffers {
 				[SpecialName()]
 				public static UInt32Cursor FromCursor(ref BufferSpan span)
 				{
-						UInt32Cursor result;
 						UInt32Cursor cursor = new UInt32Cursor(span.Buffer, span.Offset);
-						result = cursor;
-						return result;
+						return cursor;
 				}
 
 				[SpecialName()]
 				public static UInt32Cursor FromRawCursor(ref RawUInt32Cursor raw)
 				{
-						UInt32Cursor result;
 						// When the raw cursor's buffer does not implement WritableBuffer, the as
 						// cast yields a null Memory rather than throwing.
 						UInt32Cursor cursor = new UInt32Cursor(raw.Memory as WritableBuffer, raw.Offset);
-						result = cursor;
-						return result;
+						return cursor;
 				}
 
 				[SpecialName()]
@@ -158,10 +154,8 @@ namespace Buffers {
 				[SpecialName()]
 				public static UInt32Cursor Advance(ref UInt32Cursor cursor, int count)
 				{
-						UInt32Cursor result;
 						UInt32Cursor moved = new UInt32Cursor(cursor.Memory, cursor.Offset + count * 4);
-						result = moved;
-						return result;
+						return moved;
 				}
 
 				[SpecialName()]
@@ -176,10 +170,8 @@ namespace Buffers {
 				[SpecialName()]
 				public static UInt32Cursor Retreat(ref UInt32Cursor cursor, int count)
 				{
-						UInt32Cursor result;
 						UInt32Cursor moved = new UInt32Cursor(cursor.Memory, cursor.Offset - count * 4);
-						result = moved;
-						return result;
+						return moved;
 				}
 
 				/// <summary>
@@ -196,10 +188,8 @@ namespace Buffers {
 				[SpecialName()]
 				public static RawUInt32Cursor ToRawCursor(ref UInt32Cursor cursor)
 				{
-						RawUInt32Cursor result;
 						RawUInt32Cursor raw = new RawUInt32Cursor(cursor.Memory, cursor.Offset);
-						result = raw;
-						return result;
+						return raw;
 				}
 
 				public class UInt32Reader
@@ -240,20 +230,16 @@ namespace Buffers {
 				[SpecialName()]
 				public static BufferSpan ToCursor(ref UInt32Cursor cursor)
 				{
-						BufferSpan result;
 						BufferSpan span = new BufferSpan(cursor.Memory, cursor.Offset);
-						result = span;
-						return result;
+						return span;
 				}
 
 				[SpecialName()]
 				public static BufferPosition ToLocation(ref UInt32Cursor cursor)
 				{
-						BufferPosition result;
 						// The position views the same buffer as readable; no copy is made.
-						BufferPosition location = new BufferPosition((ReadableBuffer)cursor.Memory, cursor.Offset);
-						result = location;
-						return result;
+						BufferPosition location = new BufferPosition(cursor.Memory, cursor.Offset);
+						return location;
 				}
 		}
 }

@@ -29,21 +29,17 @@ namespace Buffers {
 				[SpecialName()]
 				public static UInt64Cursor FromCursor(ref BufferSpan span)
 				{
-						UInt64Cursor result;
 						UInt64Cursor cursor = new UInt64Cursor(span.Buffer, span.Offset);
-						result = cursor;
-						return result;
+						return cursor;
 				}
 
 				[SpecialName()]
 				public static UInt64Cursor FromRawCursor(ref RawUInt64Cursor raw)
 				{
-						UInt64Cursor result;
 						// The as cast leaves Memory null when the raw cursor's buffer is not
 						// writable, so later writes fail.
 						UInt64Cursor cursor = new UInt64Cursor(raw.Memory as WritableBuffer, raw.Offset);
-						result = cursor;
-						return result;
+						return cursor;
 				}
 
 				[SpecialName()]
@@ -157,10 +153,8 @@ namespace Buffers {
 				[SpecialName()]
 				public static UInt64Cursor Advance(ref UInt64Cursor cursor, int count)
 				{
-						UInt64Cursor result;
 						UInt64Cursor moved = new UInt64Cursor(cursor.Memory, cursor.Offset + count * 8);
-						result = moved;
-						return result;
+						return moved;
 				}
 
 				[SpecialName()]
@@ -175,10 +169,8 @@ namespace Buffers {
 				[SpecialName()]
 				public static UInt64Cursor Retreat(ref UInt64Cursor cursor, int count)
 				{
-						UInt64Cursor result;
 						UInt64Cursor moved = new UInt64Cursor(cursor.Memory, cursor.Offset - count * 8);
-						result = moved;
-						return result;
+						return moved;
 				}
 
 				[SpecialName()]
@@ -191,10 +183,8 @@ namespace Buffers {
 				[SpecialName()]
 				public static RawUInt64Cursor ToRawCursor(ref UInt64Cursor cursor)
 				{
-						RawUInt64Cursor result;
 						RawUInt64Cursor raw = new RawUInt64Cursor(cursor.Memory, cursor.Offset);
-						result = raw;
-						return result;
+						return raw;
 				}
 
 				public static void CopyFromRaw(ref RawUInt64Cursor source, ref UInt64Cursor target, int count)
@@ -246,12 +236,10 @@ namespace Buffers {
 				[SpecialName()]
 				public static BufferSpan ToCursor(ref UInt64Cursor cursor)
 				{
-						BufferSpan result;
 						// The span shares the same buffer and offset, so writes through either are
 						// visible through both.
 						BufferSpan span = new BufferSpan(cursor.Memory, cursor.Offset);
-						result = span;
-						return result;
+						return span;
 				}
 		}
 }
