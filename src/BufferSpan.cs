@@ -25,12 +25,10 @@ namespace Buffers{
         }
 
         public static BufferSpan FromPosition(ref BufferPosition position){
-            BufferSpan result;
             // The 'as' cast yields a null Buffer when the position's storage is read-only, so the
             // span can exist but writing through it fails.
             BufferSpan span = new BufferSpan(position.Storage as WritableBuffer, position.Offset);
-            result = span;
-            return result;
+            return span;
         }
 
         public static BufferSpan CastFromValue(ValueType value){
@@ -87,10 +85,8 @@ namespace Buffers{
     }
 
         public static BufferSpan Advance(ref BufferSpan span, Int32 count){
-            BufferSpan result;
             BufferSpan moved = new BufferSpan(span.Buffer, span.Offset + count);
-            result = moved;
-            return result;
+            return moved;
         }
 
         /// <summary>
@@ -102,10 +98,8 @@ namespace Buffers{
         }
 
         public static BufferSpan Retreat(ref BufferSpan span, Int32 count){
-            BufferSpan result;
             BufferSpan moved = new BufferSpan(span.Buffer, span.Offset - count);
-            result = moved;
-            return result;
+            return moved;
         }
 
         /// <summary>
@@ -127,10 +121,8 @@ namespace Buffers{
 
         public static BufferPosition ToPosition(ref BufferSpan span)
         {
-            BufferPosition result;
-            BufferPosition position = new BufferPosition((ReadableBuffer)span.Buffer, span.Offset);
-            result = position;
-            return result;
+            BufferPosition position = new BufferPosition(span.Buffer, span.Offset);
+            return position;
         }
 
     /// <summary>
@@ -345,10 +337,8 @@ namespace Buffers{
         }
 
         public static BufferPosition FromText(String text){
-            BufferPosition result;
             BufferPosition position = new BufferPosition(text);
-            result = position;
-            return result;
+            return position;
         }
 
         public static BufferPosition CastFromValue(ValueType value){
@@ -388,10 +378,8 @@ namespace Buffers{
     }
 
         public static BufferPosition Advance(ref BufferPosition position, Int32 count){
-            BufferPosition result;
             BufferPosition moved = new BufferPosition(position.Storage, position.Offset + count);
-            result = moved;
-            return result;
+            return moved;
         }
 
         public static Int32 Distance(ref BufferPosition left, ref BufferPosition right){
@@ -400,10 +388,8 @@ namespace Buffers{
         }
 
         public static BufferPosition Retreat(ref BufferPosition position, Int32 count){
-            BufferPosition result;
             BufferPosition moved = new BufferPosition(position.Storage, position.Offset - count);
-            result = moved;
-            return result;
+            return moved;
         }
 
         public static BufferPosition Increment(BufferPosition position)
@@ -489,7 +475,7 @@ namespace Buffers{
         public uint Capacity;
 
         public TextBuffer(System.Text.StringBuilder builder){
-            BufferSpan span = new BufferSpan((WritableBuffer)new StringBuilderMemory(builder), 0);
+            BufferSpan span = new BufferSpan(new StringBuilderMemory(builder), 0);
             this.Storage = span;
             this.ValidLength = 0;
             // Capacity counts two bytes for each character already in the builder.
@@ -497,7 +483,7 @@ namespace Buffers{
         }
 
         public TextBuffer(uint capacity){
-            BufferSpan span = new BufferSpan((WritableBuffer)new ByteArrayBuffer(new byte[(Int32)capacity]), 0);
+            BufferSpan span = new BufferSpan(new ByteArrayBuffer(new byte[(Int32)capacity]), 0);
             this.Storage = span;
             this.ValidLength = 0;
             this.Capacity = capacity;
@@ -509,10 +495,8 @@ namespace Buffers{
     /// </summary>
     public void Resize(uint newLength)
     {
-            BufferSpan span;
-            BufferSpan created = new BufferSpan((WritableBuffer)new ByteArrayBuffer(new byte[(Int32)newLength]), 0);
-            span = created;
-      if (BufferSpan.AreNotEqual((ValueType)this.Storage, (ValueType)null))
+            BufferSpan span = new BufferSpan(new ByteArrayBuffer(new byte[(Int32)newLength]), 0);
+      if (BufferSpan.AreNotEqual(this.Storage, null))
       {
         if (newLength > this.Capacity)
         {
@@ -561,11 +545,9 @@ namespace Buffers{
         }
 
         public String ReadString(uint codePage){
-            String text;
             EncodedText encoded = default(EncodedText);
             Native.FileNative.GetWrittenText(ref this, ref encoded);
-            text = Native.FileNative.DecodeString(ref encoded, codePage);
-            return text;
+            return Native.FileNative.DecodeString(ref encoded, codePage);
         }
     }
 
@@ -582,15 +564,12 @@ namespace Buffers{
         /// length zero.
         /// </summary>
         public EncodedText(String text){
-            BufferPosition position;
             if (text == null){
-                BufferPosition empty = BufferPosition.CastFromValue(null);
-                this.Data = empty;
+                this.Data = BufferPosition.CastFromValue(null);
                 this.ByteLength = 0;
             }
             else {
-                position = new BufferPosition((ReadableBuffer)new StringMemory(text), 0);
-                this.Data = position;
+                this.Data = new BufferPosition(new StringMemory(text), 0);
                 this.ByteLength = (uint)(text.Length * 2);
             }
         }
