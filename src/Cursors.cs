@@ -1445,7 +1445,7 @@ namespace Buffers
                 // Assigning through the indexer keeps the stored binding and calls Combine on it
                 // with the assigned value. The element reference never changes, so other holders
                 // of it see the combined result.
-                Items[Offset + index].Combine(value);
+                Items[Offset + index].CopyFrom(value);
             }
         }
     }

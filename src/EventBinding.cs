@@ -5,12 +5,12 @@ namespace Buffers {
 		using System.Windows.Forms;
 
 		/// <summary>
-		/// Holds a target object and its add and remove delegates.
+		/// Holds a target object, its read delegate and the delegate handed in after it.
 		/// </summary>
 		public class EventBinding
 		{
 				public object Target;
-				public Delegate AddHandler;
+				public Delegate Read;
 				public Delegate RemoveHandler;
 
 				[SpecialName()]
@@ -21,7 +21,7 @@ namespace Buffers {
 				}
 
 				[SpecialName()]
-				public EventBinding Combine(EventBinding other)
+				public EventBinding CopyFrom(EventBinding other)
 				{
 						// Overwrites this instance's fields with those of other and returns this,
 						// so the call mutates the left operand.

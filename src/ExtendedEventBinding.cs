@@ -5,14 +5,14 @@ namespace Buffers {
 		using System.Windows.Forms;
 
 		/// <summary>
-		/// Like EventBinding, with an extra delegate for raising the event.
+		/// The source's target with its geometry, sector-read and copy delegates.
 		/// </summary>
 		public class ExtendedEventBinding
 		{
 				public object Target;
-				public Delegate AddHandler;
-				public Delegate RemoveHandler;
-				public Delegate FireHandler;
+				public Delegate GetGeometry;
+				public Delegate ReadSectors;
+				public Delegate Copy;
 
 				[SpecialName()]
 				public static ExtendedEventBinding Identity(ExtendedEventBinding binding)
@@ -22,7 +22,7 @@ namespace Buffers {
 				}
 
 				[SpecialName()]
-				public ExtendedEventBinding Combine(ExtendedEventBinding other)
+				public ExtendedEventBinding CopyFrom(ExtendedEventBinding other)
 				{
 						// Field values of other replace this instance's fields; the returned
 						// object is this, not a new copy.

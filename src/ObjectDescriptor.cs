@@ -23,7 +23,7 @@ namespace Buffers {
 				}
 
 				[SpecialName()]
-				public ObjectDescriptor Combine(ObjectDescriptor other)
+				public ObjectDescriptor CopyFrom(ObjectDescriptor other)
 				{
 						// Copies every field of other into this and returns this, so no new
 						// descriptor is allocated.

@@ -77,7 +77,7 @@ public struct ItemSegment {
     }
     set
     {
-      this.Items[this.Offset+index].Combine(value);
+      this.Items[this.Offset+index].CopyFrom(value);
     }
   }
 

@@ -126,8 +126,8 @@ namespace Buffers
     public class Holder
     {
         public ObjectCursor Slot;
-        public uint Start;
-        public uint End;
+        public uint Count;
+        public uint Capacity;
     }
 
     /// <summary>

@@ -17,7 +17,7 @@ namespace Buffers {
 						// Allocates count * 4 bytes starting at offset 0; count 0 gives an empty
 						// buffer. The multiplication is done in int after the cast, so large
 						// counts can overflow.
-						this.Memory = new ByteArrayBuffer(new byte[(int)count * 4 - 1 + 1]);
+						this.Memory = new ByteArrayBuffer(new byte[(int)count * 4]);
 						this.Offset = 0;
 				}
 

@@ -16,7 +16,7 @@ namespace Buffers {
 				{
 						// Allocates count * 8 bytes at offset 0; for example, count 4 gives 32
 						// bytes. The product is computed in int, so a very large count overflows.
-						this.Memory = new ByteArrayBuffer(new byte[(int)count * 8 - 1 + 1]);
+						this.Memory = new ByteArrayBuffer(new byte[(int)count * 8]);
 						this.Offset = 0;
 				}
 

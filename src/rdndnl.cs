@@ -158,7 +158,7 @@ namespace Buffers
             else
             {
                 j = (i + 1) / 2;
-                qw = Native.FileNative.MakeUInt64From5(ReadByte(i), (UInt16)Builder[j], (UInt16)Builder[j + 1], (UInt16)Builder[j + 2], ReadByte(i + 7)); ;
+                qw = Native.FileNative.MakeUInt64From5(ReadByte(i), (UInt16)Builder[j], (UInt16)Builder[j + 1], (UInt16)Builder[j + 2], ReadByte(i + 7));
             }
             return qw;
         }
@@ -272,7 +272,7 @@ namespace Buffers
             else
             {
                 j = (i + 1) / 2;
-                qw = Native.FileNative.MakeUInt64From5(ReadByte(i), (UInt16)Text[j], (UInt16)Text[j + 1], (UInt16)Text[j + 2], ReadByte(i + 7)); ;
+                qw = Native.FileNative.MakeUInt64From5(ReadByte(i), (UInt16)Text[j], (UInt16)Text[j + 1], (UInt16)Text[j + 2], ReadByte(i + 7));
             }
             return qw;
         }
@@ -828,7 +828,7 @@ namespace Buffers
             else
             {
                 j = (i + 1) / 2;
-                qw = Native.FileNative.MakeUInt64From5(ReadByte(i), values[j], values[j + 1], values[j + 2], ReadByte(i + 7)); ;
+                qw = Native.FileNative.MakeUInt64From5(ReadByte(i), values[j], values[j + 1], values[j + 2], ReadByte(i + 7));
             }
             return qw;
         }

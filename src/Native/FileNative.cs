@@ -968,7 +968,7 @@ namespace Native
 			arguments[ 1 ] = first;
 			arguments[ 2 ] = second;
 			arguments[ 3 ] = SpanToObjects( buffer );
-			return (int) binding.AddHandler.DynamicInvoke( arguments );
+			return (int) binding.Read.DynamicInvoke( arguments );
 		}
 
 		static public int InvokeReadWithFlag( EventBinding binding, uint first, uint second, ref byte flag, BufferPosition data )
@@ -983,7 +983,7 @@ namespace Native
 			arguments[ 2 ] = second;
 			arguments[ 3 ] = flagBox;
 			arguments[ 4 ] = PositionToObjects( data );
-			int result = (int) binding.AddHandler.DynamicInvoke( arguments );
+			int result = (int) binding.Read.DynamicInvoke( arguments );
 			flag = flagBox[ 0 ];
 			return result;
 		}
@@ -997,7 +997,7 @@ namespace Native
 				return null;
 			}
 			binding.Target = values[ 0 ];
-			binding.AddHandler = (Delegate) values[ 1 ];
+			binding.Read = (Delegate) values[ 1 ];
 			binding.RemoveHandler = (Delegate) values[ 2 ];
 			return binding;
 		}
@@ -1019,7 +1019,7 @@ namespace Native
 			object[] arguments = new object[ 2 ];
 			arguments[ 0 ] = table.Target;
 			arguments[ 1 ] = values;
-			table.AddHandler.DynamicInvoke( arguments );
+			table.GetGeometry.DynamicInvoke( arguments );
 			geometry.SectorCount = values[ 0 ];
 			geometry.TracksPerCylinder = values[ 1 ];
 			geometry.SectorsPerTrack = values[ 2 ];
@@ -1033,7 +1033,7 @@ namespace Native
 			arguments[ 1 ] = offset;
 			arguments[ 2 ] = length;
 			arguments[ 3 ] = SpanToObjects( buffer );
-			return (int) table.RemoveHandler.DynamicInvoke( arguments );
+			return (int) table.ReadSectors.DynamicInvoke( arguments );
 		}
 
 		static public byte AdvanceProgress( uint amount, object state )
@@ -1062,7 +1062,7 @@ namespace Native
 			arguments[ 4 ] = flagBox;
 			arguments[ 5 ] = progress;
 			arguments[ 6 ] = state;
-			int result = (int) table.FireHandler.DynamicInvoke( arguments );
+			int result = (int) table.Copy.DynamicInvoke( arguments );
 			flag = flagBox[ 0 ];
 			return result;
 		}
@@ -1075,9 +1075,9 @@ namespace Native
 				return null;
 			}
 			table.Target = values[ 0 ];
-			table.AddHandler = (Delegate) values[ 1 ];
-			table.RemoveHandler = (Delegate) values[ 2 ];
-			table.FireHandler = (Delegate) values[ 3 ];
+			table.GetGeometry = (Delegate) values[ 1 ];
+			table.ReadSectors = (Delegate) values[ 2 ];
+			table.Copy = (Delegate) values[ 3 ];
 			return table;
 		}
 
@@ -1682,8 +1682,8 @@ namespace Native
 		static public void ResetHolder( Holder holder )
 		{
 			holder.Slot = ObjectCursor.FromBoxed( null );
-			holder.Start = 0;
-			holder.End = 0;
+			holder.Count = 0;
+			holder.Capacity = 0;
 		}
 
 		static public byte EnsureCapacity( Holder holder, uint required )
@@ -1703,14 +1703,14 @@ namespace Native
 					return 0;
 				}
 				holder.Slot = created;
-				holder.End = capacity;
+				holder.Capacity = capacity;
 				return 1;
 			}
-			if( required <= holder.End )
+			if( required <= holder.Capacity )
 			{
 				return 1;
 			}
-			capacity = holder.End;
+			capacity = holder.Capacity;
 			// Capacity doubles until it reaches the request. For example, 16 grows to 32 and then
 			// to 64 for a request of 40.
 			while( capacity < required )
@@ -1722,14 +1722,14 @@ namespace Native
 			{
 				return 0;
 			}
-			// Only the first Start items are live, so only they are copied into the larger array.
-			for( uint index = 0; index < holder.Start; index++ )
+			// Only the first Count items are live, so only they are copied into the larger array.
+			for( uint index = 0; index < holder.Count; index++ )
 			{
 				grown.Items[ grown.Index + (int) index ] = holder.Slot.Items[ holder.Slot.Index + (int) index ];
 			}
 			ReleaseObject( holder.Slot );
 			holder.Slot = grown;
-			holder.End = capacity;
+			holder.Capacity = capacity;
 			return 1;
 		}
 
@@ -1744,7 +1744,7 @@ namespace Native
 
 		static public uint GetCount( Holder holder )
 		{
-			return holder.Start;
+			return holder.Count;
 		}
 
 		static public object GetItem( Holder holder, uint index )
@@ -1759,30 +1759,30 @@ namespace Native
 
 		static public byte AddItem( Holder holder, object value )
 		{
-			if( EnsureCapacity( holder, holder.Start + 1 ) == 0 )
+			if( EnsureCapacity( holder, holder.Count + 1 ) == 0 )
 			{
 				return 0;
 			}
-			holder.Slot.Items[ holder.Slot.Index + (int) holder.Start ] = value;
-			holder.Start++;
+			holder.Slot.Items[ holder.Slot.Index + (int) holder.Count ] = value;
+			holder.Count++;
 			return 1;
 		}
 
 		static public byte InsertItem( Holder holder, uint position, object value )
 		{
-			if( EnsureCapacity( holder, holder.Start + 1 ) == 0 )
+			if( EnsureCapacity( holder, holder.Count + 1 ) == 0 )
 			{
 				return 0;
 			}
 			// Items from position onward shift up one place, starting at the end so that nothing
 			// is overwritten before it moves.
-			for( uint index = holder.Start; index > position; index-- )
+			for( uint index = holder.Count; index > position; index-- )
 			{
 				holder.Slot.Items[ holder.Slot.Index + (int) index ] =
 					holder.Slot.Items[ holder.Slot.Index + ( (int) index - 1 ) ];
 			}
 			holder.Slot.Items[ holder.Slot.Index + (int) position ] = value;
-			holder.Start++;
+			holder.Count++;
 			return 1;
 		}
 
