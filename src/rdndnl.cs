@@ -284,14 +284,12 @@ namespace Buffers
     {
         protected static Int32 ScaleX(Int32 i)
         {
-            Int32 j = ControlFactory.ToPixelX(i);
-            return j;
+            return ControlFactory.ToPixelX(i);
         }
 
         protected static Int32 ScaleY(Int32 i)
         {
-            Int32 j = ControlFactory.ToPixelY(i);
-            return j;
+            return ControlFactory.ToPixelY(i);
         }
 
         /// <summary>
@@ -464,9 +462,7 @@ namespace Buffers
         // サイズを調整する
         public static Int32 ToPixelX(int i)
         {
-            Int32 j;
-            j = i * DialogUnitWidth;
-            return j;
+            return i * DialogUnitWidth;
         }
 
         /// <summary>
@@ -474,9 +470,7 @@ namespace Buffers
         /// </summary>
         public static Int32 ToPixelY(int i)
         {
-            Int32 j;
-            j = i * DialogUnitHeight;
-            return j;
+            return i * DialogUnitHeight;
         }
 
         // 各種部品を作る共通関数
@@ -517,20 +511,20 @@ namespace Buffers
 
         public static DigitsTextBox CreateDigitsTextBox(int x, int y, int w, int h, int t)
         {
-            DigitsTextBox nl = new DigitsTextBox();
-            nl.Location = new Point(ToPixelX(x), ToPixelY(y));
-            nl.Size = new Size(ToPixelX(w), ToPixelY(h));
-            nl.TabIndex = t;
-            return nl;
+            DigitsTextBox textBox = new DigitsTextBox();
+            textBox.Location = new Point(ToPixelX(x), ToPixelY(y));
+            textBox.Size = new Size(ToPixelX(w), ToPixelY(h));
+            textBox.TabIndex = t;
+            return textBox;
         }
 
         public static FileDropTextBox CreateFileDropTextBox(int x, int y, int w, int h, int t)
         {
-            FileDropTextBox fl = new FileDropTextBox();
-            fl.Location = new Point(ToPixelX(x), ToPixelY(y));
-            fl.Size = new Size(ToPixelX(w), ToPixelY(h));
-            fl.TabIndex = t;
-            return fl;
+            FileDropTextBox textBox = new FileDropTextBox();
+            textBox.Location = new Point(ToPixelX(x), ToPixelY(y));
+            textBox.Size = new Size(ToPixelX(w), ToPixelY(h));
+            textBox.TabIndex = t;
+            return textBox;
         }
 
         public static System.Windows.Forms.RadioButton CreateRadioButton(int x, int y, int w, int h, string text, int t)
@@ -581,11 +575,11 @@ namespace Buffers
 
         public static Label CreateBorderLabel(int x, int y, int w)
         {
-            Label ld = new Label();
-            ld.Location = new Point(x, y);
-            ld.Size = new Size(w, 2);
-            ld.BorderStyle=BorderStyle.Fixed3D;
-            return ld;
+            Label border = new Label();
+            border.Location = new Point(x, y);
+            border.Size = new Size(w, 2);
+            border.BorderStyle=BorderStyle.Fixed3D;
+            return border;
         }
     }
 
@@ -621,15 +615,15 @@ namespace Buffers
             get
             {
                 byte b;
-                BufferSpan c2 = BufferSpan.Advance(ref Handle, 0);
-                b = BufferSpan.ToCursor(ref c2).ReadByte();
+                BufferSpan span = BufferSpan.Advance(ref Handle, 0);
+                b = BufferSpan.ToCursor(ref span).ReadByte();
                 return b;
             }
 
             set
             {
-                BufferSpan c2 = BufferSpan.Advance(ref Handle, 0);
-                BufferSpan.ToCursor(ref c2).WriteByte((byte)value);
+                BufferSpan span = BufferSpan.Advance(ref Handle, 0);
+                BufferSpan.ToCursor(ref span).WriteByte((byte)value);
             }
         }
 
@@ -638,15 +632,15 @@ namespace Buffers
             get
             {
                 byte b;
-                BufferSpan c2 = BufferSpan.Advance(ref Handle, 1);
-                b = BufferSpan.ToCursor(ref c2).ReadByte();
+                BufferSpan span = BufferSpan.Advance(ref Handle, 1);
+                b = BufferSpan.ToCursor(ref span).ReadByte();
                 return b;
             }
 
             set
             {
-                BufferSpan c2 = BufferSpan.Advance(ref Handle, 1);
-                BufferSpan.ToCursor(ref c2).WriteByte((byte)value);
+                BufferSpan span = BufferSpan.Advance(ref Handle, 1);
+                BufferSpan.ToCursor(ref span).WriteByte((byte)value);
             }
         }
 
@@ -663,8 +657,8 @@ namespace Buffers
             get
             {
                 UInt32Cursor q;
-                BufferSpan c2 = BufferSpan.Advance(ref Handle, 4);
-                q = UInt32Cursor.FromCursor(ref c2);
+                BufferSpan span = BufferSpan.Advance(ref Handle, 4);
+                q = UInt32Cursor.FromCursor(ref span);
                 return q;
             }
         }
@@ -676,16 +670,16 @@ namespace Buffers
         }
 
         [SpecialName]
-        public static BufferPosition ToBufferPosition(DataCursor i)
+        public static BufferPosition ToBufferPosition(DataCursor cursor)
         {
-            BufferPosition position = BufferSpan.ToPosition(ref i.Handle);
+            BufferPosition position = BufferSpan.ToPosition(ref cursor.Handle);
             return position;
         }
 
         [SpecialName]
-        public static BufferSpan ToBufferSpan(DataCursor i)
+        public static BufferSpan ToBufferSpan(DataCursor cursor)
         {
-            BufferSpan span = i.Handle;
+            BufferSpan span = cursor.Handle;
             return span;
         }
 
@@ -706,8 +700,7 @@ namespace Buffers
         /// </summary>
         public static UInt32 ByteSize()
         {
-            uint i = 12;
-            return i;
+            return 12;
         }
     }
 
@@ -715,9 +708,9 @@ namespace Buffers
     {
         private ushort[] values;
 
-        public UShortArrayMemory(ushort[] i)
+        public UShortArrayMemory(ushort[] values)
         {
-            values = i;
+            this.values = values;
         }
 
         /// <summary>
@@ -1040,9 +1033,7 @@ namespace Buffers
         [SpecialName]
         public static Int32 Distance(ref MemoryPointer x, ref MemoryPointer y)
         {
-            int i;
-            i = (x.Offset - y.Offset) / (x.Stride * 4);
-            return i;
+            return (x.Offset - y.Offset) / (x.Stride * 4);
         }
 
         [SpecialName]
@@ -1212,9 +1203,7 @@ namespace Buffers
         [SpecialName]
         public static Int32 Distance(ref BytePointer x, ref BytePointer y)
         {
-            int i;
-            i = (x.Offset - y.Offset) / (x.Stride * 4);
-            return i;
+            return (x.Offset - y.Offset) / (x.Stride * 4);
         }
 
         [SpecialName]
