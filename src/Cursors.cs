@@ -108,20 +108,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreEqual(ref NodeCursor left, ref NodeCursor right)
         {
-            int same;
-
-            if (object.ReferenceEquals(left.Items, right.Items) && left.Offset == right.Offset)
-            {
-                same = 1;
-            }
-            else
-            {
-                same = 0;
-            }
-
-            bool result = same != 0;
-
-            return result;
+            return object.ReferenceEquals(left.Items, right.Items) && left.Offset == right.Offset;
         }
 
         [System.Runtime.CompilerServices.SpecialName]
@@ -302,20 +289,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreEqual(ref PartCursor left, ref PartCursor right)
         {
-            int same;
-
-            if (object.ReferenceEquals(left.Items, right.Items) && left.Offset == right.Offset)
-            {
-                same = 1;
-            }
-            else
-            {
-                same = 0;
-            }
-
-            bool result = same != 0;
-
-            return result;
+            return object.ReferenceEquals(left.Items, right.Items) && left.Offset == right.Offset;
         }
 
         [System.Runtime.CompilerServices.SpecialName]
@@ -484,20 +458,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreEqual(ref FrameCursor left, ref FrameCursor right)
         {
-            int same;
-
-            if (object.ReferenceEquals(left.Items, right.Items) && left.Offset == right.Offset)
-            {
-                same = 1;
-            }
-            else
-            {
-                same = 0;
-            }
-
-            bool result = same != 0;
-
-            return result;
+            return object.ReferenceEquals(left.Items, right.Items) && left.Offset == right.Offset;
         }
 
         [System.Runtime.CompilerServices.SpecialName]
@@ -666,20 +627,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreEqual(ref TokenCursor2 left, ref TokenCursor2 right)
         {
-            int same;
-
-            if (object.ReferenceEquals(left.Items, right.Items) && left.Offset == right.Offset)
-            {
-                same = 1;
-            }
-            else
-            {
-                same = 0;
-            }
-
-            bool result = same != 0;
-
-            return result;
+            return object.ReferenceEquals(left.Items, right.Items) && left.Offset == right.Offset;
         }
 
         [System.Runtime.CompilerServices.SpecialName]
@@ -846,20 +794,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreEqual(ref EntryCursor left, ref EntryCursor right)
         {
-            int same;
-
-            if (object.ReferenceEquals(left.Items, right.Items) && left.Offset == right.Offset)
-            {
-                same = 1;
-            }
-            else
-            {
-                same = 0;
-            }
-
-            bool result = same != 0;
-
-            return result;
+            return object.ReferenceEquals(left.Items, right.Items) && left.Offset == right.Offset;
         }
 
         [System.Runtime.CompilerServices.SpecialName]
@@ -1019,20 +954,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreEqual(ref FieldCursor left, ref FieldCursor right)
         {
-            int same;
-
-            if (object.ReferenceEquals(left.Items, right.Items) && left.Offset == right.Offset)
-            {
-                same = 1;
-            }
-            else
-            {
-                same = 0;
-            }
-
-            bool result = same != 0;
-
-            return result;
+            return object.ReferenceEquals(left.Items, right.Items) && left.Offset == right.Offset;
         }
 
         [System.Runtime.CompilerServices.SpecialName]
@@ -1225,20 +1147,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreEqual(ref SlotCursor2 left, ref SlotCursor2 right)
         {
-            int same;
-
-            if (object.ReferenceEquals(left.Slots, right.Slots) && left.Offset == right.Offset)
-            {
-                same = 1;
-            }
-            else
-            {
-                same = 0;
-            }
-
-            bool result = same != 0;
-
-            return result;
+            return object.ReferenceEquals(left.Slots, right.Slots) && left.Offset == right.Offset;
         }
 
         [System.Runtime.CompilerServices.SpecialName]
@@ -1385,20 +1294,7 @@ namespace Buffers
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public static bool AreEqual(ref ItemCursor left, ref ItemCursor right)
         {
-            int same;
-
-            if (object.ReferenceEquals(left.Items, right.Items) && left.Offset == right.Offset)
-            {
-                same = 1;
-            }
-            else
-            {
-                same = 0;
-            }
-
-            bool result = same != 0;
-
-            return result;
+            return object.ReferenceEquals(left.Items, right.Items) && left.Offset == right.Offset;
         }
 
         [System.Runtime.CompilerServices.SpecialName]
