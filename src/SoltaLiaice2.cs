@@ -55,18 +55,14 @@ public struct ItemSegment {
   [return: MarshalAs(UnmanagedType.U1)]
   public static bool IsNotEqual(System.ValueType left, System.ValueType right)
   {
-    bool result;
-    { result = !(IsEqual(left, right)); };
-    return(result);
+    return !IsEqual(left, right);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
   [return: MarshalAs(UnmanagedType.U1)]
   public static bool IsNotEqual(ref ItemSegment left, ref ItemSegment right)
   {
-    bool result;
-    { result = !(IsEqual(ref left, ref right)); };
-    return(result);
+    return !IsEqual(ref left, ref right);
   }
 
   public EventBinding this[int index]
@@ -137,18 +133,14 @@ public struct HandleSegment {
   [return: MarshalAs(UnmanagedType.U1)]
   public static bool IsNotEqual(System.ValueType left, System.ValueType right)
   {
-    bool result;
-    { result = !(IsEqual(left, right)); };
-    return(result);
+    return !IsEqual(left, right);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
   [return: MarshalAs(UnmanagedType.U1)]
   public static bool IsNotEqual(ref HandleSegment left, ref HandleSegment right)
   {
-    bool result;
-    { result = !(IsEqual(ref left, ref right)); };
-    return(result);
+    return !IsEqual(ref left, ref right);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -635,9 +627,7 @@ public struct ViewSegment {
   [return: MarshalAs(UnmanagedType.U1)]
   public static bool IsNotEqual(ViewSegment left, ViewSegment right)
   {
-    bool result;
-    { result = !(IsEqual(left, right)); };
-    return(result);
+    return !IsEqual(left, right);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -742,9 +732,7 @@ public struct ViewHolder {
   [return: MarshalAs(UnmanagedType.U1)]
   public static bool IsNotEqual(ViewHolder left, ViewHolder right)
   {
-    bool result;
-    { result = !(IsEqual(left, right)); };
-    return(result);
+    return !IsEqual(left, right);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -836,8 +824,7 @@ public partial struct EntrySegment {
   [return: MarshalAs(UnmanagedType.U1)]
   public static bool IsNotEqual(EntrySegment left, EntrySegment right)
   {
-    bool result; { result = !(IsEqual(left, right)); };
-    return(result);
+    return !IsEqual(left, right);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -928,9 +915,7 @@ public struct BlockSegment2 {
   [return: MarshalAs(UnmanagedType.U1)]
   public static bool IsNotEqual(BlockSegment2 left, BlockSegment2 right)
   {
-    bool result;
-    { result = !(IsEqual(left, right)); };
-    return(result);
+    return !IsEqual(left, right);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -1035,9 +1020,7 @@ public struct BlockHolder {
   [return: MarshalAs(UnmanagedType.U1)]
   public static bool IsNotEqual(BlockHolder left, BlockHolder right)
   {
-    bool result;
-    { result = !(IsEqual(left, right)); };
-    return(result);
+    return !IsEqual(left, right);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
