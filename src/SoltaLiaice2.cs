@@ -572,23 +572,19 @@ public struct ViewSegment {
   [System.Runtime.CompilerServices.SpecialName]
   public static ViewSegment FromView(Header header)
   {
-    ViewSegment result, segment;
-    segment = (new ViewSegment(header)); result = segment;
-    return(result);
+    return new ViewSegment(header);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
   public static ViewSegment FromBuffer(BufferSpan buffer)
   {
-    ViewSegment result, segment;
-    segment = (new ViewSegment(buffer)); result = segment;
-    return(result);
+    return new ViewSegment(buffer);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
   public static BufferSpan ToBuffer(ViewSegment segment)
   {
-    BufferSpan result; { result = (Header.ToSpan(segment.view)); }; return(result);
+    return Header.ToSpan(segment.view);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -633,9 +629,7 @@ public struct ViewSegment {
   [System.Runtime.CompilerServices.SpecialName]
   public static Header ToView(ViewSegment segment)
   {
-    Header result;
-    { result = (segment.view); };
-    return(result);
+    return segment.view;
   }
 
   public Header this[int index]
@@ -674,17 +668,13 @@ public struct ViewHolder {
   [System.Runtime.CompilerServices.SpecialName]
   public static ViewHolder FromSegment(ViewSegment segment)
   {
-    ViewHolder result, holder;
-    holder = (new ViewHolder(segment.GetView())); result = holder;
-    return(result);
+    return new ViewHolder(segment.GetView());
   }
 
   [System.Runtime.CompilerServices.SpecialName]
   public static ViewHolder FromView(Header header)
   {
-    ViewHolder result, holder;
-    holder = (new ViewHolder(header)); result = holder;
-    return(result);
+    return new ViewHolder(header);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -706,9 +696,7 @@ public struct ViewHolder {
   [System.Runtime.CompilerServices.SpecialName]
   public static BufferPosition ToSpan(ViewHolder holder)
   {
-    BufferPosition result;
-    { result = Header.ToPosition(holder.View); };
-    return result;
+    return Header.ToPosition(holder.View);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -738,9 +726,7 @@ public struct ViewHolder {
   [System.Runtime.CompilerServices.SpecialName]
   public static Header ToView(ViewHolder holder)
   {
-    Header result;
-    { result = (holder.View); };
-    return(result);
+    return holder.View;
   }
 
   public Header this[int index]
@@ -775,17 +761,13 @@ public partial struct EntrySegment {
   [System.Runtime.CompilerServices.SpecialName]
   public static EntrySegment FromSource(RecordSet records)
   {
-    EntrySegment result, segment;
-    segment = (new EntrySegment(records.ReadSegment())); result = segment;
-    return(result);
+    return new EntrySegment(records.ReadSegment());
   }
 
   [System.Runtime.CompilerServices.SpecialName]
   public static EntrySegment FromEntryView(Segment entries)
   {
-    EntrySegment result, segment;
-    segment = (new EntrySegment(entries)); result = segment;
-    return(result);
+    return new EntrySegment(entries);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -807,9 +789,7 @@ public partial struct EntrySegment {
   [System.Runtime.CompilerServices.SpecialName]
   public static BufferPosition ToSpan(EntrySegment segment)
   {
-    BufferPosition result;
-    { result = Segment.ToPosition(segment.Entries); };
-    return result;
+    return Segment.ToPosition(segment.Entries);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -830,9 +810,7 @@ public partial struct EntrySegment {
   [System.Runtime.CompilerServices.SpecialName]
   public static Segment ToEntryView(EntrySegment segment)
   {
-    Segment result;
-    { result = (segment.Entries); };
-    return(result);
+    return segment.Entries;
   }
 
   public Segment this[int index]
@@ -862,23 +840,19 @@ public struct BlockSegment2 {
   [System.Runtime.CompilerServices.SpecialName]
   public static BlockSegment2 FromBlockView(DataCursor cursor)
   {
-    BlockSegment2 result, segment;
-    segment = (new BlockSegment2(cursor)); result = segment;
-    return(result);
+    return new BlockSegment2(cursor);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
   public static BlockSegment2 FromBuffer(BufferSpan buffer)
   {
-    BlockSegment2 result, segment;
-    segment = (new BlockSegment2(buffer)); result = segment;
-    return(result);
+    return new BlockSegment2(buffer);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
   public static BufferSpan ToBuffer(BlockSegment2 segment)
   {
-    BufferSpan result; { result = (DataCursor.ToBufferSpan(segment.blocks)); }; return(result);
+    return DataCursor.ToBufferSpan(segment.blocks);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -921,9 +895,7 @@ public struct BlockSegment2 {
   [System.Runtime.CompilerServices.SpecialName]
   public static DataCursor ToBlocks(BlockSegment2 segment)
   {
-    DataCursor result;
-    { result = (segment.blocks); };
-    return(result);
+    return segment.blocks;
   }
 
   public DataCursor this[int index]
@@ -962,17 +934,13 @@ public struct BlockHolder {
   [System.Runtime.CompilerServices.SpecialName]
   public static BlockHolder FromSegment(BlockSegment2 segment)
   {
-    BlockHolder result, holder;
-    holder = (new BlockHolder(segment.GetBlockList())); result = holder;
-    return(result);
+    return new BlockHolder(segment.GetBlockList());
   }
 
   [System.Runtime.CompilerServices.SpecialName]
   public static BlockHolder FromBlockView(DataCursor cursor)
   {
-    BlockHolder result, holder;
-    holder = (new BlockHolder(cursor)); result = holder;
-    return(result);
+    return new BlockHolder(cursor);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -994,9 +962,7 @@ public struct BlockHolder {
   [System.Runtime.CompilerServices.SpecialName]
   public static BufferPosition ToSpan(BlockHolder holder)
   {
-    BufferPosition result;
-    { result = DataCursor.ToBufferPosition(holder.Blocks); };
-    return result;
+    return DataCursor.ToBufferPosition(holder.Blocks);
   }
 
   [System.Runtime.CompilerServices.SpecialName]
@@ -1026,9 +992,7 @@ public struct BlockHolder {
   [System.Runtime.CompilerServices.SpecialName]
   public static DataCursor ToBlocks(BlockHolder holder)
   {
-    DataCursor result;
-    { result = (holder.Blocks); };
-    return(result);
+    return holder.Blocks;
   }
 
   public DataCursor this[int index]
